@@ -1,0 +1,249 @@
+using System;
+using System.Web;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography.Xml;
+using System.Windows.Forms;
+
+//PDF
+using iTextSharp.text;
+using iTextSharp.text.pdf;
+using iTextSharp.text.pdf.security;
+using Org.BouncyCastle.Utilities.Encoders;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.X509;
+using iTextSharp.text.xml;
+
+using PdfSigning;
+namespace PdfSigning
+{
+    /// <summary>
+    /// Produces a detached CMS signature over the SHA-256 of caller-supplied data, using the first
+    /// hardware-backed non-repudiation certificate in the current user's personal store. Each call
+    /// resets both result properties, so read them before calling again.
+    /// </summary>
+    class PdfSigner
+    {
+        private string _hashResult_CADES = "";
+        private string _CADESResult = "";
+        public PdfSigner() { }
+        public string ErrorMessage
+        {
+            get { return _hashResult_CADES; }
+        }
+        public string Signature
+        {
+            get { return _CADESResult; }
+        }
+        /// <summary>
+        /// Returns 0 on success with Signature set; otherwise a nonzero code with ErrorMessage set.
+        /// Codes 15, 16, 12 and 13 come from this method; any other nonzero code is passed through
+        /// from the validator, and codes without a mapped message leave ErrorMessage empty.
+        /// </summary>
+        public int Sign(string hashcontenttobesigned)
+        {
+            _hashResult_CADES = "";
+            _CADESResult = "";
+            byte[] arraycontent = null;
+            try
+            {
+                arraycontent = Convert.FromBase64String(hashcontenttobesigned);
+            }
+            catch (Exception ex)
+            {
+                _hashResult_CADES = "Du lieu ky sai dinh dang";
+                return 15;
+            }
+            byte[] inputbytes = null;
+            try
+            {
+                // The input is hashed again here, so the signature covers SHA-256 of the decoded
+                // bytes, not the decoded bytes themselves.
+                inputbytes = ErrorLogger.ComputeSha256(arraycontent);
+            }
+            catch (Exception ex)
+            {
+                _hashResult_CADES = "Hash noi dung tai lieu ky bang SHA256 that bai";
+                return 16;
+            }
+
+            X509Certificate2 certSelected = null;
+            X509Store userCaStore = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+            userCaStore.Open(OpenFlags.ReadOnly);
+
+
+            X509Certificate2Enumerator enumerator = userCaStore.Certificates.GetEnumerator();
+            while (enumerator.MoveNext())
+            {
+                X509Certificate2 x509 = enumerator.Current;
+                CertificateInfo c = new CertificateInfo(x509);
+                // Only certificates whose key usage includes NonRepudiation are considered;
+                // certificates without a key usage extension are skipped.
+                if ((c.KeyUsages & (X509KeyUsageFlags.NonRepudiation)) > 0) //signing
+                {
+                    if (x509.HasPrivateKey)
+                    {
+                        try
+                        {
+                            // The cast throws for non-RSA keys; that exception is not a
+                            // CryptographicException, so it escapes this loop uncaught.
+                            RSACryptoServiceProvider provider = (RSACryptoServiceProvider)x509.PrivateKey;
+                            if (provider == null)
+                            {
+                                continue;
+                            }
+                            else
+                            {
+                                // Selection stops at the first hardware-backed key in store order,
+                                // so with several tokens inserted the choice depends on
+                                // enumeration order.
+                                if (provider.CspKeyContainerInfo.HardwareDevice) //HardwareDeivce = true => is install by smartcards token
+                                {
+                                    certSelected = x509;
+                                    break;
+                                }
+                            }
+                        }
+                        catch (System.Security.Cryptography.CryptographicException crypE)
+                        {
+                            // A key that cannot be opened is skipped and the search continues with
+                            // the next certificate.
+                            certSelected = null;
+                        }
+                    }
+                }
+            }
+            userCaStore.Close();
+
+
+            if (certSelected == null)
+            {
+                _hashResult_CADES = "Khong tim thay chu ky so nao";
+                return 12;
+            }
+
+            AppSettings originalInfo = new AppSettings();
+            CertificateValidator ws = new CertificateValidator(certSelected, DateTime.Now, originalInfo.VerifyCertificateChain, originalInfo.CheckRevocation, originalInfo.AllowedFileTypes);
+            // Both proxy flags are read here and again before timestamping; the system proxy
+            // branch changes the process-wide default for every later WebRequest, not just this
+            // call.
+            if (originalInfo.UseProxy)
+            {
+                if (originalInfo.EnableLogging)
+                {
+                    var proxy = System.Net.WebRequest.GetSystemWebProxy();
+                    if (proxy.Credentials == null)
+                        proxy.Credentials = System.Net.CredentialCache.DefaultNetworkCredentials;
+                    System.Net.WebRequest.DefaultWebProxy = proxy;
+                }
+                else
+                {
+                    ws.Proxy = originalInfo.Proxy;
+                }
+            }
+            int sendingwsresult = ws.Validate();
+            switch (sendingwsresult)
+            {
+                // Result 7 from the validator is treated like 0 and signing proceeds.
+                case 0:
+                case 7:
+                    {
+                        try
+                        {
+                            X509CertificateParser pars = new X509CertificateParser();
+                            // The chain holds only the signer certificate; no intermediate or root
+                            // certificates are embedded in the signature.
+                            Org.BouncyCastle.X509.X509Certificate[] chain = new Org.BouncyCastle.X509.X509Certificate[]{pars.ReadCertificate(certSelected.RawData)};
+
+                            PdfPKCS7 sginver = new PdfPKCS7(null, chain, "SHA-256", false);
+                            // The same signTime must go into the authenticated attributes and
+                            // GetEncodedPKCS7; if they differ, the signed attributes no longer
+                            // match the signature value.
+                            DateTime signTime = DateTime.Now;
+
+                            // The signed attribute bytes are signed, not the hash directly; that
+                            // is why SetExternalDigest receives the signature over these bytes.
+                            byte[] authenattr = sginver.getAuthenticatedAttributeBytes(inputbytes, signTime, null, null, CryptoStandard.CMS);
+                            iTextSharp.text.pdf.security.X509Certificate2Signature signature = new iTextSharp.text.pdf.security.X509Certificate2Signature(certSelected, "SHA-256");
+                            byte[] signvalue = signature.Sign(authenattr);
+                            sginver.SetExternalDigest(signvalue, null, signature.GetEncryptionAlgorithm());
+
+
+
+                            TSAClientBouncyCastle tsclient = null;
+                            // Timestamping runs only when it is enabled and a URL is configured;
+                            // otherwise the signature is produced without a timestamp and still
+                            // returns 0.
+                            if (originalInfo.EnableTimestamp)
+                            {
+                                if (!string.IsNullOrEmpty(originalInfo.AppServiceUrl))
+                                {
+                                    // 4096 is the size estimate passed to the timestamp client for
+                                    // the token it returns.
+                                    tsclient = new TSAClientBouncyCastle(originalInfo.AppServiceUrl, null, null, 4096, "SHA-256");
+                                    if (originalInfo.UseProxy)
+                                    {
+                                        if (originalInfo.EnableLogging)
+                                        {
+                                            var proxy = System.Net.WebRequest.GetSystemWebProxy();
+                                            if (proxy.Credentials == null)
+                                                proxy.Credentials = System.Net.CredentialCache.DefaultNetworkCredentials;
+                                            System.Net.WebRequest.DefaultWebProxy = proxy;
+                                        }
+                                        else
+                                        {
+                                            tsclient.Proxy = originalInfo.Proxy;
+                                        }
+                                    }
+                                }
+                            }
+
+                            // The timestamp request is made during encoding, so network or TSA
+                            // failures surface here and return 13 with the exception message.
+                            byte[] encodedSig = sginver.GetEncodedPKCS7(inputbytes, signTime, tsclient, null, null, CryptoStandard.CMS);
+                            _CADESResult = Convert.ToBase64String(encodedSig);
+                            return 0;
+                        }
+                        catch (Exception ex)
+                        {
+                            _hashResult_CADES = ex.Message;
+                            return 13;
+                        }
+                        finally
+                        {
+                            certSelected = null;
+                        }
+                    }
+                case 8:
+                    _hashResult_CADES = StringTable.GetString(13434);
+                    break;
+                case 9:
+                    _hashResult_CADES = StringTable.GetString(18169);
+                    break;
+                case 1:
+                    _hashResult_CADES = StringTable.GetString(18230);
+                    break;
+                case 2:
+                    _hashResult_CADES = StringTable.GetString(18281);
+                    break;
+                case 6:
+                    _hashResult_CADES = StringTable.GetString(18342);
+                    break;
+                case 3:
+                    _hashResult_CADES = StringTable.GetString(13745);
+                    break;
+                case 10:
+                    _hashResult_CADES = StringTable.GetString(18405);
+                    break;
+                case 5:
+                    _hashResult_CADES = StringTable.GetString(18581);
+                    break;
+                default:
+                    break;
+            }
+            return sendingwsresult;
+
+        }
+
+    }
+}

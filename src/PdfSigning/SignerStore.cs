@@ -1,0 +1,427 @@
+using System.Xml;
+using System;
+using System.IO;
+using System.Collections;
+using System.Collections.Generic;
+namespace PdfSigning
+{
+    
+    /// <summary>
+    /// Holds signer appearance entries in an XML file and keeps an in-memory list in the same
+    /// order. Every change is written to the file first and then applied to the list.
+    /// </summary>
+    internal class SignerStore : IEnumerable<AppearanceOption>
+    {
+        private const string RootElement = "SignerProfile";
+
+        private const string DefaultSignerAttribute = "DefaultSigner";
+
+        private const string SignerElement = "Signer";
+
+        private const string NameAttribute = "Name";
+
+        private const string AppearanceModeAttribute = "AppearanceMode";
+
+        private const string ShowLabelAttribute = "ShowLabel";
+
+        private const string ShowEmailAttribute = "ShowEmail";
+
+        private const string ShowOrgAttribute = "ShowOrg";
+
+        private const string ShowDateAttribute = "ShowDate";
+
+        private const string ShowJobAttribute = "ShowJob";
+
+        private const string OrgAttribute = "Org";
+
+        private const string JobAttribute = "Job";
+
+        private const string PositionAttribute = "Position";
+
+        private const string RotationAttribute = "Rotation";
+
+        private const string SigWidthAttribute = "SigWidth";
+
+        private const string SigHeightAttribute = "SigHeight";
+
+        private const string ImageElement = "Image";
+
+        private const string SignatureTypeAttribute = "SignatureType";
+
+        private const string SignWithDefaultPositionAttribute = "SignWithDefaultPosition";
+
+        private string filePath;
+
+        private List<AppearanceOption> items = new List<AppearanceOption>();
+
+        private int defaultIndex = -1;
+
+        /// <summary>
+        /// Uses the application data folder as the file path, then loads the file, creating it if
+        /// needed.
+        /// </summary>
+        public SignerStore()
+        {
+
+            filePath = AppSettings.DataFolder;
+            Initialize();
+        }
+
+        /// <summary>
+        /// Loads the file at the given path, creating it with an empty root if it cannot be read.
+        /// </summary>
+        public SignerStore(string filePath)
+        {
+
+            this.filePath = filePath;
+
+            Initialize();
+        }
+
+        public int DefaultIndex
+        {
+            get
+            {
+                return defaultIndex;
+            }
+            set
+            {
+                // The value is stored and written to the file as given, with no range check. -1 is
+                // the value used elsewhere for "no default".
+                defaultIndex = value;
+                XmlDocument xmlDocument = new XmlDocument();
+                // With no resolver, loading does not fetch external DTDs or entities named in the
+                // file.
+                xmlDocument.XmlResolver = null;
+                using (FileStream inStream = new FileStream(filePath, FileMode.Open))
+                {
+
+                    xmlDocument.Load(inStream);
+                    ((XmlElement)xmlDocument.GetElementsByTagName(StringTable.GetString(40509))[0]).SetAttribute(StringTable.GetString(40536), value.ToString());
+                }
+
+                // The file is saved only after the using block has closed the read stream, because
+                // Save writes to the same path.
+                xmlDocument.Save(filePath);
+            }
+        }
+
+        public int Count
+        {
+            get
+            {
+                return items.Count;
+            }
+        }
+
+        public virtual AppearanceOption this[int index]
+        {
+            get
+            {
+                return items[index];
+            }
+            set
+            {
+                XmlDocument xmlDocument = new XmlDocument();
+                xmlDocument.XmlResolver = null;
+                using (FileStream inStream = new FileStream(filePath, FileMode.Open))
+                {
+
+                    xmlDocument.Load(inStream);
+                    // The Signer and its Image are both looked up by position, so the index must
+                    // be below the number of stored entries.
+                    XmlElement obj = (XmlElement)xmlDocument.GetElementsByTagName(StringTable.GetString(40563))[index];
+                    obj.SetAttribute(StringTable.GetString(40576), value.Name);
+                    obj.SetAttribute(StringTable.GetString(40585), value.AppearanceMode.ToString());
+                    obj.SetAttribute(StringTable.GetString(40614), value.ShowLabel.ToString());
+                    obj.SetAttribute(StringTable.GetString(40633), value.ShowEmail.ToString());
+                    obj.SetAttribute(StringTable.GetString(40652), value.ShowOrg.ToString());
+                    obj.SetAttribute(StringTable.GetString(40667), value.ShowDate.ToString());
+                    obj.SetAttribute(StringTable.GetString(40684), value.ShowJob.ToString());
+                    obj.SetAttribute(StringTable.GetString(40699), value.Org);
+                    obj.SetAttribute(StringTable.GetString(40706), value.Job);
+                    obj.SetAttribute(StringTable.GetString(40713), value.Position);
+                    obj.SetAttribute(StringTable.GetString(40730), value.Rotation.ToString());
+                    obj.SetAttribute(StringTable.GetString(40747), value.SigHeight.ToString());
+                    obj.SetAttribute(StringTable.GetString(40766), value.SigWidth.ToString());
+                    obj.SetAttribute(StringTable.GetString(40783), value.SignatureType.ToString());
+                    obj.SetAttribute(StringTable.GetString(40810), value.SignWithDefaultPosition.ToString());
+                    ((XmlElement)xmlDocument.GetElementsByTagName(StringTable.GetString(40857))[index]).InnerText = value.Image;
+                }
+
+                xmlDocument.Save(filePath);
+                // The in-memory list is updated only after the file has been saved, so a failed
+                // save leaves the list unchanged.
+                items[index] = value;
+            }
+        }
+
+        private void CreateFile()
+        {
+
+            // Writes a file holding only an empty root element. An existing file at this path is
+            // replaced.
+            XmlTextWriter xmlTextWriter = new XmlTextWriter(filePath, System.Text.Encoding.UTF8);
+            xmlTextWriter.WriteStartDocument();
+            xmlTextWriter.WriteStartElement(StringTable.GetString(40509));
+            xmlTextWriter.WriteEndElement();
+            xmlTextWriter.Close();
+        }
+
+        private bool Initialize()
+        {
+
+            // If the first load fails, an empty file is written and loaded once more. The result
+            // of that second load is returned, so false means even the new file could not be read.
+            bool flag = Load();
+            if (!flag)
+            {
+
+                CreateFile();
+            }
+            else
+            {
+                return flag;
+            }
+
+            return Load();
+        }
+
+        private bool Load()
+        {
+
+            try
+            {
+
+                // The list is reset first, so a failed load leaves it empty rather than partly
+                // filled from an earlier call.
+                items = new List<AppearanceOption>();
+                using (FileStream fileStream = new FileStream(filePath, FileMode.Open))
+                {
+
+                    XmlDocument xmlDocument = new XmlDocument();
+                    xmlDocument.XmlResolver = null;
+                    xmlDocument.Load(fileStream);
+                    XmlNodeList elementsByTagName = xmlDocument.GetElementsByTagName(StringTable.GetString(40563));
+                    for (int i = 0; i < elementsByTagName.Count; i++)
+                    {
+
+                        // Each Signer is paired with the Image element at the same position in the
+                        // whole document, not with its own child, so the file must hold exactly
+                        // one Image per Signer, in the same order.
+                        XmlElement xmlEl = (XmlElement)xmlDocument.GetElementsByTagName(StringTable.GetString(40563))[i];
+                        XmlElement xmlEl2 = (XmlElement)xmlDocument.GetElementsByTagName(StringTable.GetString(40857))[i];
+                        AppearanceOption item = new AppearanceOption(
+                            xmlEl.GetAttribute(StringTable.GetString(40576)),
+                            xmlEl2.InnerText
+                        );
+                        item.AppearanceMode = int.Parse(xmlEl.GetAttribute(StringTable.GetString(40585)));
+                        item.ShowDate = bool.Parse(xmlEl.GetAttribute(StringTable.GetString(40667)));
+                        item.ShowEmail = bool.Parse(xmlEl.GetAttribute(StringTable.GetString(40633)));
+                        item.ShowOrg = bool.Parse(xmlEl.GetAttribute(StringTable.GetString(40652)));
+                        item.ShowLabel = bool.Parse(xmlEl.GetAttribute(StringTable.GetString(40614)));
+                        item.ShowJob = bool.Parse(xmlEl.GetAttribute(StringTable.GetString(40684)));
+                        item.Org = xmlEl.GetAttribute(StringTable.GetString(40699));
+                        item.Job = xmlEl.GetAttribute(StringTable.GetString(40706));
+                        item.Position = xmlEl.GetAttribute(StringTable.GetString(40713));
+                        int result = 0;
+                        // Rotation falls back to 0 when missing or not an integer, because
+                        // TryParse sets result to 0 on failure.
+                        bool flag = int.TryParse(xmlEl.GetAttribute(StringTable.GetString(40730)), out result);
+                        item.Rotation = result;
+                        // Width and height fall back to 140 and 55. The reset inside each if is
+                        // needed because a failed TryParse overwrites the preset value with 0.
+                        result = 140;
+                        if (!int.TryParse(xmlEl.GetAttribute(StringTable.GetString(40766)), out result))
+                        {
+
+                            result = 140;
+                        }
+
+                        item.SigWidth = result;
+                        result = 55;
+                        if (!int.TryParse(xmlEl.GetAttribute(StringTable.GetString(40747)), out result))
+                        {
+
+                            result = 55;
+                        }
+
+                        item.SigHeight = result;
+                        result = 0;
+                        // SignatureType falls back to 0 when missing or not an integer.
+                        if (!int.TryParse(xmlEl.GetAttribute(StringTable.GetString(40783)), out result))
+                        {
+
+                            result = 0;
+                        }
+
+                        item.SignatureType = result;
+                        item.SignWithDefaultPosition = bool.Parse(xmlEl.GetAttribute(StringTable.GetString(40810)));
+                        items.Add(item);
+                    }
+
+                    string attribute = ((XmlElement)xmlDocument.GetElementsByTagName(StringTable.GetString(40509))[0]).GetAttribute(StringTable.GetString(40536));
+                    int num = -1;
+                    // The default stays -1 when the root attribute is missing or not an integer. A
+                    // parsed value is not checked against Count.
+                    if (int.TryParse(attribute, out num))
+                    {
+
+                        defaultIndex = num;
+                    }
+                }
+
+                return true;
+            }
+            catch (DirectoryNotFoundException)
+            {
+
+                try
+                {
+
+                    // A missing folder is created here and false is returned, so Initialize then
+                    // writes an empty file into it and loads again.
+                    var directoryInfo = Directory.CreateDirectory(string.Format(StringTable.GetString(40868), Path.GetDirectoryName(filePath)));
+                }
+                catch
+                {
+                }
+
+                return false;
+            }
+            catch (Exception)
+            {
+
+                return false;
+            }
+        }
+
+        public void Add(AppearanceOption option)
+        {
+
+            XmlDocument xmlDocument = new XmlDocument();
+            xmlDocument.XmlResolver = null;
+            using (FileStream fileStream = new FileStream(filePath, FileMode.Open))
+            {
+
+                xmlDocument.Load(fileStream);
+                XmlElement xmlElement = xmlDocument.CreateElement(StringTable.GetString(40563));
+                xmlElement.SetAttribute(StringTable.GetString(40576), option.Name);
+                xmlElement.SetAttribute(StringTable.GetString(40585), option.AppearanceMode.ToString());
+                xmlElement.SetAttribute(StringTable.GetString(40614), option.ShowLabel.ToString());
+                xmlElement.SetAttribute(StringTable.GetString(40633), option.ShowEmail.ToString());
+                xmlElement.SetAttribute(StringTable.GetString(40652), option.ShowOrg.ToString());
+                xmlElement.SetAttribute(StringTable.GetString(40667), option.ShowDate.ToString());
+                xmlElement.SetAttribute(StringTable.GetString(40684), option.ShowJob.ToString());
+                xmlElement.SetAttribute(StringTable.GetString(40699), option.Org);
+                xmlElement.SetAttribute(StringTable.GetString(40706), option.Job);
+                xmlElement.SetAttribute(StringTable.GetString(40713), option.Position);
+                xmlElement.SetAttribute(StringTable.GetString(40730), option.Rotation.ToString());
+                xmlElement.SetAttribute(StringTable.GetString(40747), option.SigHeight.ToString());
+                xmlElement.SetAttribute(StringTable.GetString(40766), option.SigWidth.ToString());
+                xmlElement.SetAttribute(StringTable.GetString(40783), option.SignatureType.ToString());
+                xmlElement.SetAttribute(StringTable.GetString(40810), option.SignWithDefaultPosition.ToString());
+                XmlElement xmlElement2 = xmlDocument.CreateElement(StringTable.GetString(40857));
+                XmlText xmlText = xmlDocument.CreateTextNode(option.Image);
+                XmlNode newChild = xmlElement2.AppendChild(xmlText);
+                xmlElement.AppendChild(xmlElement2);
+                xmlDocument.DocumentElement.AppendChild(xmlElement);
+            }
+
+            xmlDocument.Save(filePath);
+            // The new entry goes last in both the file and the list, keeping their positions
+            // aligned.
+            items.Add(option);
+        }
+
+        /// <summary>
+        /// Same as Add, but can also mark the new entry as the default before it is appended.
+        /// </summary>
+        public void Add(AppearanceOption option, bool setAsDefault)
+        {
+
+            XmlDocument xmlDocument = new XmlDocument();
+            xmlDocument.XmlResolver = null;
+            using (FileStream fileStream = new FileStream(filePath, FileMode.Open))
+            {
+
+                xmlDocument.Load(fileStream);
+                if (setAsDefault)
+                {
+
+                    ((XmlElement)xmlDocument.GetElementsByTagName(StringTable.GetString(40509))[0]).SetAttribute(StringTable.GetString(40536), Count.ToString());
+                    defaultIndex = Count;
+                }
+
+                XmlElement xmlElement = xmlDocument.CreateElement(StringTable.GetString(40563));
+                xmlElement.SetAttribute(StringTable.GetString(40576), option.Name);
+                xmlElement.SetAttribute(StringTable.GetString(40585), option.AppearanceMode.ToString());
+                xmlElement.SetAttribute(StringTable.GetString(40614), option.ShowLabel.ToString());
+                xmlElement.SetAttribute(StringTable.GetString(40633), option.ShowEmail.ToString());
+                xmlElement.SetAttribute(StringTable.GetString(40652), option.ShowOrg.ToString());
+                xmlElement.SetAttribute(StringTable.GetString(40667), option.ShowDate.ToString());
+                xmlElement.SetAttribute(StringTable.GetString(40684), option.ShowJob.ToString());
+                xmlElement.SetAttribute(StringTable.GetString(40699), option.Org);
+                xmlElement.SetAttribute(StringTable.GetString(40706), option.Job);
+                xmlElement.SetAttribute(StringTable.GetString(40713), option.Position);
+                xmlElement.SetAttribute(StringTable.GetString(40730), option.Rotation.ToString());
+                xmlElement.SetAttribute(StringTable.GetString(40747), option.SigHeight.ToString());
+                xmlElement.SetAttribute(StringTable.GetString(40766), option.SigWidth.ToString());
+                xmlElement.SetAttribute(StringTable.GetString(40783), option.SignatureType.ToString());
+                xmlElement.SetAttribute(StringTable.GetString(40810), option.SignWithDefaultPosition.ToString());
+                XmlElement xmlElement2 = xmlDocument.CreateElement(StringTable.GetString(40857));
+                XmlText xmlText = xmlDocument.CreateTextNode(option.Image);
+                XmlNode newChild = xmlElement2.AppendChild(xmlText);
+                xmlElement.AppendChild(xmlElement2);
+                XmlNode newChild2 = xmlDocument.DocumentElement.AppendChild(xmlElement);
+            }
+
+            xmlDocument.Save(filePath);
+            items.Add(option);
+        }
+
+        /// <summary>
+        /// Removes the entry at the given position from both the file and the list.
+        /// </summary>
+        public void RemoveAt(int index)
+        {
+
+            XmlDocument xmlDocument = new XmlDocument();
+            xmlDocument.XmlResolver = null;
+            using (FileStream fileStream = new FileStream(filePath, FileMode.Open))
+            {
+
+                xmlDocument.Load(fileStream);
+                XmlElement xmlElement = (XmlElement)xmlDocument.GetElementsByTagName(StringTable.GetString(40509))[0];
+                string attribute = xmlElement.GetAttribute(StringTable.GetString(40536));
+                // Only removing the default entry clears the default. Entries after the removed
+                // one move down by one, but a stored default above the index is left as it is.
+                if (index == defaultIndex)
+                {
+
+                    xmlElement.SetAttribute(StringTable.GetString(40536), StringTable.GetString(40875));
+                    defaultIndex = -1;
+                }
+
+                // Entries are found by position among all Signer elements, so the index here must
+                // match the order of the items list.
+                XmlElement oldChild = (XmlElement)xmlDocument.GetElementsByTagName(StringTable.GetString(40563))[index];
+                XmlNode xmlNode = xmlDocument.DocumentElement.RemoveChild(oldChild);
+            }
+
+            xmlDocument.Save(filePath);
+            items.RemoveAt(index);
+        }
+
+        public IEnumerator<AppearanceOption> GetEnumerator()
+        {
+            return items.GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+    }
+
+}
