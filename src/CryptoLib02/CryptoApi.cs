@@ -88,7 +88,7 @@ namespace CryptoLib02
             // The allow-list is checked against the input extension with ".p7m" appended, yet the
             // appended form is not what gets used; on a miss the output extension becomes ".p7",
             // otherwise the input extension is kept as is.
-            if (!ErrorLogger.ALLOWED_OUT_EXTENSIONS.Contains(string.Concat(extension.ToLower(), ".p7m")))
+            if (!ErrorLogger.SupportedExtensions.Contains(string.Concat(extension.ToLower(), ".p7m")))
             {
                 extension = ".p7";
             }

@@ -28,6 +28,34 @@ namespace PdfSigning
 
 		public const int CrlNotVerified = 11;
 
+		/// <summary>
+		/// The validator's codes under the names the signature check switches on.
+		/// </summary>
+		public static class CertificateState
+		{
+			public const int Valid = StatusValid;
+
+			public const int Expired = StatusExpired;
+
+			public const int NotValidByDate = StatusNotYetValid;
+
+			public const int ConnectionFailed = ChainBuildFailed;
+
+			public const int NotValidByUsage = RootNotTrusted;
+
+			public const int Untrusted = NoCrlUrl;
+
+			public const int RevocationUnknown = CrlDownloadFailed;
+
+			public const int Revoked = CertificateRevoked;
+
+			public const int Invalid = IntermediateRevoked;
+
+			public const int OcspFailed = CrlRetryDelay;
+
+			public const int Suspended = CrlNotVerified;
+		}
+
 		private System.Security.Cryptography.X509Certificates.X509Certificate2 certificate;
 
 		private Org.BouncyCastle.X509.X509Certificate[] chain;

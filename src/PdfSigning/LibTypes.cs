@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using StreamSource = ICSharpCode.SharpZipLib.Zip.ZipEntry;
+using TransferEventArgs = ICSharpCode.SharpZipLib.Core.ProgressEventArgs;
+using StatusEventArgs = ICSharpCode.SharpZipLib.Core.ScanEventArgs;
 
 namespace PdfSigning
 {
@@ -24,7 +27,29 @@ namespace PdfSigning
         Compress = 0x200,
         Encrypt = 0x400,
         Sparse = 0x800,
-        Temporary = 0x1000
+        Temporary = 0x1000,
+        Valid = 0,
+        Tampered = 0x2000,
+        PartialCoverage = 0x4000,
+        ChainFailed = 0x8000,
+        Errored = 0x10000,
+        Indeterminate = 0x20000,
+        SignerMismatch = 0x40000,
+        TimestampFailed = 0x80000,
+        TimestampErrored = 0x100000,
+        TimestampIndeterminate = 0x200000,
+        NoTimestamp = 0x400000,
+        Aborted = 0x800000
+    }
+
+    /// <summary>
+    /// The stages of one signature's verification, in the order SignatureVerifier runs them.
+    /// </summary>
+    internal enum VerificationStage
+    {
+        Begin,
+        Validate,
+        Finish
     }
 
     /// <summary>

@@ -12,7 +12,6 @@ using iTextSharp.text.pdf.security;
 using Org.BouncyCastle.Utilities.Encoders;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.X509;
-using iTextSharp.text.xml;
 
 using PdfSigning;
 namespace PdfSigning

@@ -670,7 +670,7 @@ namespace PdfSigning
 					}
 					catch(System.Exception ex)
 					{
-						ErrorLogger.LogException(ex);
+						ErrorLogger.Log(ex);
                         // The original exception is logged, then wrapped with the same message so
                         // callers still get it as InnerException.
                         throw new System.Exception(ex.Message, ex);
@@ -892,7 +892,7 @@ namespace PdfSigning
                     }
                     catch (System.Exception ex)
                     {
-                        ErrorLogger.LogException(ex);
+                        ErrorLogger.Log(ex);
                         throw new System.Exception("Signing duoc xu ly: " + ex.Message, ex);
                     }
                 }
@@ -1182,7 +1182,7 @@ namespace PdfSigning
                     }
                     catch (System.Exception ex)
                     {
-                        ErrorLogger.LogException(ex);
+                        ErrorLogger.Log(ex);
                         throw new System.Exception("Signing duoc xu ly: " + ex.Message, ex);
                     }
                 }
@@ -1405,7 +1405,7 @@ namespace PdfSigning
                     }
                     catch (System.Exception ex)
                     {
-                        ErrorLogger.LogException(ex);
+                        ErrorLogger.Log(ex);
                         throw new System.Exception("Signing duoc xu ly: " + ex.Message, ex);
                     }
                 }

@@ -344,7 +344,7 @@ namespace PdfSigning
             pdfViewer1.MinZoomFactor = 0.15f;
             pdfViewer1.Name = "pdfViewer1";
             pdfViewer1.PageMargin = new Padding(0, 2, 4, 2);
-            pdfViewer1.Rotation = ImageRotation.None;
+            pdfViewer1.Rotation = ImageRotation.Rotate0;
             pdfViewer1.Size = new Size(756, 574);
             pdfViewer1.TabIndex = 1;
             pdfViewer1.ZoomStep = 0.25f;

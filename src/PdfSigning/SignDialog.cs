@@ -164,11 +164,11 @@ namespace PdfSigning {
 			}
 			if (appearanceComboBox.Items.Count > 0) {
 				// Chọn chữ ký số
-				if (settings.Certificates.SelectedIndex > -1) {
+				if (settings.Certificates.DefaultIndex > -1) {
 					// The saved index may point past the current list. In that case nothing is
 					// selected, and signing PDFs then asks for a choice.
-					if (settings.Certificates.SelectedIndex < appearanceComboBox.Items.Count) {
-						appearanceComboBox.SelectedIndex = settings.Certificates.SelectedIndex;
+					if (settings.Certificates.DefaultIndex < appearanceComboBox.Items.Count) {
+						appearanceComboBox.SelectedIndex = settings.Certificates.DefaultIndex;
 					}
 				}
 			}
@@ -361,7 +361,7 @@ namespace PdfSigning {
 					signerName = certificate.DisplayName;
 					emailAddress = certificate.EmailAddress;
 					identifier = string.IsNullOrEmpty(certificate.OrganizationalUnit) ? certificate.Organization : certificate.OrganizationalUnit + StringTable.Get(14454) + certificate.Organization;
-					serialNumber = appearance.SerialNumber;
+					serialNumber = appearance.ExtraText;
 				}
 				if (appearance.ShowSignerName) {
 					stringBuilder.Append(StringTable.Get(14459) + signerName);
@@ -379,7 +379,7 @@ namespace PdfSigning {
 						stringBuilder.Append(StringTable.Get(14495));
 						stringBuilder.Append(identifier);
 					}
-					if (appearance.ShowSerialNumber) {
+					if (appearance.ShowExtraText) {
 						// Xuống hàng
 						stringBuilder.Append(Environment.NewLine);
 						stringBuilder.Append(StringTable.Get(14514));
@@ -406,7 +406,7 @@ namespace PdfSigning {
 						stringBuilder.Append(Environment.NewLine);
 						stringBuilder.Append(identifier);
 					}
-					if (appearance.ShowSerialNumber) {
+					if (appearance.ShowExtraText) {
 						// Xuống hàng
 						stringBuilder.Append(Environment.NewLine);
 						stringBuilder.Append(serialNumber);
@@ -440,7 +440,7 @@ namespace PdfSigning {
 						// The old image is disposed before it is replaced. Any failure, including
 						// a missing current image, is swallowed and leaves the preview unchanged.
 						previewPictureBox.Image.Dispose();
-						previewPictureBox.Image = appearance.Image;
+						previewPictureBox.Image = appearance.SignatureImage;
 					}
 					catch {
 					}
@@ -454,7 +454,7 @@ namespace PdfSigning {
 			string extension = Path.GetExtension(path);
 			string fileName = Path.GetFileNameWithoutExtension(path);
 			// An extension missing from the known list is replaced when forming the output name.
-			if (!ErrorLogger.KnownExtensions.Contains(extension.ToLower() + StringTable.Get(7973))) {
+			if (!ErrorLogger.SupportedExtensions.Contains(extension.ToLower() + StringTable.Get(7973))) {
 				extension = StringTable.Get(25300);
 			}
 			// The index starts at 1 and rises until the formatted path does not exist, so existing
@@ -491,7 +491,7 @@ namespace PdfSigning {
 				try {
 					// Any failure, including having no appearance selected, falls back to the
 					// built-in background image.
-					sourceImage = new Bitmap(selectedAppearance.Image);
+					sourceImage = new Bitmap(selectedAppearance.SignatureImage);
 				}
 				catch {
 					sourceImage = Resources.sigbg;
@@ -554,9 +554,9 @@ namespace PdfSigning {
 						if (settings.UseProxy) {
 							pdfSigner.Proxy = proxy;
 						}
-						pdfSigner.Sign(selectedAppearance.X, selectedAppearance.Y, selectedAppearance.Width, selectedAppearance.Height, selectedAppearance.PageNumber, selectedAppearance.Rotation);
+						pdfSigner.Sign(selectedAppearance.Page, selectedAppearance.PositionX, selectedAppearance.PositionY, selectedAppearance.Width, selectedAppearance.Height, selectedAppearance.Rotation);
 					}
-					else if (ErrorLogger.KnownExtensions.Contains(extension.ToLower() + StringTable.Get(7973))) {
+					else if (ErrorLogger.SupportedExtensions.Contains(extension.ToLower() + StringTable.Get(7973))) {
 						// The copy overwrites, but the path was just chosen as unused.
 						File.Copy(file, outputPath, true);
 						DocumentSigner documentSigner = new DocumentSigner(outputPath, selectedCertificate.Certificate);

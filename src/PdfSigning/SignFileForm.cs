@@ -426,12 +426,12 @@ namespace PdfSigning
                 try
                 {
                     Exception error = e.Result as Exception;
-                    ErrorLogger.LogError(error);
+                    ErrorLogger.Log(error);
                     DialogResult result = MessageBox.Show("Không tải được tài liệu gốc. Vui lòng thử lại. " + error.Message, "Thông báo");
                 }
                 catch (Exception ex)
                 {
-                    ErrorLogger.LogError(ex);
+                    ErrorLogger.Log(ex);
                     DialogResult result = MessageBox.Show("Không tải được tài liệu gốc. Vui lòng thử lại. " + ex.Message, "Thông báo");
                 }
                 DeleteDownloadedFile();
@@ -447,7 +447,7 @@ namespace PdfSigning
             else if (e.Error != null)
             {
                 DeleteDownloadedFile();
-                ErrorLogger.LogError(e.Error);
+                ErrorLogger.Log(e.Error);
                 statusLabel.Text = @"Lỗi trong quá trình thực hiện thao tác: " + e.Error.Message;
                 MessageBox.Show("Lỗi trong quá trình thực hiện thao tác: " + e.Error.Message, "Thông báo");
                 DialogResult = DialogResult.Abort;
@@ -527,12 +527,12 @@ namespace PdfSigning
                 try
                 {
                     Exception error = e.Result as Exception;
-                    ErrorLogger.LogError(error);
+                    ErrorLogger.Log(error);
                     DialogResult result = MessageBox.Show("Không tải được tài liệu gốc. Vui lòng thử lại. " + error.Message, "Thông báo");
                 }
                 catch (Exception ex)
                 {
-                    ErrorLogger.LogError(ex);
+                    ErrorLogger.Log(ex);
                     MessageBox.Show("Không tải được tài liệu gốc. Vui lòng thử lại. " + ex.Message, "Thông báo");
                 }
 
@@ -549,7 +549,7 @@ namespace PdfSigning
             else if (e.Error != null)
             {
                 CleanUp();
-                ErrorLogger.LogError(e.Error);
+                ErrorLogger.Log(e.Error);
                 statusLabel.Text = "Lỗi trong quá trình thực hiện thao tác: " + e.Error.Message;
                 MessageBox.Show("Lỗi trong quá trình thực hiện thao tác: " + e.Error.Message, "Thông báo");
                 DialogResult = DialogResult.Abort;
@@ -824,7 +824,7 @@ namespace PdfSigning
                 toolTip.ToolTipIcon = ToolTipIcon.Warning;
                 
 
-                ErrorLogger.LogError(ex);
+                ErrorLogger.Log(ex);
             }
             finally
             {

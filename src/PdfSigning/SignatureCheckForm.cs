@@ -229,12 +229,12 @@ namespace PdfSigning
                 try
                 {
                     Exception ex = e.Result as Exception;
-                    ErrorLogger.LogException(ex);
+                    ErrorLogger.Log(ex);
                     DialogResult result = MessageBox.Show(Resources.CN08 + ex.Message, Resources.CN09);
                 }
                 catch (Exception ex)
                 {
-                    ErrorLogger.LogException(ex);
+                    ErrorLogger.Log(ex);
                     DialogResult result = MessageBox.Show(Resources.CN08 + ex.Message, Resources.CN09);
                 }
                 this.ClearTempFile();
@@ -253,7 +253,7 @@ namespace PdfSigning
             else if (e.Error != null)
             {
                 this.ClearTempFile();
-                ErrorLogger.LogException(e.Error);
+                ErrorLogger.Log(e.Error);
                 lblStatus.Text = Resources.CN01 + e.Error.Message;
                 DialogResult result = MessageBox.Show(Resources.CN01 + e.Error.Message, Resources.CN09);
                 DialogResult = DialogResult.Abort;
@@ -519,7 +519,7 @@ namespace PdfSigning
             }
             catch (Exception ex)
             {
-                ErrorLogger.LogException(ex);
+                ErrorLogger.Log(ex);
                 MessageBox.Show(Resources.CN37, Resources.D10, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Question);
             }
             finally

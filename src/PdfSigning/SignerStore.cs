@@ -132,21 +132,21 @@ namespace PdfSigning
                     // be below the number of stored entries.
                     XmlElement obj = (XmlElement)xmlDocument.GetElementsByTagName(StringTable.GetString(40563))[index];
                     obj.SetAttribute(StringTable.GetString(40576), value.Name);
-                    obj.SetAttribute(StringTable.GetString(40585), value.AppearanceMode.ToString());
-                    obj.SetAttribute(StringTable.GetString(40614), value.ShowLabel.ToString());
-                    obj.SetAttribute(StringTable.GetString(40633), value.ShowEmail.ToString());
-                    obj.SetAttribute(StringTable.GetString(40652), value.ShowOrg.ToString());
-                    obj.SetAttribute(StringTable.GetString(40667), value.ShowDate.ToString());
-                    obj.SetAttribute(StringTable.GetString(40684), value.ShowJob.ToString());
+                    obj.SetAttribute(StringTable.GetString(40585), value.DisplayMode.ToString());
+                    obj.SetAttribute(StringTable.GetString(40614), value.ShowSignerName.ToString());
+                    obj.SetAttribute(StringTable.GetString(40633), value.ShowSubjectDetails.ToString());
+                    obj.SetAttribute(StringTable.GetString(40652), value.ShowIdentifier.ToString());
+                    obj.SetAttribute(StringTable.GetString(40667), value.ShowSigningDate.ToString());
+                    obj.SetAttribute(StringTable.GetString(40684), value.ShowExtraText.ToString());
                     obj.SetAttribute(StringTable.GetString(40699), value.Org);
-                    obj.SetAttribute(StringTable.GetString(40706), value.Job);
+                    obj.SetAttribute(StringTable.GetString(40706), value.ExtraText);
                     obj.SetAttribute(StringTable.GetString(40713), value.Position);
                     obj.SetAttribute(StringTable.GetString(40730), value.Rotation.ToString());
-                    obj.SetAttribute(StringTable.GetString(40747), value.SigHeight.ToString());
-                    obj.SetAttribute(StringTable.GetString(40766), value.SigWidth.ToString());
+                    obj.SetAttribute(StringTable.GetString(40747), value.Height.ToString());
+                    obj.SetAttribute(StringTable.GetString(40766), value.Width.ToString());
                     obj.SetAttribute(StringTable.GetString(40783), value.SignatureType.ToString());
                     obj.SetAttribute(StringTable.GetString(40810), value.SignWithDefaultPosition.ToString());
-                    ((XmlElement)xmlDocument.GetElementsByTagName(StringTable.GetString(40857))[index]).InnerText = value.Image;
+                    ((XmlElement)xmlDocument.GetElementsByTagName(StringTable.GetString(40857))[index]).InnerText = value.ImagePath;
                 }
 
                 xmlDocument.Save(filePath);
@@ -215,14 +215,14 @@ namespace PdfSigning
                             xmlEl.GetAttribute(StringTable.GetString(40576)),
                             xmlEl2.InnerText
                         );
-                        item.AppearanceMode = int.Parse(xmlEl.GetAttribute(StringTable.GetString(40585)));
-                        item.ShowDate = bool.Parse(xmlEl.GetAttribute(StringTable.GetString(40667)));
-                        item.ShowEmail = bool.Parse(xmlEl.GetAttribute(StringTable.GetString(40633)));
-                        item.ShowOrg = bool.Parse(xmlEl.GetAttribute(StringTable.GetString(40652)));
-                        item.ShowLabel = bool.Parse(xmlEl.GetAttribute(StringTable.GetString(40614)));
-                        item.ShowJob = bool.Parse(xmlEl.GetAttribute(StringTable.GetString(40684)));
+                        item.DisplayMode = int.Parse(xmlEl.GetAttribute(StringTable.GetString(40585)));
+                        item.ShowSigningDate = bool.Parse(xmlEl.GetAttribute(StringTable.GetString(40667)));
+                        item.ShowSubjectDetails = bool.Parse(xmlEl.GetAttribute(StringTable.GetString(40633)));
+                        item.ShowIdentifier = bool.Parse(xmlEl.GetAttribute(StringTable.GetString(40652)));
+                        item.ShowSignerName = bool.Parse(xmlEl.GetAttribute(StringTable.GetString(40614)));
+                        item.ShowExtraText = bool.Parse(xmlEl.GetAttribute(StringTable.GetString(40684)));
                         item.Org = xmlEl.GetAttribute(StringTable.GetString(40699));
-                        item.Job = xmlEl.GetAttribute(StringTable.GetString(40706));
+                        item.ExtraText = xmlEl.GetAttribute(StringTable.GetString(40706));
                         item.Position = xmlEl.GetAttribute(StringTable.GetString(40713));
                         int result = 0;
                         // Rotation falls back to 0 when missing or not an integer, because
@@ -238,7 +238,7 @@ namespace PdfSigning
                             result = 140;
                         }
 
-                        item.SigWidth = result;
+                        item.Width = result;
                         result = 55;
                         if (!int.TryParse(xmlEl.GetAttribute(StringTable.GetString(40747)), out result))
                         {
@@ -246,7 +246,7 @@ namespace PdfSigning
                             result = 55;
                         }
 
-                        item.SigHeight = result;
+                        item.Height = result;
                         result = 0;
                         // SignatureType falls back to 0 when missing or not an integer.
                         if (!int.TryParse(xmlEl.GetAttribute(StringTable.GetString(40783)), out result))
@@ -307,22 +307,22 @@ namespace PdfSigning
                 xmlDocument.Load(fileStream);
                 XmlElement xmlElement = xmlDocument.CreateElement(StringTable.GetString(40563));
                 xmlElement.SetAttribute(StringTable.GetString(40576), option.Name);
-                xmlElement.SetAttribute(StringTable.GetString(40585), option.AppearanceMode.ToString());
-                xmlElement.SetAttribute(StringTable.GetString(40614), option.ShowLabel.ToString());
-                xmlElement.SetAttribute(StringTable.GetString(40633), option.ShowEmail.ToString());
-                xmlElement.SetAttribute(StringTable.GetString(40652), option.ShowOrg.ToString());
-                xmlElement.SetAttribute(StringTable.GetString(40667), option.ShowDate.ToString());
-                xmlElement.SetAttribute(StringTable.GetString(40684), option.ShowJob.ToString());
+                xmlElement.SetAttribute(StringTable.GetString(40585), option.DisplayMode.ToString());
+                xmlElement.SetAttribute(StringTable.GetString(40614), option.ShowSignerName.ToString());
+                xmlElement.SetAttribute(StringTable.GetString(40633), option.ShowSubjectDetails.ToString());
+                xmlElement.SetAttribute(StringTable.GetString(40652), option.ShowIdentifier.ToString());
+                xmlElement.SetAttribute(StringTable.GetString(40667), option.ShowSigningDate.ToString());
+                xmlElement.SetAttribute(StringTable.GetString(40684), option.ShowExtraText.ToString());
                 xmlElement.SetAttribute(StringTable.GetString(40699), option.Org);
-                xmlElement.SetAttribute(StringTable.GetString(40706), option.Job);
+                xmlElement.SetAttribute(StringTable.GetString(40706), option.ExtraText);
                 xmlElement.SetAttribute(StringTable.GetString(40713), option.Position);
                 xmlElement.SetAttribute(StringTable.GetString(40730), option.Rotation.ToString());
-                xmlElement.SetAttribute(StringTable.GetString(40747), option.SigHeight.ToString());
-                xmlElement.SetAttribute(StringTable.GetString(40766), option.SigWidth.ToString());
+                xmlElement.SetAttribute(StringTable.GetString(40747), option.Height.ToString());
+                xmlElement.SetAttribute(StringTable.GetString(40766), option.Width.ToString());
                 xmlElement.SetAttribute(StringTable.GetString(40783), option.SignatureType.ToString());
                 xmlElement.SetAttribute(StringTable.GetString(40810), option.SignWithDefaultPosition.ToString());
                 XmlElement xmlElement2 = xmlDocument.CreateElement(StringTable.GetString(40857));
-                XmlText xmlText = xmlDocument.CreateTextNode(option.Image);
+                XmlText xmlText = xmlDocument.CreateTextNode(option.ImagePath);
                 XmlNode newChild = xmlElement2.AppendChild(xmlText);
                 xmlElement.AppendChild(xmlElement2);
                 xmlDocument.DocumentElement.AppendChild(xmlElement);
@@ -355,22 +355,22 @@ namespace PdfSigning
 
                 XmlElement xmlElement = xmlDocument.CreateElement(StringTable.GetString(40563));
                 xmlElement.SetAttribute(StringTable.GetString(40576), option.Name);
-                xmlElement.SetAttribute(StringTable.GetString(40585), option.AppearanceMode.ToString());
-                xmlElement.SetAttribute(StringTable.GetString(40614), option.ShowLabel.ToString());
-                xmlElement.SetAttribute(StringTable.GetString(40633), option.ShowEmail.ToString());
-                xmlElement.SetAttribute(StringTable.GetString(40652), option.ShowOrg.ToString());
-                xmlElement.SetAttribute(StringTable.GetString(40667), option.ShowDate.ToString());
-                xmlElement.SetAttribute(StringTable.GetString(40684), option.ShowJob.ToString());
+                xmlElement.SetAttribute(StringTable.GetString(40585), option.DisplayMode.ToString());
+                xmlElement.SetAttribute(StringTable.GetString(40614), option.ShowSignerName.ToString());
+                xmlElement.SetAttribute(StringTable.GetString(40633), option.ShowSubjectDetails.ToString());
+                xmlElement.SetAttribute(StringTable.GetString(40652), option.ShowIdentifier.ToString());
+                xmlElement.SetAttribute(StringTable.GetString(40667), option.ShowSigningDate.ToString());
+                xmlElement.SetAttribute(StringTable.GetString(40684), option.ShowExtraText.ToString());
                 xmlElement.SetAttribute(StringTable.GetString(40699), option.Org);
-                xmlElement.SetAttribute(StringTable.GetString(40706), option.Job);
+                xmlElement.SetAttribute(StringTable.GetString(40706), option.ExtraText);
                 xmlElement.SetAttribute(StringTable.GetString(40713), option.Position);
                 xmlElement.SetAttribute(StringTable.GetString(40730), option.Rotation.ToString());
-                xmlElement.SetAttribute(StringTable.GetString(40747), option.SigHeight.ToString());
-                xmlElement.SetAttribute(StringTable.GetString(40766), option.SigWidth.ToString());
+                xmlElement.SetAttribute(StringTable.GetString(40747), option.Height.ToString());
+                xmlElement.SetAttribute(StringTable.GetString(40766), option.Width.ToString());
                 xmlElement.SetAttribute(StringTable.GetString(40783), option.SignatureType.ToString());
                 xmlElement.SetAttribute(StringTable.GetString(40810), option.SignWithDefaultPosition.ToString());
                 XmlElement xmlElement2 = xmlDocument.CreateElement(StringTable.GetString(40857));
-                XmlText xmlText = xmlDocument.CreateTextNode(option.Image);
+                XmlText xmlText = xmlDocument.CreateTextNode(option.ImagePath);
                 XmlNode newChild = xmlElement2.AppendChild(xmlText);
                 xmlElement.AppendChild(xmlElement2);
                 XmlNode newChild2 = xmlDocument.DocumentElement.AppendChild(xmlElement);

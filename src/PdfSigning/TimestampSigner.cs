@@ -11,6 +11,11 @@ using Org.BouncyCastle.Asn1.Cms;
 using Org.BouncyCastle.Cms;
 using Org.BouncyCastle.Math;
 using System.Text;
+using ICSharpCode.SharpZipLib.Zip;
+using ICSharpCode.SharpZipLib.Core;
+using StreamSource = ICSharpCode.SharpZipLib.Zip.ZipEntry;
+using ZipArchiveBuilder = ICSharpCode.SharpZipLib.Zip.ZipEntryFactory;
+using StreamCopier = ICSharpCode.SharpZipLib.Core.StreamUtils;
 
 namespace PdfSigning
 {
@@ -114,8 +119,6 @@ namespace PdfSigning
                     {
                         zipOutputStream.SetLevel(0);
 
-                        zipOutputStream.Method = CompressionMethod.Stored;
-
                         var fileContent = new byte[4096];
 
                         // Entry
@@ -128,7 +131,9 @@ namespace PdfSigning
 
                         StreamSource entry = entryBuilder.MakeFileEntry(relativePath, false);
 
-                        entry.Size = 2048;
+                        entry.CompressionMethod = CompressionMethod.Stored;
+
+                        entry.Size = fileToCompress.Length;
 
                         entry.DateTime = File.GetLastWriteTime(inputPath);
 
