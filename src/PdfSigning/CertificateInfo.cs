@@ -53,7 +53,7 @@ namespace PdfSigning
 				for (int i = 0; i < array.Length; i++)
 				{
 					text = array[i].Trim();
-					if (text.IndexOf("CN=") == 0)
+					if (text.IndexOf("O=") == 0)
 					{
 						text2 = text.Substring(2);
 						break;

@@ -87,6 +87,10 @@ def main():
     write("ocsp.cer", der(ocsp))
     write("ocsp.key", pkcs8(ocsp_key))
 
+    # Mono reads only the classic PKCS#12 encryption (3DES keys, SHA-1 MAC).
+    legacy = (serialization.PrivateFormat.PKCS12.encryption_builder().kdf_rounds(2048)
+              .key_cert_algorithm(pkcs12.PBES.PBESv1SHA1And3KeyTripleDESCBC).hmac_hash(hashes.SHA1())
+              .build(b"1234"))
     signer_usage = x509.KeyUsage(True, True, False, False, False, False, False, False, False)
     urls = [(x509.CRLDistributionPoints([x509.DistributionPoint(
                 [x509.UniformResourceIdentifier(BASE + "/crl/root.crl")], None, None, None)]), False),
@@ -99,7 +103,7 @@ def main():
         k, c = leaf(cn, serial, start, end, signer_usage, None, urls + [
             (x509.SubjectAlternativeName([x509.RFC822Name(file_name + "@veltara.test")]), False)])
         write(file_name + ".pfx", pkcs12.serialize_key_and_certificates(
-            file_name.encode(), k, c, [root], serialization.BestAvailableEncryption(b"1234")))
+            file_name.encode(), k, c, [root], legacy))
     with open("revoked.txt", "w") as f:
         f.write("# serial (hex) and revocation time (UTC) of each revoked certificate\n")
         f.write("11 2026-01-15T00:00:00Z\n")
