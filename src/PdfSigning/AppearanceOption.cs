@@ -14,10 +14,6 @@ namespace PdfSigning
         {
             Name = name;
             ImagePath = imagePath;
-            ShowSignerName = true;
-            ShowSubjectDetails = true;
-            ShowIdentifier = true;
-            ShowSigningDate = true;
             ExtraText = "";
             Org = "";
             Page = 1;

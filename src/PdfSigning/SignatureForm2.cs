@@ -365,7 +365,7 @@ namespace PdfSigning
             this.showIdentifierCheckBox = AddCheckBox(editPanel, "Đơn vị", 240, 96);
             this.showSigningDateCheckBox = AddCheckBox(editPanel, "Ngày ký", 0, 120);
             this.showExtraTextCheckBox = AddCheckBox(editPanel, "Dòng thêm", 120, 120);
-            this.showSignerNameCheckBox.Checked = this.showSubjectDetailsCheckBox.Checked = this.showIdentifierCheckBox.Checked = this.showSigningDateCheckBox.Checked = true;
+            this.showSignerNameCheckBox.Checked = this.showSubjectDetailsCheckBox.Checked = this.showIdentifierCheckBox.Checked = true;
             AddLabel(editPanel, "Nội dung thêm", 0, 148);
             this.extraTextTextBox = new TextBox();
             this.extraTextTextBox.Location = new Point(90, 148);

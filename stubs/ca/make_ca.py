@@ -6,6 +6,7 @@ tsa.cer/.key      the timestamp authority's certificate and key (PKCS#8 DER)
 ocsp.cer/.key     the OCSP responder's certificate and key
 root.key          the root's key, with which the stand-in server signs CRLs
 valid.pfx, revoked.pfx, expired.pfx   signer certificates with their keys (password "1234")
+foreign.pfx       a signer under a root of its own, which the library does not trust
 revoked.txt       the CA's list of revoked serials (hex serial, revocation time)
 and, into src/CryptoLib02/Resources, the root as VELTARA_ROOTCA_BIN.cer and a blank
 self-signed placeholder certificate named after each other CA resource
@@ -104,6 +105,15 @@ def main():
             (x509.SubjectAlternativeName([x509.RFC822Name(file_name + "@veltara.test")]), False)])
         write(file_name + ".pfx", pkcs12.serialize_key_and_certificates(
             file_name.encode(), k, c, [root], legacy))
+    # A signer under a root the library does not trust.
+    foreign_key = key()
+    foreign_name = name("Foreign Test Root CA")
+    foreign_root = cert(foreign_name, foreign_key, foreign_name, foreign_key, 1, NOW - 30 * DAY, NOW + 3650 * DAY,
+                        [(x509.BasicConstraints(ca=True, path_length=None), True)])
+    k = key()
+    c = cert(name("Phạm Thị Dung"), k, foreign_name, foreign_key, 19, NOW - 30 * DAY, NOW + 3000 * DAY,
+             [(x509.BasicConstraints(ca=False, path_length=None), True), (signer_usage, True)])
+    write("foreign.pfx", pkcs12.serialize_key_and_certificates(b"foreign", k, c, [foreign_root], legacy))
     with open("revoked.txt", "w") as f:
         f.write("# serial (hex) and revocation time (UTC) of each revoked certificate\n")
         f.write("11 2026-01-15T00:00:00Z\n")
