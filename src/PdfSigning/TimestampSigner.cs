@@ -237,7 +237,7 @@ There is a problem! Please, add your Root CA Certificate into Windows certificat
 
             SignerInformation signer = (SignerInformation)l_Signers[l_Signers.Count - 1];
 
-            DerSet arrayOfV2 = new DerSet(new Asn1InputStream(System.Text.Encoding.UTF8.GetBytes("A")).ReadObject());
+            DerSet arrayOfV2 = new DerSet(new DerUtf8String("A"));
 
             Org.BouncyCastle.Asn1.Cms.Attribute i2 = new Org.BouncyCastle.Asn1.Cms.Attribute(new DerObjectIdentifier("1.2.840.113549.1.9.16.2.15"), arrayOfV2);
 
@@ -285,7 +285,7 @@ There is a problem! Please, add your Root CA Certificate into Windows certificat
 
                 v.Add(new Org.BouncyCastle.Asn1.Asn1Encodable[] { attrTimestampToken });
 
-                DerSet arrayOfV2 = new DerSet(new Asn1InputStream(System.Text.Encoding.UTF8.GetBytes("A")).ReadObject());
+                DerSet arrayOfV2 = new DerSet(new DerUtf8String("A"));
 
                 Org.BouncyCastle.Asn1.Cms.Attribute i2 = new Org.BouncyCastle.Asn1.Cms.Attribute(new DerObjectIdentifier("1.2.840.113549.1.9.16.2.15"), arrayOfV2);
 

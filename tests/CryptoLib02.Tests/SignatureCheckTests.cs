@@ -1,0 +1,53 @@
+using System.Collections.Generic;
+using System.IO;
+using PdfSigning;
+using Xunit;
+
+namespace CryptoLib02.Tests
+{
+    [Collection("server")]
+    public class SignatureCheckTests
+    {
+        public SignatureCheckTests(ServerFixture server)
+        {
+        }
+
+        private static SignerCertificateFinder Check(string file, bool checkRevocation, out List<FileRecord> records)
+        {
+            SignerCertificateFinder finder = new SignerCertificateFinder(file);
+            finder.proxyPort = checkRevocation;
+            records = finder.doVerifySignatures();
+            return finder;
+        }
+
+        [Fact]
+        public void StatusAndPropertiesOfSignedFiles()
+        {
+            string folder = TestFiles.NewFolder();
+            string once = PdfSigningTests.Sign(TestFiles.Pdf(folder, "a.pdf", 0, "Hello"), Path.Combine(folder, "once.pdf"));
+            List<FileRecord> records;
+            Assert.Equal(Options.None, Check(once, false, out records).statusCode);
+            FileRecord record = Assert.Single(records);
+            Assert.Empty(record.Properties);
+            Assert.Equal(TestFiles.Signer("valid").RawData, record.Hash);
+
+            string twice = PdfSigningTests.Sign(once, Path.Combine(folder, "twice.pdf"));
+            Assert.Equal(Options.Read, Check(twice, false, out records).statusCode);
+            Assert.Equal(2, records.Count);
+
+            byte[] data = File.ReadAllBytes(once);
+            int index = System.Text.Encoding.ASCII.GetString(data).IndexOf("(Hello)", System.StringComparison.Ordinal);
+            data[index + 1] = (byte)'J';
+            File.WriteAllBytes(once, data);
+            Assert.Equal(Options.Encrypt, Check(once, false, out records).statusCode);
+            Assert.True(records[0].Properties.ContainsKey(Options.Encrypt));
+
+            PdfSigner2 signer = new PdfSigner2(TestFiles.Pdf(folder, "b.pdf", 0, "Hi"), Path.Combine(folder, "revoked.pdf"), TestFiles.Signer("revoked"));
+            signer.SignatureRenderingMode = iTextSharp.text.pdf.PdfSignatureAppearance.RenderingMode.DESCRIPTION;
+            signer.Sign(1, 10f, 10f, 140, 55, 0);
+            Options status = Check(signer.DestinationPath, true, out records).statusCode;
+            Assert.Equal(Options.Delete, status & (Options.Write | Options.Create | Options.Delete | Options.Append));
+            Assert.Equal(Localizer.GetString(13434), records[0].Properties[Options.Delete]);
+        }
+    }
+}
