@@ -285,8 +285,8 @@ namespace iTextSharp.text.pdf.security
     public static class MakeSignature
     {
         /// <summary>
-        /// Closes the appearance's stamper with a detached CMS signature: the SHA-256 of the byte
-        /// range is signed through externalSignature, a timestamp token is added when tsaClient is
+        /// Closes the appearance's stamper with a detached CMS signature: the digest of the byte
+        /// range (externalSignature's hash algorithm) is signed through externalSignature, a timestamp token is added when tsaClient is
         /// given, and the container is written into the space reserved for it.
         /// </summary>
         public static void SignDetached(PdfSignatureAppearance sap, IExternalSignature externalSignature, X509Certificate[] chain, System.Collections.ICollection crlList, object ocspClient, ITSAClient tsaClient, int estimatedSize, CryptoStandard sigtype)
@@ -313,12 +313,12 @@ namespace iTextSharp.text.pdf.security
             inner.PreClose(exclusions);
 
             byte[] hash;
-            using (SHA256 sha = SHA256.Create())
+            using (HashAlgorithm digest = HashAlgorithm.Create(externalSignature.GetHashAlgorithm()))
             {
-                hash = sha.ComputeHash(inner.RangeStream);
+                hash = digest.ComputeHash(inner.RangeStream);
             }
             DateTime signingTime = inner.SignDate;
-            PdfPKCS7 pkcs7 = new PdfPKCS7(null, chain, "SHA-256", false);
+            PdfPKCS7 pkcs7 = new PdfPKCS7(null, chain, externalSignature.GetHashAlgorithm(), false);
             byte[] attributes = pkcs7.getAuthenticatedAttributeBytes(hash, signingTime, null, null, sigtype);
             pkcs7.SetExternalDigest(externalSignature.Sign(attributes), null, externalSignature.GetEncryptionAlgorithm());
             byte[] encoded = pkcs7.GetEncodedPKCS7(hash, signingTime, tsaClient, null, null, sigtype);

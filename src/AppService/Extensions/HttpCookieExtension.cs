@@ -27,7 +27,7 @@ namespace AppService.Extensions
                 string value = part.Substring(index + 1).Trim();
                 if (name.Length > 0)
                 {
-                    cookies.Add(new Cookie(name, value.Replace(",", "%2C").Replace(";", "%3B")));
+                    cookies.Add(new Cookie(name, value.Replace(",", "%2C")));
                 }
             }
             return cookies.Count > 0;

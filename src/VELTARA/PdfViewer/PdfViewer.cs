@@ -126,16 +126,6 @@ namespace VELTARA.PdfViewer
             }
         }
 
-        public string FileName
-        {
-            get { return fileName; }
-        }
-
-        public int PageCount
-        {
-            get { return pages.Count; }
-        }
-
         /// <summary>
         /// Reads the pages of the file; with verify, checks every signature and then raises
         /// SignatureVerified with the result.
