@@ -205,17 +205,12 @@ namespace VeltaraServer
             }
             catch (Exception ex)
             {
-                string fault = "<soap:Fault><faultcode>soap:Server</faultcode><faultstring>" + SecurityElementEscape(ex.Message) + "</faultstring></soap:Fault>";
+                string fault = "<soap:Fault><faultcode>soap:Server</faultcode><faultstring>" + System.Security.SecurityElement.Escape(ex.Message) + "</faultstring></soap:Fault>";
                 Reply(context, 500, "text/xml; charset=utf-8", Envelope(fault));
                 return;
             }
             string response = string.Format("<{0}Response xmlns=\"{1}\"><{0}Result>{2}</{0}Result></{0}Response>", operation.LocalName, SoapNamespace, result);
             Reply(context, 200, "text/xml; charset=utf-8", Envelope(response));
-        }
-
-        private static string SecurityElementEscape(string text)
-        {
-            return System.Security.SecurityElement.Escape(text);
         }
 
         private static byte[] Envelope(string content)
