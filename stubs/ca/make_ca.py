@@ -2,7 +2,7 @@
 """Makes the test CA that stands in for the VELTARA CA (run once; its output is committed).
 
 root.cer          the test root, also shipped as the VELTARA_ROOTCA_BIN resource
-tsa.cer/.key      the timestamp authority's certificate and key (PKCS#8 DER)
+tsa.cer/.key      the timestamp authority's certificate (naming the CA's CRL) and key (PKCS#8 DER)
 ocsp.cer/.key     the OCSP responder's certificate and key
 root.key          the root's key, with which the stand-in server signs CRLs
 valid.pfx, revoked.pfx, expired.pfx   signer certificates with their keys (password "1234")
@@ -79,8 +79,10 @@ def main():
         return k, cert(name(cn), k, root_name, root_key, serial, start, end, exts)
 
     only_sign = x509.KeyUsage(True, False, False, False, False, False, False, False, False)
+    crl = (x509.CRLDistributionPoints([x509.DistributionPoint(
+        [x509.UniformResourceIdentifier(BASE + "/crl/root.crl")], None, None, None)]), False)
     tsa_key, tsa = leaf("VELTARA Test TSA", 2, NOW - 30 * DAY, NOW + 3650 * DAY, only_sign,
-                        [ExtendedKeyUsageOID.TIME_STAMPING])
+                        [ExtendedKeyUsageOID.TIME_STAMPING], [crl])
     write("tsa.cer", der(tsa))
     write("tsa.key", pkcs8(tsa_key))
     ocsp_key, ocsp = leaf("VELTARA Test OCSP", 3, NOW - 30 * DAY, NOW + 3650 * DAY, only_sign,
@@ -93,8 +95,7 @@ def main():
               .key_cert_algorithm(pkcs12.PBES.PBESv1SHA1And3KeyTripleDESCBC).hmac_hash(hashes.SHA1())
               .build(b"1234"))
     signer_usage = x509.KeyUsage(True, True, False, False, False, False, False, False, False)
-    urls = [(x509.CRLDistributionPoints([x509.DistributionPoint(
-                [x509.UniformResourceIdentifier(BASE + "/crl/root.crl")], None, None, None)]), False),
+    urls = [crl,
             (x509.AuthorityInformationAccess([x509.AccessDescription(
                 AuthorityInformationAccessOID.OCSP, x509.UniformResourceIdentifier(BASE + "/ocsp"))]), False)]
     signers = [("valid", "Nguyễn Văn An", 16, NOW - 30 * DAY, NOW + 3000 * DAY),

@@ -42,6 +42,12 @@ namespace CryptoLib02.Tests
             Assert.Equal(Options.Encrypt, Check(once, false, out records).statusCode);
             Assert.True(records[0].Properties.ContainsKey(Options.Encrypt));
 
+            PdfSigner2 stamped = new PdfSigner2(TestFiles.Pdf(folder, "c.pdf", 0, "Hi"), Path.Combine(folder, "stamped.pdf"), TestFiles.Signer("valid"));
+            stamped.SignatureRenderingMode = iTextSharp.text.pdf.PdfSignatureAppearance.RenderingMode.DESCRIPTION;
+            stamped.TimestampUrl = "http://localhost:8765/tsa";
+            stamped.Sign(1, 10f, 10f, 140, 55, 0);
+            Assert.Equal(Options.None, Check(stamped.DestinationPath, true, out records).statusCode);
+
             PdfSigner2 signer = new PdfSigner2(TestFiles.Pdf(folder, "b.pdf", 0, "Hi"), Path.Combine(folder, "revoked.pdf"), TestFiles.Signer("revoked"));
             signer.SignatureRenderingMode = iTextSharp.text.pdf.PdfSignatureAppearance.RenderingMode.DESCRIPTION;
             signer.Sign(1, 10f, 10f, 140, 55, 0);
