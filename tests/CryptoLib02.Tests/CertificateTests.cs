@@ -35,20 +35,16 @@ namespace CryptoLib02.Tests
         public void TimestampedSignatureImprintVerifies()
         {
             string folder = TestFiles.NewFolder();
-            string input = TestFiles.Pdf(folder, "a.pdf", 0, "Hello");
-            PdfSigner2 signer = new PdfSigner2(input, Path.Combine(folder, "signed.pdf"), TestFiles.Signer("valid"));
-            signer.SignatureRenderingMode = iTextSharp.text.pdf.PdfSignatureAppearance.RenderingMode.DESCRIPTION;
-            signer.TimestampUrl = "http://localhost:8765/tsa";
-            signer.Sign(1, 10f, 10f, 140, 55, 0);
+            string signed = PdfSigningTests.Sign(TestFiles.Pdf(folder, "a.pdf", 0, "Hello"), Path.Combine(folder, "signed.pdf"), timestampUrl: "http://localhost:8765/tsa");
 
-            iTextSharp.text.pdf.PdfReader reader = new iTextSharp.text.pdf.PdfReader(signer.DestinationPath);
+            iTextSharp.text.pdf.PdfReader reader = new iTextSharp.text.pdf.PdfReader(signed);
             iTextSharp.text.pdf.security.PdfPKCS7 pkcs7 = reader.AcroFields.VerifySignature(reader.AcroFields.GetSignatureNames()[0]);
             reader.Close();
             Assert.NotNull(pkcs7.TimeStampToken);
             Assert.True(pkcs7.VerifyTimestampImprint());
             Assert.True(Math.Abs((pkcs7.TimeStampDate - DateTime.UtcNow).TotalMinutes) < 5);
 
-            Options status = PdfSigningTests.Verify(signer.DestinationPath, "Signature1");
+            Options status = PdfSigningTests.Verify(signed, "Signature1");
             Assert.Equal(0, (int)(status & (Options.NoTimestamp | Options.SignerMismatch | Options.TimestampErrored | Options.Tampered)));
         }
     }

@@ -9,7 +9,7 @@ namespace CryptoLib02.Tests
 {
     public class PdfSigningTests
     {
-        internal static string Sign(string input, string output, int rotation = 0, PdfSignatureMode mode = PdfSignatureMode.ImageAndText)
+        internal static string Sign(string input, string output, int rotation = 0, PdfSignatureMode mode = PdfSignatureMode.ImageAndText, string timestampUrl = null)
         {
             PdfSigner2 signer = new PdfSigner2(input, output, TestFiles.Signer("valid"));
             signer.Reason = "Kiểm thử";
@@ -18,6 +18,7 @@ namespace CryptoLib02.Tests
             signer.SignatureRenderingMode = mode == PdfSignatureMode.ImageAndText
                 ? iTextSharp.text.pdf.PdfSignatureAppearance.RenderingMode.GRAPHIC_AND_DESCRIPTION
                 : iTextSharp.text.pdf.PdfSignatureAppearance.RenderingMode.DESCRIPTION;
+            signer.TimestampUrl = timestampUrl;
             signer.Sign(0, 10f, 10f, 140, 55, rotation);
             return output;
         }

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using PdfSigning;
 using Xunit;
 
@@ -12,12 +13,33 @@ namespace CryptoLib02.Tests
         {
         }
 
+        /// <summary>
+        /// Delivers the verifier's events in the order they are raised, as CertificateForm's UI
+        /// thread does; the default context hands each one to the thread pool.
+        /// </summary>
+        private class InOrderContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback callback, object state)
+            {
+                callback(state);
+            }
+        }
+
         private static SignerCertificateFinder Check(string file, bool checkRevocation, out List<FileRecord> records)
         {
-            SignerCertificateFinder finder = new SignerCertificateFinder(file);
-            finder.proxyPort = checkRevocation;
-            records = finder.doVerifySignatures();
-            return finder;
+            SynchronizationContext previous = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(new InOrderContext());
+            try
+            {
+                SignerCertificateFinder finder = new SignerCertificateFinder(file);
+                finder.proxyPort = checkRevocation;
+                records = finder.doVerifySignatures();
+                return finder;
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(previous);
+            }
         }
 
         [Fact]
@@ -42,11 +64,8 @@ namespace CryptoLib02.Tests
             Assert.Equal(Options.Encrypt, Check(once, false, out records).statusCode);
             Assert.True(records[0].Properties.ContainsKey(Options.Encrypt));
 
-            PdfSigner2 stamped = new PdfSigner2(TestFiles.Pdf(folder, "c.pdf", 0, "Hi"), Path.Combine(folder, "stamped.pdf"), TestFiles.Signer("valid"));
-            stamped.SignatureRenderingMode = iTextSharp.text.pdf.PdfSignatureAppearance.RenderingMode.DESCRIPTION;
-            stamped.TimestampUrl = "http://localhost:8765/tsa";
-            stamped.Sign(1, 10f, 10f, 140, 55, 0);
-            Assert.Equal(Options.None, Check(stamped.DestinationPath, true, out records).statusCode);
+            string stamped = PdfSigningTests.Sign(TestFiles.Pdf(folder, "c.pdf", 0, "Hi"), Path.Combine(folder, "stamped.pdf"), timestampUrl: "http://localhost:8765/tsa");
+            Assert.Equal(Options.None, Check(stamped, true, out records).statusCode);
 
             PdfSigner2 signer = new PdfSigner2(TestFiles.Pdf(folder, "b.pdf", 0, "Hi"), Path.Combine(folder, "revoked.pdf"), TestFiles.Signer("revoked"));
             signer.SignatureRenderingMode = iTextSharp.text.pdf.PdfSignatureAppearance.RenderingMode.DESCRIPTION;
