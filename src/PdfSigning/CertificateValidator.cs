@@ -191,7 +191,10 @@ namespace PdfSigning
 			System.Security.Cryptography.X509Certificates.X509ChainPolicy policy = new System.Security.Cryptography.X509Certificates.X509ChainPolicy();
 			policy.RevocationMode = System.Security.Cryptography.X509Certificates.X509RevocationMode.NoCheck;
 			policy.VerificationTime = this.validationTime;
-			policy.VerificationFlags = System.Security.Cryptography.X509Certificates.X509VerificationFlags.AllFlags;
+			// Only the root's absence from the machine's store and wrong usage are let through (no
+			// usage is asked for, and some runtimes report a timestamp authority's critical extended
+			// key usage as such); an expired link or broken constraints fail the build.
+			policy.VerificationFlags = System.Security.Cryptography.X509Certificates.X509VerificationFlags.AllowUnknownCertificateAuthority | System.Security.Cryptography.X509Certificates.X509VerificationFlags.IgnoreWrongUsage;
 			policy.ExtraStore.Add(rootCa);
 			policy.ExtraStore.Add(cpCa);
 			policy.ExtraStore.Add(btcCa);
@@ -378,7 +381,7 @@ namespace PdfSigning
 				}
 				flag = true;
 			}
-			while (crl == null || !flag);
+			while (true);
 			if (crl.IsRevoked(certificate) && crl.GetRevokedCertificate(certificate.SerialNumber).RevocationDate.ToLocalTime() < this.validationTime)
 			{
 				return CertificateRevoked;
@@ -476,7 +479,10 @@ namespace PdfSigning
 			System.Security.Cryptography.X509Certificates.X509ChainPolicy policy = new System.Security.Cryptography.X509Certificates.X509ChainPolicy();
 			policy.RevocationMode = System.Security.Cryptography.X509Certificates.X509RevocationMode.NoCheck;
 			policy.VerificationTime = System.DateTime.Now;
-			policy.VerificationFlags = System.Security.Cryptography.X509Certificates.X509VerificationFlags.AllFlags;
+			// Only the root's absence from the machine's store and wrong usage are let through (no
+			// usage is asked for, and some runtimes report a timestamp authority's critical extended
+			// key usage as such); an expired link or broken constraints fail the build.
+			policy.VerificationFlags = System.Security.Cryptography.X509Certificates.X509VerificationFlags.AllowUnknownCertificateAuthority | System.Security.Cryptography.X509Certificates.X509VerificationFlags.IgnoreWrongUsage;
 			System.Security.Cryptography.X509Certificates.X509Chain x509Chain = new System.Security.Cryptography.X509Certificates.X509Chain();
 			x509Chain.ChainPolicy = policy;
 			if (!x509Chain.Build(certificate))

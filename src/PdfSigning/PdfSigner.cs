@@ -84,8 +84,8 @@ namespace PdfSigning
                     {
                         try
                         {
-                            // The cast throws for non-RSA keys; that exception is not a
-                            // CryptographicException, so it escapes this loop uncaught.
+                            // The cast (or the key getter) throws for non-RSA keys; the catch below
+                            // skips such a certificate like one whose key cannot be opened.
                             RSACryptoServiceProvider provider = (RSACryptoServiceProvider)x509.PrivateKey;
                             if (provider == null)
                             {
@@ -103,10 +103,10 @@ namespace PdfSigning
                                 }
                             }
                         }
-                        catch (System.Security.Cryptography.CryptographicException crypE)
+                        catch (System.Exception crypE)
                         {
-                            // A key that cannot be opened is skipped and the search continues with
-                            // the next certificate.
+                            // A key that cannot be opened or is not RSA is skipped and the search
+                            // continues with the next certificate.
                             certSelected = null;
                         }
                     }

@@ -295,9 +295,9 @@ namespace PdfSigning
                 float n10 = -n7.ScaledHeight + 15f;
                 n9 += (n2.Width - n7.ScaledWidth - 2f) / 2f;
                 n10 -= (n2.Height - n7.ScaledHeight) / 2f;
-                // The horizontal centering term is added twice, once in n9 and once here. For a
-                // 60-wide image in a 69-wide area this gives 3.5 + 4.5 = 8.
-                n8.Add(new Chunk(n7, n9 + (n2.Width - n7.ScaledWidth) / 2f, n10, false));
+                // The horizontal centering term is in n9. For a 60-wide image in a 69-wide area
+                // this gives 3.5.
+                n8.Add(new Chunk(n7, n9, n10, false));
                 n6.AddElement(n8);
                 int n11 = n6.Go();
             }
@@ -425,9 +425,9 @@ namespace PdfSigning
                 float n10 = -n7.ScaledHeight + 15f;
                 n9 += (n2.Width - n7.ScaledWidth) / 2f;
                 n10 -= (n2.Height - n7.ScaledHeight) / 2f;
-                // Here both centering terms omit the 2-point margin used in the unrotated method.
-                // For a 60-wide image in a 69-wide area the offset is 4.5 + 4.5 = 9.
-                n8.Add(new Chunk(n7, n9 + (n2.Width - n7.ScaledWidth) / 2f, n10, false));
+                // Here the centering term omits the 2-point margin used in the unrotated method.
+                // For a 60-wide image in a 69-wide area the offset is 4.5.
+                n8.Add(new Chunk(n7, n9, n10, false));
                 n6.AddElement(n8);
                 n6.Go();
             }
@@ -547,9 +547,9 @@ namespace PdfSigning
                     Rectangle page_size = pdfReader.GetPageSize(page_number);
                     int x_signature = offset_width;
                     // For an A4 page 842 points high with the 55-point box this gives y = 842 - 55
-                    // + 2 = 789. The box therefore starts at the top-left corner, 2 points in from
-                    // the left edge.
-                    int y_signature = (int)page_size.Height - height_signature + offset_width;
+                    // - 2 = 785. The box therefore starts at the top-left corner, 2 points in from
+                    // the left and top edges.
+                    int y_signature = (int)page_size.Height - height_signature - offset_width;
 
                     List<string> listSigningHasExits = pdfReader.AcroFields.GetSignatureNames();
                     // Ktra ok ko
@@ -564,15 +564,15 @@ namespace PdfSigning
                         // bottom-left.
                         System.Drawing.Rectangle existRect = new System.Drawing.Rectangle((Int32)existSigningPosition.position.Left, (Int32)existSigningPosition.position.Bottom, (Int32)existSigningPosition.position.Width, (Int32)existSigningPosition.position.Height);
                         System.Drawing.Rectangle signingRect = new System.Drawing.Rectangle(x_signature, y_signature, width_signature, height_signature);                        
-                        // Each existing signature is tested once, in list order, against the box's
-                        // current position. On overlap the box moves just right of that field with
-                        // a 2-point gap. If that would cross the right page edge, the box goes to
-                        // the field's left side instead. Boxes already passed in the list are not
-                        // checked again after a move.
-                        if (signingRect.IntersectsWith(existRect)) { // Nếu có bị trùng, ta dịch qua
+                        // Each existing signature on the same page is tested once, in list order,
+                        // against the box's current position. On overlap the box moves just right
+                        // of that field with a 2-point gap. If that would cross the right page
+                        // edge, the box goes to the field's left side instead. Boxes already
+                        // passed in the list are not checked again after a move.
+                        if (existSigningPosition.page == page_number && signingRect.IntersectsWith(existRect)) { // Nếu có bị trùng, ta dịch qua
                             int newXPos = existRect.Left + existRect.Width + offset_width;
                             if (newXPos + width_signature > page_size.Width) // Nếu tịnh tiến sang bên phải bị vượt, thì dịch về bên trái
-                                x_signature = existRect.Left - existRect.Width - offset_width;
+                                x_signature = existRect.Left - width_signature - offset_width;
                             else
                                 x_signature = newXPos;
                         }
@@ -800,12 +800,15 @@ namespace PdfSigning
                     var height_signature = h;
                     var offset_width = 2;
 
-                    // The GRAPHIC width change comes after the clamp above. A wide image can
-                    // therefore still push the box past the right edge before the overlap check
-                    // runs.
+                    // The GRAPHIC width change comes after the clamp above, so a wide image is
+                    // clamped again to its new width before the overlap check runs.
                     if (m_enRenderingMode == PdfSignatureAppearance.RenderingMode.GRAPHIC)
                     {                        
                         width_signature = m_image.Width * height_signature / m_image.Height;
+                        if (x_signature + width_signature > page_size.Width)
+                        {
+                            x_signature = (int)Math.Round(page_size.Width - width_signature);
+                        }
                     }
 
                     // Ktra ok ko
@@ -814,10 +817,10 @@ namespace PdfSigning
                         AcroFields.FieldPosition existSigningPosition = pdfReader.AcroFields.GetFieldPositions(existNameSigning)[0];
                         System.Drawing.Rectangle existRect = new System.Drawing.Rectangle((Int32)existSigningPosition.position.Left, (Int32)existSigningPosition.position.Bottom, (Int32)existSigningPosition.position.Width, (Int32)existSigningPosition.position.Height);
                         System.Drawing.Rectangle signingRect = new System.Drawing.Rectangle(x_signature, y_signature, width_signature, height_signature);                        
-                        if (signingRect.IntersectsWith(existRect)) { // Nếu có bị trùng, ta dịch qua
+                        if (existSigningPosition.page == page_number && signingRect.IntersectsWith(existRect)) { // Nếu có bị trùng, ta dịch qua
                             int newXPos = existRect.Left + existRect.Width + offset_width;
                             if (newXPos + width_signature > page_size.Width) // Nếu tịnh tiến sang bên phải bị vượt, thì dịch về bên trái
-                                x_signature = existRect.Left - existRect.Width - offset_width;
+                                x_signature = existRect.Left - width_signature - offset_width;
                             else
                                 x_signature = newXPos;
                         }
@@ -1303,21 +1306,25 @@ namespace PdfSigning
                         height_signature = temp;
                     }
 
-                    // After the swap the box is clamped again, with a 2-point offset added. With
-                    // width 595 and a 55-wide box, x becomes 540 + 2 = 542.
+                    // After the swap the box is clamped again, 2 points in from the edge. With
+                    // width 595 and a 55-wide box, x becomes 540 - 2 = 538.
                     if (x_signature + width_signature > page_size.Width)
                     {
-                        x_signature = (int)(Math.Round(page_size.Width - width_signature) + offset_width);
+                        x_signature = (int)(Math.Round(page_size.Width - width_signature) - offset_width);
                     }
                     if (y_signature + height_signature > page_size.Height)
                     {
-                        y_signature = (int)(Math.Round(page_size.Height - height_signature) + offset_width);
+                        y_signature = (int)(Math.Round(page_size.Height - height_signature) - offset_width);
                     }
 
 
                     if (m_enRenderingMode == PdfSignatureAppearance.RenderingMode.GRAPHIC)
                     {                        
                         width_signature = m_image.Width * height_signature / m_image.Height;
+                        if (x_signature + width_signature > page_size.Width)
+                        {
+                            x_signature = (int)(Math.Round(page_size.Width - width_signature) - offset_width);
+                        }
                     }
 
                     // Ktra ok ko
@@ -1326,10 +1333,10 @@ namespace PdfSigning
                         AcroFields.FieldPosition existSigningPosition = pdfReader.AcroFields.GetFieldPositions(existNameSigning)[0];
                         System.Drawing.Rectangle existRect = new System.Drawing.Rectangle((Int32)existSigningPosition.position.Left, (Int32)existSigningPosition.position.Bottom, (Int32)existSigningPosition.position.Width, (Int32)existSigningPosition.position.Height);
                         System.Drawing.Rectangle signingRect = new System.Drawing.Rectangle(x_signature, y_signature, width_signature, height_signature);                        
-                        if (signingRect.IntersectsWith(existRect)) { // Nếu có bị trùng, ta dịch qua
+                        if (existSigningPosition.page == page_number && signingRect.IntersectsWith(existRect)) { // Nếu có bị trùng, ta dịch qua
                             int newXPos = existRect.Left + existRect.Width + offset_width;
                             if (newXPos + width_signature > page_size.Width) // Nếu tịnh tiến sang bên phải bị vượt, thì dịch về bên trái
-                                x_signature = existRect.Left - existRect.Width - offset_width;
+                                x_signature = existRect.Left - width_signature - offset_width;
                             else
                                 x_signature = newXPos;
                         }

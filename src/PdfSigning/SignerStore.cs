@@ -215,12 +215,15 @@ namespace PdfSigning
                             xmlEl.GetAttribute(StringTable.GetString(40576)),
                             xmlEl2.InnerText
                         );
-                        item.DisplayMode = int.Parse(xmlEl.GetAttribute(StringTable.GetString(40585)));
-                        item.ShowSigningDate = bool.Parse(xmlEl.GetAttribute(StringTable.GetString(40667)));
-                        item.ShowSubjectDetails = bool.Parse(xmlEl.GetAttribute(StringTable.GetString(40633)));
-                        item.ShowIdentifier = bool.Parse(xmlEl.GetAttribute(StringTable.GetString(40652)));
-                        item.ShowSignerName = bool.Parse(xmlEl.GetAttribute(StringTable.GetString(40614)));
-                        item.ShowExtraText = bool.Parse(xmlEl.GetAttribute(StringTable.GetString(40684)));
+                        int displayMode = 0;
+                        // DisplayMode falls back to 0 when missing or not an integer.
+                        int.TryParse(xmlEl.GetAttribute(StringTable.GetString(40585)), out displayMode);
+                        item.DisplayMode = displayMode;
+                        item.ShowSigningDate = ParseBool(xmlEl.GetAttribute(StringTable.GetString(40667)));
+                        item.ShowSubjectDetails = ParseBool(xmlEl.GetAttribute(StringTable.GetString(40633)));
+                        item.ShowIdentifier = ParseBool(xmlEl.GetAttribute(StringTable.GetString(40652)));
+                        item.ShowSignerName = ParseBool(xmlEl.GetAttribute(StringTable.GetString(40614)));
+                        item.ShowExtraText = ParseBool(xmlEl.GetAttribute(StringTable.GetString(40684)));
                         item.Org = xmlEl.GetAttribute(StringTable.GetString(40699));
                         item.ExtraText = xmlEl.GetAttribute(StringTable.GetString(40706));
                         item.Position = xmlEl.GetAttribute(StringTable.GetString(40713));
@@ -256,7 +259,7 @@ namespace PdfSigning
                         }
 
                         item.SignatureType = result;
-                        item.SignWithDefaultPosition = bool.Parse(xmlEl.GetAttribute(StringTable.GetString(40810)));
+                        item.SignWithDefaultPosition = ParseBool(xmlEl.GetAttribute(StringTable.GetString(40810)));
                         items.Add(item);
                     }
 
@@ -294,6 +297,18 @@ namespace PdfSigning
 
                 return false;
             }
+        }
+
+        /// <summary>
+        /// A missing or malformed flag reads as false, so one bad attribute does not fail the
+        /// whole load, which would make Initialize replace the file.
+        /// </summary>
+        private static bool ParseBool(string value)
+        {
+
+            bool result;
+            bool.TryParse(value, out result);
+            return result;
         }
 
         public void Add(AppearanceOption option)
@@ -394,13 +409,19 @@ namespace PdfSigning
                 xmlDocument.Load(fileStream);
                 XmlElement xmlElement = (XmlElement)xmlDocument.GetElementsByTagName(StringTable.GetString(40509))[0];
                 string attribute = xmlElement.GetAttribute(StringTable.GetString(40536));
-                // Only removing the default entry clears the default. Entries after the removed
-                // one move down by one, but a stored default above the index is left as it is.
+                // Removing the default entry clears the default. Entries after the removed one
+                // move down by one, and a stored default above the index moves down with them.
                 if (index == defaultIndex)
                 {
 
                     xmlElement.SetAttribute(StringTable.GetString(40536), StringTable.GetString(40875));
                     defaultIndex = -1;
+                }
+                else if (index < defaultIndex)
+                {
+
+                    defaultIndex--;
+                    xmlElement.SetAttribute(StringTable.GetString(40536), defaultIndex.ToString());
                 }
 
                 // Entries are found by position among all Signer elements, so the index here must

@@ -127,7 +127,7 @@ namespace PdfSigning
 
                         var fullPath = fileToCompress.Directory.ToString();
 
-                        var relativePath = this.inputPath.Substring(fullPath.Length);
+                        var relativePath = fileToCompress.FullName.Substring(fullPath.Length);
 
                         StreamSource entry = entryBuilder.MakeFileEntry(relativePath, false);
 
@@ -322,7 +322,7 @@ There is a problem! Please, add your Root CA Certificate into Windows certificat
 
             signer.IncludeOption = X509IncludeOption.EndCertOnly;
 
-            signer.DigestAlgorithm = new Oid("1.3.14.3.2.26");
+            signer.DigestAlgorithm = new Oid("2.16.840.1.101.3.4.2.1");
 
             signed.ComputeSignature(signer, false);
 
@@ -366,7 +366,11 @@ There is a problem! Please, add your Root CA Certificate into Windows certificat
 
                 httpWebRequest.ContentType = "application/x-japronto-stream";
 
-                httpWebRequest.Headers.Add("Authorization", "Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes("<username>" + ":" + "<password>")));
+                // Credentials come from the configured address (http://user:password@host/...), if it names any.
+                if (httpWebRequest.RequestUri.UserInfo.Length > 0)
+                {
+                    httpWebRequest.Headers.Add("Authorization", "Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes(Uri.UnescapeDataString(httpWebRequest.RequestUri.UserInfo))));
+                }
 
                 httpWebRequest.ContentLength = encodedByte.Length;
 

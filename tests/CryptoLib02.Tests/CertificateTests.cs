@@ -1,6 +1,12 @@
 using System;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509;
 using PdfSigning;
 using Xunit;
 
@@ -19,6 +25,19 @@ namespace CryptoLib02.Tests
             return new CertificateValidator(certificate, DateTime.Now, checkRevocation, useOcsp, null).Validate();
         }
 
+        private static Org.BouncyCastle.X509.X509Certificate Issue(X509Name issuer, AsymmetricKeyParameter issuerKey, string subject, AsymmetricKeyParameter key, DateTime notAfter, bool ca)
+        {
+            X509V3CertificateGenerator generator = new X509V3CertificateGenerator();
+            generator.SetSerialNumber(Org.BouncyCastle.Math.BigInteger.ValueOf(DateTime.Now.Ticks));
+            generator.SetIssuerDN(issuer);
+            generator.SetSubjectDN(new X509Name(subject));
+            generator.SetNotBefore(DateTime.UtcNow.AddDays(-10));
+            generator.SetNotAfter(notAfter);
+            generator.SetPublicKey(key);
+            generator.AddExtension(X509Extensions.BasicConstraints, true, new BasicConstraints(ca));
+            return generator.Generate(new Asn1SignatureFactory("SHA256WithRSA", issuerKey));
+        }
+
         [Fact]
         public void ValidatorCodesForTheTestCertificates()
         {
@@ -29,6 +48,30 @@ namespace CryptoLib02.Tests
             Assert.Equal(CertificateValidator.RootNotTrusted, Validate("foreign", false, false));
             Assert.Equal(CertificateValidator.CertificateRevoked, Validate("revoked", true, false));
             Assert.Equal(CertificateValidator.CertificateRevoked, Validate("revoked", true, true));
+
+            // A signer under the test root through an intermediate that has expired.
+            RsaKeyPairGenerator keys = new RsaKeyPairGenerator();
+            keys.Init(new KeyGenerationParameters(new SecureRandom(), 2048));
+            AsymmetricCipherKeyPair intermediateKey = keys.GenerateKeyPair();
+            AsymmetricKeyParameter rootKey = PrivateKeyFactory.CreateKey(File.ReadAllBytes(TestFiles.Ca("root.key")));
+            X509Name rootName = new X509CertificateParser().ReadCertificate(File.ReadAllBytes(TestFiles.Ca("root.cer"))).SubjectDN;
+            Org.BouncyCastle.X509.X509Certificate intermediate = Issue(rootName, rootKey, "CN=Expired Intermediate", intermediateKey.Public, DateTime.UtcNow.AddDays(-1), true);
+            Org.BouncyCastle.X509.X509Certificate signer = Issue(intermediate.SubjectDN, intermediateKey.Private, "CN=Signer", keys.GenerateKeyPair().Public, DateTime.UtcNow.AddDays(30), false);
+            X509Store store = new X509Store(StoreName.CertificateAuthority, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadWrite);
+            store.Add(new X509Certificate2(intermediate.GetEncoded()));
+            store.Close();
+            Assert.Equal(CertificateValidator.ChainBuildFailed, new CertificateValidator(new X509Certificate2(signer.GetEncoded()), DateTime.Now, false).Validate());
+
+            // A cached CRL that the root did not sign is replaced by the server's, which names the revoked signer.
+            X509V2CrlGenerator crl = new X509V2CrlGenerator();
+            crl.SetIssuerDN(rootName);
+            crl.SetThisUpdate(DateTime.UtcNow);
+            crl.SetNextUpdate(DateTime.UtcNow.AddDays(1));
+            string cache = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "VELTARA");
+            Directory.CreateDirectory(cache);
+            File.WriteAllBytes(Path.Combine(cache, "root.crl"), crl.Generate(new Asn1SignatureFactory("SHA256WithRSA", intermediateKey.Private)).GetEncoded());
+            Assert.Equal(CertificateValidator.CertificateRevoked, Validate("revoked", true, false));
         }
 
         [Fact]

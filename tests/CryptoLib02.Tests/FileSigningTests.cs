@@ -14,12 +14,16 @@ namespace CryptoLib02.Tests
         {
         }
 
-        private static SignerInformation SignFile(string timestampUrl, out byte[] content)
+        private static SignerInformation SignFile(string timestampUrl, bool relativeInput, out byte[] content)
         {
             string folder = TestFiles.NewFolder();
             string input = Path.Combine(folder, "bao-cao.txt");
             File.WriteAllText(input, "Báo cáo quý IV, không phải 2048 byte.");
             string output = Path.Combine(folder, "bao-cao.p7");
+            if (relativeInput)
+            {
+                input = System.Uri.UnescapeDataString(new System.Uri(Directory.GetCurrentDirectory() + "/").MakeRelativeUri(new System.Uri(input)).ToString());
+            }
             TimestampSigner signer = new TimestampSigner(input, output, TestFiles.Signer("valid"));
             signer.TimestampUrl = timestampUrl;
             signer.Sign();
@@ -38,7 +42,7 @@ namespace CryptoLib02.Tests
         public void OutputIsACmsOverAStoredZipOfTheInput()
         {
             byte[] content;
-            SignerInformation signer = SignFile(null, out content);
+            SignerInformation signer = SignFile(null, true, out content);
             using (ZipFile zip = new ZipFile(new MemoryStream(content)))
             {
                 ZipEntry entry = zip[0];
@@ -46,6 +50,7 @@ namespace CryptoLib02.Tests
                 Assert.Equal(CompressionMethod.Stored, entry.CompressionMethod);
                 Assert.Equal("Báo cáo quý IV, không phải 2048 byte.", new StreamReader(zip.GetInputStream(entry)).ReadToEnd());
             }
+            Assert.Equal("2.16.840.1.101.3.4.2.1", signer.DigestAlgOid);
             Assert.Null(signer.UnsignedAttributes[Org.BouncyCastle.Asn1.Pkcs.PkcsObjectIdentifiers.IdAASignatureTimeStampToken]);
         }
 
@@ -53,7 +58,7 @@ namespace CryptoLib02.Tests
         public void TimestampAttributeIsAddedWhenATsaIsSet()
         {
             byte[] content;
-            SignerInformation signer = SignFile("http://localhost:8765/tsa", out content);
+            SignerInformation signer = SignFile("http://localhost:8765/tsa", false, out content);
             Org.BouncyCastle.Asn1.Cms.Attribute attribute = signer.UnsignedAttributes[Org.BouncyCastle.Asn1.Pkcs.PkcsObjectIdentifiers.IdAASignatureTimeStampToken];
             Assert.NotNull(attribute);
             Org.BouncyCastle.Tsp.TimeStampToken token = new Org.BouncyCastle.Tsp.TimeStampToken(new CmsSignedData(attribute.AttrValues[0].GetEncoded()));

@@ -38,7 +38,8 @@ namespace CryptoLib02.Tests
 
             SignerStore fresh = new SignerStore(file);
             Assert.Equal(2, fresh.Count);
-            Assert.Equal(2, fresh.DefaultIndex);
+            Assert.Equal(1, fresh.DefaultIndex);
+            Assert.Equal("third", fresh[1].Name);
             AppearanceOption changed = fresh[0];
             Assert.Equal("changed", changed.Name);
             Assert.Equal("/tmp/changed.png", changed.ImagePath);
@@ -57,6 +58,17 @@ namespace CryptoLib02.Tests
             fresh.DefaultIndex = 1;
             fresh.RemoveAt(1);
             Assert.Equal(-1, new SignerStore(file).DefaultIndex);
+
+            // An entry without one of its flags still loads, and the file keeps every entry.
+            fresh.Add(Template("fourth", 4));
+            System.Xml.XmlDocument document = new System.Xml.XmlDocument();
+            document.Load(file);
+            ((System.Xml.XmlElement)document.GetElementsByTagName(StringTable.GetString(40563))[0]).RemoveAttribute(StringTable.GetString(40614));
+            document.Save(file);
+            SignerStore edited = new SignerStore(file);
+            Assert.Equal(2, edited.Count);
+            Assert.False(edited[0].ShowSignerName);
+            Assert.Equal("fourth", edited[1].Name);
         }
 
         [Fact]
