@@ -120,17 +120,19 @@ namespace CryptoLib02
             if (sigType == 0)
             {
                 // Any nonzero remoteSign is treated as true.
-                SignatureForm _fNewSignDetached = new SignatureForm(sessionID, fileName, extParam, (remoteSign == 0 ? false : true));
-                // This branch has no catch, so an exception from the dialog reaches the COM caller
-                // instead of becoming code 18.
-                if (_fNewSignDetached.ShowDialog() != DialogResult.OK)
+                using (SignatureForm _fNewSignDetached = new SignatureForm(sessionID, fileName, extParam, (remoteSign == 0 ? false : true)))
                 {
-                    this._errorDescription = "User cancel";
-                    return 14;
+                    // This branch has no catch, so an exception from the dialog reaches the COM
+                    // caller instead of becoming code 18.
+                    if (_fNewSignDetached.ShowDialog() != DialogResult.OK)
+                    {
+                        this._errorDescription = "User cancel";
+                        return 14;
+                    }
+                    _uploadResultJson = _fNewSignDetached.UploadResponse;
+                    _errorDescription = "";
+                    return 0;
                 }
-                _uploadResultJson = _fNewSignDetached.UploadResponse;
-                _errorDescription = "";
-                return 0;
             }
 
             PdfDownloadForm _fNewSign = new PdfDownloadForm(sessionID, fileName, extParam, (remoteSign == 0 ? false : true));
@@ -150,6 +152,10 @@ namespace CryptoLib02
             {
                 _errorDescription = "Error";
                 return 18;
+            }
+            finally
+            {
+                _fNewSign.Dispose();
             }
         }
 
@@ -204,12 +210,14 @@ namespace CryptoLib02
             _errorDescription = "";
 
             _errorDescription = "";
-            SignFileForm _fNewSignOffice = new SignFileForm(sessionID, fileName, extParam, (remoteSign == 0 ? false : true));
-            if (_fNewSignOffice.ShowDialog() == DialogResult.OK)
+            using (SignFileForm _fNewSignOffice = new SignFileForm(sessionID, fileName, extParam, (remoteSign == 0 ? false : true)))
             {
-                _uploadResultJson = _fNewSignOffice.UploadResponse;
-                _errorDescription = "";
-                return 0;
+                if (_fNewSignOffice.ShowDialog() == DialogResult.OK)
+                {
+                    _uploadResultJson = _fNewSignOffice.UploadResponse;
+                    _errorDescription = "";
+                    return 0;
+                }
             }
             _errorDescription = "User cancel";
             return 14;
