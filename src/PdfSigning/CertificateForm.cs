@@ -192,7 +192,7 @@ namespace PdfSigning
 
                     if (item.Properties.ContainsKey(Options.Execute))
                     {
-                        extendNode = new TreeNode("Chứng thư số chưa hết hạn", 10, 10);
+                        extendNode = new TreeNode("Chứng thư số chưa có hiệu lực", 10, 10);
                         infoNode.Nodes.Add(extendNode);
                         bClockVerificationInfor = true;
                     }
@@ -222,7 +222,7 @@ namespace PdfSigning
                     }
                     else
                     {
-                        extendNode = new TreeNode("Kiểm tra chứng thư số thu hồi bị lỗi", 10, 10);
+                        extendNode = new TreeNode("Chứng thư số còn hiệu lực", 10, 10);
                         infoNode.Nodes.Add(extendNode);
                     }
 
@@ -374,7 +374,7 @@ namespace PdfSigning
             {
                 // Any failure ends the whole listing with this single message, and signatures
                 // added before the failure remain in the tree.
-                DialogResult ask = MessageBox.Show("Chứng thư số có sai định dạng hoặc bị hỏng", "Kiểm tra thông tin", MessageBoxButtons.OK, MessageBoxIcon.Question);
+                DialogResult ask = MessageBox.Show("Chứng thư số có sai định dạng hoặc bị hỏng", "Kiểm tra thông tin", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
             {

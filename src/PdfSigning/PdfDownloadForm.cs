@@ -149,7 +149,7 @@ namespace PdfSigning {
 
         private void DownloadWorker_RunWorkerCompleted(object sender, 
                     System.ComponentModel.RunWorkerCompletedEventArgs e) {
-            this.Cursor = Cursors.AppStarting;
+            this.Cursor = Cursors.Default;
             backgroundWorker.DoWork -= new System.ComponentModel.DoWorkEventHandler(DownloadWorker_DoWork);
             backgroundWorker.ProgressChanged -= new System.ComponentModel.ProgressChangedEventHandler(DownloadWorker_ProgressChanged);
             backgroundWorker.RunWorkerCompleted -= new System.ComponentModel.RunWorkerCompletedEventHandler(DownloadWorker_RunWorkerCompleted);
@@ -218,17 +218,18 @@ namespace PdfSigning {
             int lly, int width, int height, int rotation) {
             string localFileName = (isRemoteFile ? tempFilePath : fileUrl);
             string fileName = (isRemoteFile ? fileUrl : Path.GetFileName(fileUrl));
-            SignatureForm signatureForm = new SignatureForm(cookieHeader,
-                            localFileName, fileName, (extraParameter), pageIndex, llx, lly, width, height, rotation);
-            // On OK the upload response is kept as PlacementData and the dialog ends with OK; any
-            // other result closes this form without setting PlacementData.
-            if ((signatureForm.ShowDialog() == System.Windows.Forms.DialogResult.OK)) {
+            using (SignatureForm signatureForm = new SignatureForm(cookieHeader,
+                            localFileName, fileName, (extraParameter), pageIndex, llx, lly, width, height, rotation)) {
+                // On OK the upload response is kept as PlacementData and the dialog ends with OK;
+                // any other result closes this form without setting PlacementData.
+                if ((signatureForm.ShowDialog() == System.Windows.Forms.DialogResult.OK)) {
 
-                placementData = signatureForm.UploadResponse;
-                this.DialogResult = System.Windows.Forms.DialogResult.OK;
-            }
-            else {
-                this.Close();
+                    placementData = signatureForm.UploadResponse;
+                    this.DialogResult = System.Windows.Forms.DialogResult.OK;
+                }
+                else {
+                    this.Close();
+                }
             }
         }
 

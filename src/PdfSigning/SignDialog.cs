@@ -424,9 +424,11 @@ namespace PdfSigning {
 					// font grows from 7 while the text fits the label height, stopping after 30,
 					// so the final font (size + 1) is at most 32 pixels.
 					int size = previewTextLabel.Width / 2 > previewTextLabel.Height ? previewTextLabel.Height : previewTextLabel.Width / 2;
-					if (TextRenderer.MeasureText(stringBuilder.ToString(), new Font(StringTable.Get(14620), fontSize, FontStyle.Bold, GraphicsUnit.Pixel), new Size(size, size - 10), TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak).Height <= previewTextLabel.Height && fontSize <= 30) {
-						fontSize++;
-						continue;
+					using (Font measureFont = new Font(StringTable.Get(14620), fontSize, FontStyle.Bold, GraphicsUnit.Pixel)) {
+						if (TextRenderer.MeasureText(stringBuilder.ToString(), measureFont, new Size(size, size - 10), TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak).Height <= previewTextLabel.Height && fontSize <= 30) {
+							fontSize++;
+							continue;
+						}
 					}
 					break;
 				}
@@ -588,6 +590,10 @@ namespace PdfSigning {
 					worker.ReportProgress(0, new object[] { StateFileFinished, ex.Message });
 				}
 				Thread.Sleep(100);
+			}
+			// The image is released so that completion can delete its temp file.
+			if (signatureImage != null) {
+				signatureImage.Dispose();
 			}
 		}
 		// Thông báo chu trình ký từng file

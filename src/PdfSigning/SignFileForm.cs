@@ -767,6 +767,8 @@ namespace PdfSigning
 
         private void SignFileForm_FormClosing(object sender, FormClosingEventArgs e)
         {
+            // The downloaded copy of a remote file is only this form's.
+            DeleteDownloadedFile();
         }
 
         /// <summary>
@@ -825,6 +827,7 @@ namespace PdfSigning
                 
 
                 ErrorLogger.Log(ex);
+                CleanUp();
             }
             finally
             {

@@ -266,6 +266,7 @@ namespace PdfSigning
                 // Signature checking only starts after a successful download, so the temp file is
                 // complete at this point.
                 this.CheckSignedFile();
+                this.ClearTempFile();
                 TopMost = true;//Update dialog to top
                 Activate();
             }
@@ -520,7 +521,7 @@ namespace PdfSigning
             catch (Exception ex)
             {
                 ErrorLogger.Log(ex);
-                MessageBox.Show(Resources.CN37, Resources.D10, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Question);
+                MessageBox.Show(Resources.CN37, Resources.D10, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
             }
             finally
             {

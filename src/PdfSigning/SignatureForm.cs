@@ -211,7 +211,7 @@ namespace PdfSigning
 
         private void StartDownload()
         {
-            // The wait cursor stays until the download completes, when it becomes AppStarting.
+            // The wait cursor stays until the download completes, when it becomes the default.
             this.Cursor = Cursors.WaitCursor;
             if (this.transferWorker.IsBusy)
             {
@@ -333,7 +333,7 @@ namespace PdfSigning
 
         private void DownloadWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            this.Cursor = Cursors.AppStarting;
+            this.Cursor = Cursors.Default;
             // Detaching comes first so the upload that SignFile starts further down can attach its
             // own handlers to the same worker without this handler running again.
             this.transferWorker.DoWork -= this.DownloadWorker_DoWork;
@@ -940,7 +940,11 @@ namespace PdfSigning
                     // The measuring box is the smaller of half the label width and the label
                     // height. For the 130x98 label this gives min(65, 98) = 65, measured at 65x55.
                     int boxSize = this.signatureTextLabel.Width / 2 > this.signatureTextLabel.Height ? this.signatureTextLabel.Height : this.signatureTextLabel.Width / 2;
-                    float textHeight = System.Windows.Forms.TextRenderer.MeasureText(builder.ToString(), new Font(StringTable.Get(14620), fontSize, System.Drawing.FontStyle.Bold, GraphicsUnit.Pixel), new Size(boxSize, boxSize - 10), System.Windows.Forms.TextFormatFlags.WordBreak | TextFormatFlags.TextBoxControl).Height;
+                    float textHeight;
+                    using (Font measureFont = new Font(StringTable.Get(14620), fontSize, System.Drawing.FontStyle.Bold, GraphicsUnit.Pixel))
+                    {
+                        textHeight = System.Windows.Forms.TextRenderer.MeasureText(builder.ToString(), measureFont, new Size(boxSize, boxSize - 10), System.Windows.Forms.TextFormatFlags.WordBreak | TextFormatFlags.TextBoxControl).Height;
+                    }
                     if (textHeight > this.signatureTextLabel.Height)
                     {
                         break;
@@ -1005,6 +1009,7 @@ namespace PdfSigning
             if (string.IsNullOrEmpty(this.certificateComboBox.Text))
             {
                 this.selectedCertificate = null;
+                this.certificateValid = false;
                 this.certificateStatusPictureBox.Image = CryptoLib02.Properties.Resources.alert2;
                 this.toolTip.SetToolTip(this.certificateStatusPictureBox, StringTable.Get(14633));
                 this.toolTip.ToolTipIcon = ToolTipIcon.Warning;
@@ -1052,8 +1057,8 @@ namespace PdfSigning
             {
                 this.appearanceComboBox.SelectedIndex = -1;
             }
-            // The header text is refreshed only when sourcePath is null or empty.
-            if (string.IsNullOrEmpty(this.sourcePath))
+            // The header text is refreshed when sourcePath names a file.
+            if (!string.IsNullOrEmpty(this.sourcePath))
             {
                 this.fileTextBox.Text = this.sourcePath;
             }
@@ -1191,6 +1196,7 @@ namespace PdfSigning
                 this.toolTip.SetToolTip(this.statusLabel, this.statusLabel.Text);
                 this.toolTip.ToolTipIcon = ToolTipIcon.Warning;
                 ErrorLogger.Log(exception);
+                this.CleanUp();
             }
             finally
             {
@@ -1231,8 +1237,7 @@ namespace PdfSigning
             // When downloaded, the PDF is signed from the temp copy. Otherwise sourcePath is read
             // directly as a local file.
             string sourceFile = this.downloadFromServer ? this.localFilePath : this.sourcePath;
-            // A fresh temp file receives each signing result. A repeated sign leaves the previous
-            // temp path unreferenced, and it is not deleted.
+            // A fresh temp file receives each signing result. A failed attempt deletes it again.
             this.signedFilePath = Path.GetTempFileName(); /// lay file tam
             Bitmap bitmap = null;
             try
@@ -1338,11 +1343,12 @@ namespace PdfSigning
             catch (Exception exception)
             {
                 // A signing failure keeps the form open, shows the reason in the status bar and
-                // tooltip, and logs it. Nothing is uploaded.
+                // tooltip, and logs it. Nothing is uploaded, and the temp output is deleted.
                 this.statusLabel.Text = string.Format(StringTable.Get(15079), exception.Message);
                 this.toolTip.SetToolTip(this.statusLabel, this.statusLabel.Text);
                 this.toolTip.ToolTipIcon = ToolTipIcon.Warning;
                 ErrorLogger.Log(exception);
+                this.CleanUp();
             }
             finally
             {
@@ -1391,6 +1397,11 @@ namespace PdfSigning
                 }
                 // CleanUp removes the signed temp file if an upload never ran or did not finish.
                 this.CleanUp();
+                // A downloaded copy is only this form's; an office file is the caller's own.
+                if (this.downloadFromServer)
+                {
+                    this.DeleteDownloadedFile();
+                }
             }
             catch (Exception)
             {
@@ -1406,8 +1417,10 @@ namespace PdfSigning
         {
             // The result of the manage dialog is not used; the appearance list is reloaded
             // whatever it returns.
-            SignatureForm2 manageForm = new SignatureForm2();
-            DialogResult dialogResult = manageForm.ShowDialog();
+            using (SignatureForm2 manageForm = new SignatureForm2())
+            {
+                DialogResult dialogResult = manageForm.ShowDialog();
+            }
 
             // reset this cai de load lai da server len
             this.settings = new AppSettings();

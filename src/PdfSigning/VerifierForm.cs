@@ -244,6 +244,9 @@ internal class VerifierForm : Form{
             }
         }catch(Exception ex){
             timestampException = ex;
+            // An unverified timestamp names no time and no TSA.
+            tsaCertificate = null;
+            this.timestampTime = DateTime.MinValue;
         }
 
         DateTime validationTime =  (timestampException != null || timestampTime == DateTime.MinValue) ? signingTime : timestampTime;
@@ -306,6 +309,10 @@ internal class VerifierForm : Form{
                     hasWarning = true;
                     message = StringTable.Get(19965);
                     break;
+                case 4:
+                    hasError = true;
+                    message = Localizer.GetString(14092);
+                    break;
             }
             worker.ReportProgress(0,new object[]{1,1, message});
         }else{
@@ -341,7 +348,7 @@ internal class VerifierForm : Form{
 
                 int tsaResult = tsaValidator.Validate();
                 if(tsaResult != 0){
-                    hasWarning = hasError = true;
+                    hasWarning = true;
                     string message = "";
                     switch (tsaResult){
                         case 8:
@@ -380,6 +387,10 @@ internal class VerifierForm : Form{
                             hasWarning = true;
                             message = StringTable.Get(21266);
                             break;
+                        case 4:
+                            hasError = true;
+                            message = Localizer.GetString(14092);
+                            break;
                     }
                     worker.ReportProgress(0,new object[]{2,1,message});
                 }else{
@@ -387,6 +398,7 @@ internal class VerifierForm : Form{
                 }
             }            
         }catch(Exception ex){
+            hasError = true;
             worker.ReportProgress(0,new object[]{2,1,ex.Message});            
         }
 

@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using PdfSigning;
 using Xunit;
 
@@ -42,6 +44,32 @@ namespace CryptoLib02.Tests
             }
         }
 
+        /// <summary>
+        /// The lines CertificateForm shows under the first signature's check node.
+        /// </summary>
+        private static List<string> CheckLines(string file)
+        {
+            SynchronizationContext previous = SynchronizationContext.Current;
+            try
+            {
+                using (CertificateForm form = new CertificateForm(file))
+                {
+                    typeof(CertificateForm).GetMethod("LoadTreeCert", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null);
+                    TreeView tree = (TreeView)typeof(CertificateForm).GetField("tvPdf", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+                    List<string> lines = new List<string>();
+                    foreach (TreeNode node in tree.Nodes[0].Nodes[0].Nodes)
+                    {
+                        lines.Add(node.Text);
+                    }
+                    return lines;
+                }
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(previous);
+            }
+        }
+
         [Fact]
         public void StatusAndPropertiesOfSignedFiles()
         {
@@ -52,6 +80,7 @@ namespace CryptoLib02.Tests
             FileRecord record = Assert.Single(records);
             Assert.Empty(record.Properties);
             Assert.Equal(TestFiles.Signer("valid").RawData, record.Hash);
+            Assert.Equal(new[] { "Chứng thư số hợp lệ", "Chứng thư số được tin cậy", "Chứng thư số còn hiệu lực" }, CheckLines(once));
 
             string twice = PdfSigningTests.Sign(once, Path.Combine(folder, "twice.pdf"));
             Assert.Equal(Options.Read, Check(twice, false, out records).statusCode);
