@@ -54,6 +54,9 @@ namespace CryptoLib02.Tests
             {
                 using (CertificateForm form = new CertificateForm(file))
                 {
+                    // The form's own context posts to the thread that made the first control, which
+                    // may be another test's; the form's thread alone runs the events here.
+                    SynchronizationContext.SetSynchronizationContext(new InOrderContext());
                     typeof(CertificateForm).GetMethod("LoadTreeCert", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null);
                     TreeView tree = (TreeView)typeof(CertificateForm).GetField("tvPdf", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
                     List<string> lines = new List<string>();
