@@ -2,9 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
-using StreamSource = ICSharpCode.SharpZipLib.Zip.ZipEntry;
-using TransferEventArgs = ICSharpCode.SharpZipLib.Core.ProgressEventArgs;
-using StatusEventArgs = ICSharpCode.SharpZipLib.Core.ScanEventArgs;
+using ICSharpCode.SharpZipLib.Core;
+using ICSharpCode.SharpZipLib.Zip;
 
 namespace PdfSigning
 {
@@ -105,8 +104,8 @@ namespace PdfSigning
         public bool IsEnabled;
     }
 
-    internal delegate void TransferEventHandler(object sender, TransferEventArgs e);
-    internal delegate void StatusEventHandler(object sender, StatusEventArgs e);
+    internal delegate void TransferEventHandler(object sender, ProgressEventArgs e);
+    internal delegate void StatusEventHandler(object sender, ScanEventArgs e);
 
     internal interface ITextTransformer
     {
@@ -117,7 +116,7 @@ namespace PdfSigning
 
     internal interface IStreamProvider
     {
-        Stream OpenStream(StreamSource source, string text);
+        Stream OpenStream(ZipEntry source, string text);
     }
 
     internal interface IByteBuffer

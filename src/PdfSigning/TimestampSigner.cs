@@ -13,9 +13,6 @@ using Org.BouncyCastle.Math;
 using System.Text;
 using ICSharpCode.SharpZipLib.Zip;
 using ICSharpCode.SharpZipLib.Core;
-using StreamSource = ICSharpCode.SharpZipLib.Zip.ZipEntry;
-using ZipArchiveBuilder = ICSharpCode.SharpZipLib.Zip.ZipEntryFactory;
-using StreamCopier = ICSharpCode.SharpZipLib.Core.StreamUtils;
 
 namespace PdfSigning
 {
@@ -105,13 +102,13 @@ namespace PdfSigning
             if (!File.Exists(inputPath)) { throw new Exception("File not exists!"); }
             if (certificate == null) { throw new Exception("You must provide a X509 Certificate when signing data"); }
 
-            byte[] P_JAR_SIGNED = null;
+            byte[] archiveContent = null;
 
             var tmpPath = Path.GetTempFileName();
 
             try
             {
-                ZipArchiveBuilder entryBuilder = new ZipArchiveBuilder();
+                ZipEntryFactory entryBuilder = new ZipEntryFactory();
 
                 using (FileStream fileStream = File.Create(tmpPath))
                 {
@@ -129,7 +126,7 @@ namespace PdfSigning
 
                         var relativePath = fileToCompress.FullName.Substring(fullPath.Length);
 
-                        StreamSource entry = entryBuilder.MakeFileEntry(relativePath, false);
+                        ZipEntry entry = entryBuilder.MakeFileEntry(relativePath, false);
 
                         entry.CompressionMethod = CompressionMethod.Stored;
 
@@ -143,7 +140,7 @@ namespace PdfSigning
                         // read file content
                         using (FileStream inputStream = File.OpenRead(this.inputPath))
                         {
-                            StreamCopier.Copy(inputStream, zipOutputStream, fileContent);
+                            StreamUtils.Copy(inputStream, zipOutputStream, fileContent);
                         }
 
                         zipOutputStream.CloseEntry();
@@ -155,7 +152,7 @@ namespace PdfSigning
                 }
 
                 // read content file after zip
-                P_JAR_SIGNED = File.ReadAllBytes(tmpPath);
+                archiveContent = File.ReadAllBytes(tmpPath);
             }
             catch (System.Exception ex)
             {
@@ -174,7 +171,7 @@ namespace PdfSigning
 
             try
             {
-                buffer = SignContent(P_JAR_SIGNED, certificate, false);
+                buffer = SignContent(archiveContent, certificate, false);
             }
             catch (System.Exception ex)
             {
@@ -222,58 +219,54 @@ There is a problem! Please, add your Root CA Certificate into Windows certificat
 
         private byte[] AddUnsignedAttributes(byte[] signedContent)
         {
-            var P_Data = signedContent;
-
             Asn1EncodableVector v = new Asn1EncodableVector();
 
-            CmsSignedData signedData = new CmsSignedData(P_Data);
+            CmsSignedData signedData = new CmsSignedData(signedContent);
 
-            ArrayList l_Signers = (ArrayList)signedData.GetSignerInfos().GetSigners();
+            ArrayList signers = (ArrayList)signedData.GetSignerInfos().GetSigners();
 
-            if (l_Signers.Count <= 0)
+            if (signers.Count <= 0)
             {
                 throw new Exception("Signers are empty");
             }
 
-            SignerInformation signer = (SignerInformation)l_Signers[l_Signers.Count - 1];
+            SignerInformation signer = (SignerInformation)signers[signers.Count - 1];
 
-            DerSet arrayOfV2 = new DerSet(new DerUtf8String("A"));
+            DerSet sigPolicyValue = new DerSet(new DerUtf8String("A"));
 
-            Org.BouncyCastle.Asn1.Cms.Attribute i2 = new Org.BouncyCastle.Asn1.Cms.Attribute(new DerObjectIdentifier("1.2.840.113549.1.9.16.2.15"), arrayOfV2);
+            Org.BouncyCastle.Asn1.Cms.Attribute sigPolicyAttribute = new Org.BouncyCastle.Asn1.Cms.Attribute(new DerObjectIdentifier("1.2.840.113549.1.9.16.2.15"), sigPolicyValue);
 
-            v.Add(new Org.BouncyCastle.Asn1.Asn1Encodable[] { i2 });
+            v.Add(new Org.BouncyCastle.Asn1.Asn1Encodable[] { sigPolicyAttribute });
 
             AttributeTable unsignedAttributes = new Org.BouncyCastle.Asn1.Cms.AttributeTable(v);
 
             signer = SignerInformation.ReplaceUnsignedAttributes(signer, unsignedAttributes);
 
-            l_Signers.Clear();
+            signers.Clear();
 
-            l_Signers.Add(signer);
+            signers.Add(signer);
 
-            SignerInformationStore i1 = new SignerInformationStore(l_Signers);
+            SignerInformationStore signerStore = new SignerInformationStore(signers);
 
-            signedData = CmsSignedData.ReplaceSigners(signedData, i1);
+            signedData = CmsSignedData.ReplaceSigners(signedData, signerStore);
 
             return signedData.GetEncoded();
         }
 
         private byte[] AddTimestampAttributes(byte[] signedContent)
         {
-            var content = signedContent;
-
             Asn1EncodableVector v = new Asn1EncodableVector();
 
-            CmsSignedData signedData = new CmsSignedData(content);
+            CmsSignedData signedData = new CmsSignedData(signedContent);
 
-            ArrayList l_Signers = (ArrayList)signedData.GetSignerInfos().GetSigners();
+            ArrayList signers = (ArrayList)signedData.GetSignerInfos().GetSigners();
 
-            if (l_Signers.Count <= 0)
+            if (signers.Count <= 0)
             {
                 throw new Exception("Signers are empty");
             }
 
-            SignerInformation signer = (SignerInformation)l_Signers[l_Signers.Count - 1];
+            SignerInformation signer = (SignerInformation)signers[signers.Count - 1];
 
             var timestampToken = RequestTimestampToken(signer.GetSignature());
 
@@ -285,23 +278,23 @@ There is a problem! Please, add your Root CA Certificate into Windows certificat
 
                 v.Add(new Org.BouncyCastle.Asn1.Asn1Encodable[] { attrTimestampToken });
 
-                DerSet arrayOfV2 = new DerSet(new DerUtf8String("A"));
+                DerSet sigPolicyValue = new DerSet(new DerUtf8String("A"));
 
-                Org.BouncyCastle.Asn1.Cms.Attribute i2 = new Org.BouncyCastle.Asn1.Cms.Attribute(new DerObjectIdentifier("1.2.840.113549.1.9.16.2.15"), arrayOfV2);
+                Org.BouncyCastle.Asn1.Cms.Attribute sigPolicyAttribute = new Org.BouncyCastle.Asn1.Cms.Attribute(new DerObjectIdentifier("1.2.840.113549.1.9.16.2.15"), sigPolicyValue);
 
-                v.Add(new Org.BouncyCastle.Asn1.Asn1Encodable[] { i2 });
+                v.Add(new Org.BouncyCastle.Asn1.Asn1Encodable[] { sigPolicyAttribute });
 
                 AttributeTable unsignedAttributes = new Org.BouncyCastle.Asn1.Cms.AttributeTable(v);
 
                 signer = SignerInformation.ReplaceUnsignedAttributes(signer, unsignedAttributes);
 
-                l_Signers.Clear();
+                signers.Clear();
 
-                l_Signers.Add(signer);
+                signers.Add(signer);
 
-                SignerInformationStore i1 = new SignerInformationStore(l_Signers);
+                SignerInformationStore signerStore = new SignerInformationStore(signers);
 
-                signedData = CmsSignedData.ReplaceSigners(signedData, i1);
+                signedData = CmsSignedData.ReplaceSigners(signedData, signerStore);
 
                 return signedData.GetEncoded();
             }
@@ -318,7 +311,7 @@ There is a problem! Please, add your Root CA Certificate into Windows certificat
 
             CmsSigner signer = new CmsSigner(certificate);
 
-            int result = signer.SignedAttributes.Add(new System.Security.Cryptography.Pkcs.Pkcs9SigningTime(DateTime.UtcNow));
+            signer.SignedAttributes.Add(new System.Security.Cryptography.Pkcs.Pkcs9SigningTime(DateTime.UtcNow));
 
             signer.IncludeOption = X509IncludeOption.EndCertOnly;
 
@@ -364,7 +357,7 @@ There is a problem! Please, add your Root CA Certificate into Windows certificat
 
                 httpWebRequest.Method = "POST";
 
-                httpWebRequest.ContentType = "application/x-japronto-stream";
+                httpWebRequest.ContentType = "application/timestamp-query";
 
                 // Credentials come from the configured address (http://user:password@host/...), if it names any.
                 if (httpWebRequest.RequestUri.UserInfo.Length > 0)
@@ -393,13 +386,13 @@ There is a problem! Please, add your Root CA Certificate into Windows certificat
 
                 if (((HttpWebResponse)webResponse).StatusCode == HttpStatusCode.OK)
                 {
-                    Stream stream3 = null;
+                    Stream responseStream = null;
 
                     try
                     {
-                        stream3 = new BufferedStream(webResponse.GetResponseStream());
+                        responseStream = new BufferedStream(webResponse.GetResponseStream());
 
-                        TimeStampResponse response = new TimeStampResponse(stream3);
+                        TimeStampResponse response = new TimeStampResponse(responseStream);
 
                         response.Validate(request);
 
@@ -413,9 +406,9 @@ There is a problem! Please, add your Root CA Certificate into Windows certificat
                     }
                     finally
                     {
-                        if (stream3 != null)
+                        if (responseStream != null)
                         {
-                            stream3.Close();
+                            responseStream.Close();
                         }
                     }
                 }
