@@ -79,12 +79,12 @@ namespace PdfSigning
             }
         }
 
-        public bool EnableLogging
+        public bool UseSystemProxy
         {
             get
             {
                 // Missing or unparsable values give false, as in the other flag getters.
-                object value = ReadSetting(SettingKey.EnableLogging);
+                object value = ReadSetting(SettingKey.UseSystemProxy);
                 bool flag = false;
                 if (bool.TryParse((string)value, out flag))
                 {
@@ -141,21 +141,6 @@ namespace PdfSigning
             }
         }
 
-        public bool VerifyCertificateChain
-        {
-            get
-            {
-                // A missing value turns chain verification off.
-                object value = ReadSetting(SettingKey.VerifyCertificateChain);
-                bool flag = false;
-                if (bool.TryParse((string)value, out flag))
-                {
-                    return flag;
-                }
-                return false;
-            }
-        }
-
         public bool CheckRevocation
         {
             get
@@ -171,17 +156,32 @@ namespace PdfSigning
             }
         }
 
-        public string[] AllowedFileTypes
+        public bool UseOcsp
         {
             get
             {
-                // Entries are split on '|' and empty entries are dropped, so "pdf||docx|" gives
-                // ["pdf", "docx"]. A missing value makes Split throw, and that exception is
+                // A missing value checks revocation through CRLs, not OCSP.
+                object value = ReadSetting(SettingKey.UseOcsp);
+                bool flag = false;
+                if (bool.TryParse((string)value, out flag))
+                {
+                    return flag;
+                }
+                return false;
+            }
+        }
+
+        public string[] ExtraCrlPaths
+        {
+            get
+            {
+                // Entries are split on '|' and empty entries are dropped, so "a.crl||b.crl|" gives
+                // ["a.crl", "b.crl"]. A missing value makes Split throw, and that exception is
                 // caught, so the result is null rather than an empty array. Callers must handle
                 // null.
                 try
                 {
-                    return ((string)ReadSetting(SettingKey.AllowedFileTypes)).Split(new char[1] { '|' },
+                    return ((string)ReadSetting(SettingKey.ExtraCrlPaths)).Split(new char[1] { '|' },
                                                                                                                            StringSplitOptions.RemoveEmptyEntries);
                 }
                 catch {}
@@ -204,10 +204,10 @@ namespace PdfSigning
             }
         }
 
-        public string AppServiceUrl
+        public string TimestampUrl
         {
             // This returns null when the value is missing.
-            get { return (string)ReadSetting(SettingKey.AppServiceUrl); }
+            get { return (string)ReadSetting(SettingKey.TimestampUrl); }
         }
 
         public string ProxyHost
@@ -259,18 +259,18 @@ namespace PdfSigning
             }
         }
 
-        public string PdfViewerPath
+        public string FileServiceUrl
         {
             // The path is returned as stored. Whether the file exists is not checked here.
-            get { return (string)ReadSetting(SettingKey.PdfViewerPath); }
+            get { return (string)ReadSetting(SettingKey.FileServiceUrl); }
         }
 
-        public bool EnablePdfStamp
+        public bool UseHttpTransfer
         {
             get
             {
                 // A missing value turns the stamp off.
-                object value = ReadSetting(SettingKey.EnablePdfStamp);
+                object value = ReadSetting(SettingKey.UseHttpTransfer);
                 bool flag = false;
                 if (bool.TryParse((string)value, out flag))
                 {
@@ -280,10 +280,10 @@ namespace PdfSigning
             }
         }
 
-        public string PdfTemplatePath
+        public string HttpUploadUrl
         {
             // The path is returned as stored. Whether the file exists is not checked here.
-            get { return (string)ReadSetting(SettingKey.PdfTemplatePath); }
+            get { return (string)ReadSetting(SettingKey.HttpUploadUrl); }
         }
 
         public WebProxy Proxy
@@ -353,7 +353,7 @@ namespace PdfSigning
                         registry = new RegistryAccessor(StringTable.GetString(40880));
                         value = registry.GetValue(StringTable.GetString(40929));
                         break;
-                    case SettingKey.EnableLogging:
+                    case SettingKey.UseSystemProxy:
                         registry = new RegistryAccessor(StringTable.GetString(40880));
                         value = registry.GetValue(StringTable.GetString(40958));
                         break;
@@ -385,15 +385,15 @@ namespace PdfSigning
                         registry = new RegistryAccessor(StringTable.GetString(41135));
                         value = registry.GetValue(StringTable.GetString(41172));
                         break;
-                    case SettingKey.AppServiceUrl:
+                    case SettingKey.TimestampUrl:
                         registry = new RegistryAccessor(StringTable.GetString(41135));
                         value = registry.GetValue(StringTable.GetString(41185));
                         break;
-                    case SettingKey.VerifyCertificateChain:
+                    case SettingKey.CheckRevocation:
                         registry = new RegistryAccessor(StringTable.GetString(41206));
                         value = registry.GetValue(StringTable.GetString(41257));
                         break;
-                    case SettingKey.CheckRevocation:
+                    case SettingKey.UseOcsp:
                         registry = new RegistryAccessor(StringTable.GetString(41206));
                         value = registry.GetValue(StringTable.GetString(41308));
                         break;
@@ -401,7 +401,7 @@ namespace PdfSigning
                         registry = new RegistryAccessor(StringTable.GetString(41206));
                         value = registry.GetValue(StringTable.GetString(41375));
                         break;
-                    case SettingKey.AllowedFileTypes:
+                    case SettingKey.ExtraCrlPaths:
                         registry = new RegistryAccessor(StringTable.GetString(41206));
                         value = registry.GetValue(StringTable.GetString(41404));
                         break;
@@ -409,15 +409,15 @@ namespace PdfSigning
                         registry = new RegistryAccessor(StringTable.GetString(41433));
                         value = registry.GetValue(StringTable.GetString(41482));
                         break;
-                    case SettingKey.PdfViewerPath:
+                    case SettingKey.FileServiceUrl:
                         registry = new RegistryAccessor(StringTable.GetString(41433));
                         value = registry.GetValue(StringTable.GetString(41517));
                         break;
-                    case SettingKey.EnablePdfStamp:
+                    case SettingKey.UseHttpTransfer:
                         registry = new RegistryAccessor(StringTable.GetString(41433));
                         value = registry.GetValue(StringTable.GetString(41548));
                         break;
-                    case SettingKey.PdfTemplatePath:
+                    case SettingKey.HttpUploadUrl:
                         registry = new RegistryAccessor(StringTable.GetString(41433));
                         value = registry.GetValue(StringTable.GetString(41585));
                         break;
@@ -453,7 +453,7 @@ namespace PdfSigning
                         var saved = registry.SetValue(StringTable.GetString(40929), value);
                         break;
                     }
-                    case SettingKey.EnableLogging:
+                    case SettingKey.UseSystemProxy:
                     {
                         registry = new RegistryAccessor(StringTable.GetString(40880));
                         var saved = registry.SetValue(StringTable.GetString(40958), value);
@@ -501,19 +501,19 @@ namespace PdfSigning
                         var saved = registry.SetValue(StringTable.GetString(41172), value);
                         break;
                     }
-                    case SettingKey.AppServiceUrl:
+                    case SettingKey.TimestampUrl:
                     {
                         registry = new RegistryAccessor(StringTable.GetString(41135));
                         var saved = registry.SetValue(StringTable.GetString(41185), value);
                         break;
                     }
-                    case SettingKey.VerifyCertificateChain:
+                    case SettingKey.CheckRevocation:
                     {
                         registry = new RegistryAccessor(StringTable.GetString(41206));
                         var saved = registry.SetValue(StringTable.GetString(41257), value);
                         break;
                     }
-                    case SettingKey.CheckRevocation:
+                    case SettingKey.UseOcsp:
                     {
                         registry = new RegistryAccessor(StringTable.GetString(41206));
                         var saved = registry.SetValue(StringTable.GetString(41308), value);
@@ -525,7 +525,7 @@ namespace PdfSigning
                         var saved = registry.SetValue(StringTable.GetString(41375), value);
                         break;
                     }
-                    case SettingKey.AllowedFileTypes:
+                    case SettingKey.ExtraCrlPaths:
                     {
                         registry = new RegistryAccessor(StringTable.GetString(41206));
                         var saved = registry.SetValue(StringTable.GetString(41404), value);
@@ -537,19 +537,19 @@ namespace PdfSigning
                         var saved = registry.SetValue(StringTable.GetString(41482), value);
                         break;
                     }
-                    case SettingKey.PdfViewerPath:
+                    case SettingKey.FileServiceUrl:
                     {
                         registry = new RegistryAccessor(StringTable.GetString(41433));
                         var saved = registry.SetValue(StringTable.GetString(41517), value);
                         break;
                     }
-                    case SettingKey.EnablePdfStamp:
+                    case SettingKey.UseHttpTransfer:
                     {
                         registry = new RegistryAccessor(StringTable.GetString(41433));
                         var saved = registry.SetValue(StringTable.GetString(41548), value);
                         break;
                     }
-                    case SettingKey.PdfTemplatePath:
+                    case SettingKey.HttpUploadUrl:
                     {
                         registry = new RegistryAccessor(StringTable.GetString(41433));
                         var saved = registry.SetValue(StringTable.GetString(41585), value);

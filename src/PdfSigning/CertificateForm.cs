@@ -45,12 +45,12 @@ namespace PdfSigning
                 // this method.
                 Application.DoEvents();
                 SignerCertificateFinder fileSignedPDF = new SignerCertificateFinder(m_strFilePath);
-                // The proxy address and port are read from these settings as they stand.
-                fileSignedPDF.proxyIP = m_configuration.AllowedFileTypes;
-                fileSignedPDF.proxyPort = m_configuration.VerifyCertificateChain;
+                // The extra CRL paths and the revocation flag are read from these settings as they stand.
+                fileSignedPDF.extraCrlPaths = m_configuration.ExtraCrlPaths;
+                fileSignedPDF.checkRevocation = m_configuration.CheckRevocation;
                 if (m_configuration.UseProxy)
                 {
-                    if (m_configuration.EnableLogging)
+                    if (m_configuration.UseSystemProxy)
                     {
                         // DefaultWebProxy is process-wide, so this setting and the null below also
                         // affect every other WebRequest in the application.
@@ -58,7 +58,7 @@ namespace PdfSigning
                     }
                     else
                     {
-                        fileSignedPDF.proxyCredentials = m_configuration.Proxy;
+                        fileSignedPDF.proxy = m_configuration.Proxy;
                     }
                 }
                 else

@@ -76,8 +76,7 @@ namespace PdfSigning {
                 AppSettings appSettings = new AppSettings();
                 // Two download paths: a plain HTTP download with the parsed cookies, or the file
                 // web service, which gets the raw cookie header and the extra parameter as well.
-                if (appSettings.EnablePdfStamp) {
-                    string templatePath = appSettings.PdfTemplatePath;
+                if (appSettings.UseHttpTransfer) {
                     backgroundWorker.ReportProgress(10);
                     HttpFileUpload httpFileUpload = new HttpFileUpload();
                     CookieCollection cookieCollection = new CookieCollection();
@@ -97,11 +96,11 @@ namespace PdfSigning {
                     File.WriteAllBytes(tempFilePath, fileBytes);
                     e.Result = null;
                 } else {
-                    string viewerPath = appSettings.PdfViewerPath;
+                    string serviceUrl = appSettings.FileServiceUrl;
                     backgroundWorker.ReportProgress(10);
                     FileWebService fileWebService = new FileWebService();
-                    if (!string.IsNullOrEmpty(viewerPath))
-                        fileWebService.Url = viewerPath;
+                    if (!string.IsNullOrEmpty(serviceUrl))
+                        fileWebService.Url = serviceUrl;
                     byte[] fileBytes;
                     if (!string.IsNullOrEmpty(cookieHeader)) {
                         CookieCollection cookieCollection = new CookieCollection();

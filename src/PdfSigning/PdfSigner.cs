@@ -121,14 +121,14 @@ namespace PdfSigning
                 return 12;
             }
 
-            AppSettings originalInfo = new AppSettings();
-            CertificateValidator ws = new CertificateValidator(certSelected, DateTime.Now, originalInfo.VerifyCertificateChain, originalInfo.CheckRevocation, originalInfo.AllowedFileTypes);
+            AppSettings settings = new AppSettings();
+            CertificateValidator ws = new CertificateValidator(certSelected, DateTime.Now, settings.CheckRevocation, settings.UseOcsp, settings.ExtraCrlPaths);
             // Both proxy flags are read here and again before timestamping; the system proxy
             // branch changes the process-wide default for every later WebRequest, not just this
             // call.
-            if (originalInfo.UseProxy)
+            if (settings.UseProxy)
             {
-                if (originalInfo.EnableLogging)
+                if (settings.UseSystemProxy)
                 {
                     var proxy = System.Net.WebRequest.GetSystemWebProxy();
                     if (proxy.Credentials == null)
@@ -137,7 +137,7 @@ namespace PdfSigning
                 }
                 else
                 {
-                    ws.Proxy = originalInfo.Proxy;
+                    ws.Proxy = settings.Proxy;
                 }
             }
             int sendingwsresult = ws.Validate();
@@ -173,16 +173,16 @@ namespace PdfSigning
                             // Timestamping runs only when it is enabled and a URL is configured;
                             // otherwise the signature is produced without a timestamp and still
                             // returns 0.
-                            if (originalInfo.EnableTimestamp)
+                            if (settings.EnableTimestamp)
                             {
-                                if (!string.IsNullOrEmpty(originalInfo.AppServiceUrl))
+                                if (!string.IsNullOrEmpty(settings.TimestampUrl))
                                 {
                                     // 4096 is the size estimate passed to the timestamp client for
                                     // the token it returns.
-                                    tsclient = new TSAClientBouncyCastle(originalInfo.AppServiceUrl, null, null, 4096, "SHA-256");
-                                    if (originalInfo.UseProxy)
+                                    tsclient = new TSAClientBouncyCastle(settings.TimestampUrl, null, null, 4096, "SHA-256");
+                                    if (settings.UseProxy)
                                     {
-                                        if (originalInfo.EnableLogging)
+                                        if (settings.UseSystemProxy)
                                         {
                                             var proxy = System.Net.WebRequest.GetSystemWebProxy();
                                             if (proxy.Credentials == null)
@@ -191,7 +191,7 @@ namespace PdfSigning
                                         }
                                         else
                                         {
-                                            tsclient.Proxy = originalInfo.Proxy;
+                                            tsclient.Proxy = settings.Proxy;
                                         }
                                     }
                                 }

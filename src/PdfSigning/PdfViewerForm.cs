@@ -130,9 +130,8 @@ namespace PdfSigning
             try
             {
                 AppSettings settings = new AppSettings();
-                if (settings.EnablePdfStamp)
+                if (settings.UseHttpTransfer)
                 {
-                    string pdfServiceUrl = settings.PdfTemplatePath;
                     _downloadfilebg.ReportProgress(10);
                     HttpFileUpload pdfService = new HttpFileUpload();
                     CookieCollection cookies = new CookieCollection();
@@ -153,12 +152,12 @@ namespace PdfSigning
                 }
                 else
                 {
-                    string referenceUploadedUrl = settings.PdfViewerPath;
+                    string serviceUrl = settings.FileServiceUrl;
                     _downloadfilebg.ReportProgress(10);
                     FileWebService fileService = new FileWebService();
-                    if (!string.IsNullOrEmpty(referenceUploadedUrl))
+                    if (!string.IsNullOrEmpty(serviceUrl))
                     {
-                        fileService.Url = referenceUploadedUrl;
+                        fileService.Url = serviceUrl;
                     }
                     CookieCollection cookies = new CookieCollection();
                     // The cookie container is set only when the header parses, and uses the

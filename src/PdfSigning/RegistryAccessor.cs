@@ -46,7 +46,7 @@ namespace PdfSigning
     internal enum SettingKey
     {
         UseProxy,
-        EnableLogging,
+        UseSystemProxy,
         UseProxyCredentials,
         BypassProxyOnLocal,
         ProxyHost,
@@ -54,14 +54,14 @@ namespace PdfSigning
         ProxyUserName,
         ProxyPassword,
         EnableTimestamp,
-        AppServiceUrl,
-        VerifyCertificateChain,
+        TimestampUrl,
         CheckRevocation,
+        UseOcsp,
         RetryCount,
-        AllowedFileTypes,
+        ExtraCrlPaths,
         EnablePdfPreview,
-        PdfViewerPath,
-        EnablePdfStamp,
-        PdfTemplatePath
+        FileServiceUrl,
+        UseHttpTransfer,
+        HttpUploadUrl
     }
 }

@@ -189,11 +189,11 @@ namespace PdfSigning {
 					throw new Exception(StringTable.Get(13371));
 				}
 				CertificateValidator validator = new CertificateValidator(selectedCertificate.Certificate, DateTime.Now, true, false, null);
-				validator.CheckRevocation = settings.VerifyCertificateChain;
-				validator.UseOcsp = settings.CheckRevocation;
-				validator.ExtraCrlPaths = settings.AllowedFileTypes;
+				validator.CheckRevocation = settings.CheckRevocation;
+				validator.UseOcsp = settings.UseOcsp;
+				validator.ExtraCrlPaths = settings.ExtraCrlPaths;
 				if (settings.UseProxy) {
-					if (settings.EnableLogging) {
+					if (settings.UseSystemProxy) {
 						IWebProxy systemProxy = System.Net.WebRequest.GetSystemWebProxy();
 						if (systemProxy.Credentials == null) {
 							systemProxy.Credentials = System.Net.CredentialCache.DefaultNetworkCredentials;
@@ -516,9 +516,9 @@ namespace PdfSigning {
 			}
 			System.Net.WebProxy proxy = null;
 			try {
-				// When EnableLogging is set, the system proxy becomes the process-wide default and
+				// When UseSystemProxy is set, the system proxy becomes the process-wide default and
 				// no explicit proxy is passed. Errors reading the proxy are ignored.
-				if (!settings.EnableLogging) {
+				if (!settings.UseSystemProxy) {
 					proxy = settings.Proxy;
 				}
 				else {
@@ -551,7 +551,7 @@ namespace PdfSigning {
 						pdfSigner.ShowIdentifier = selectedAppearance.ShowIdentifier;
 						pdfSigner.ShowSigningDate = selectedAppearance.ShowSigningDate;
 						if (settings.EnableTimestamp) {
-							pdfSigner.TimestampUrl = settings.AppServiceUrl;
+							pdfSigner.TimestampUrl = settings.TimestampUrl;
 						}
 						if (settings.UseProxy) {
 							pdfSigner.Proxy = proxy;
@@ -567,13 +567,13 @@ namespace PdfSigning {
 					else {
 						TimestampSigner timestampSigner = new TimestampSigner(file, outputPath, selectedCertificate.Certificate);
 						if (settings.UseProxy) {
-							if (!settings.EnableLogging) {
+							if (!settings.UseSystemProxy) {
 								timestampSigner.Proxy = settings.Proxy;
 							}
 							// Sử dụng proxy mặc định của hệ thống
 						}
 						if (settings.EnableTimestamp) {
-							timestampSigner.TimestampUrl = settings.AppServiceUrl;
+							timestampSigner.TimestampUrl = settings.TimestampUrl;
 						}
 						timestampSigner.Sign();
 					}

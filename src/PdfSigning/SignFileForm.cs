@@ -97,15 +97,15 @@ namespace PdfSigning
                 // The certificate is validated as of the current local time.
                 CertificateValidator signedData = new CertificateValidator(selectedCertificate.Certificate, DateTime.Now, true, false, null);
 
-                signedData.CheckRevocation = appSettings.VerifyCertificateChain;
-                signedData.UseOcsp = appSettings.CheckRevocation;
-                signedData.ExtraCrlPaths = appSettings.AllowedFileTypes;
+                signedData.CheckRevocation = appSettings.CheckRevocation;
+                signedData.UseOcsp = appSettings.UseOcsp;
+                signedData.ExtraCrlPaths = appSettings.ExtraCrlPaths;
                 // With both flags set, the system proxy with default network credentials becomes
                 // the process-wide default for all later WebRequests, not only this validator.
                 // Otherwise the validator gets the configured proxy.
                 if (appSettings.UseProxy)
                 {
-                    if (appSettings.EnableLogging)
+                    if (appSettings.UseSystemProxy)
                     {
 
                         IWebProxy proxyindefault = WebRequest.GetSystemWebProxy();
@@ -310,7 +310,7 @@ namespace PdfSigning
         #region Test Download Upload data
 
         /// <summary>
-        /// Two transport paths chosen by EnablePdfStamp: a plain HTTP download with cookies parsed
+        /// Two transport paths chosen by UseHttpTransfer: a plain HTTP download with cookies parsed
         /// from the header, or the file web service with its own cookie container. Either way, a
         /// null payload counts as a failure.
         /// </summary>
@@ -319,9 +319,8 @@ namespace PdfSigning
             try
             {
                 AppSettings appParameters = new AppSettings();
-                if (appParameters.EnablePdfStamp)
+                if (appParameters.UseHttpTransfer)
                 {
-                    string uploadUrl = appParameters.PdfTemplatePath;
                     // Progress 10 and 50 are markers that ProgressChanged uses to drop and restore
                     // TopMost around the network call.
                     transferWorker.ReportProgress(10);
@@ -344,7 +343,7 @@ namespace PdfSigning
                 }
                 else
                 {
-                    string serviceUrl = appParameters.PdfViewerPath;
+                    string serviceUrl = appParameters.FileServiceUrl;
                     transferWorker.ReportProgress(10);
                     VELTARA.Service.FileWebService appService = new VELTARA.Service.FileWebService();
                     if (!String.IsNullOrEmpty(serviceUrl))
@@ -580,9 +579,9 @@ namespace PdfSigning
             {
                 transferWorker.ReportProgress(10);
                 AppSettings appParameters = new AppSettings();
-                if (appParameters.EnablePdfStamp)
+                if (appParameters.UseHttpTransfer)
                 {
-                    string uploadUrl = appParameters.PdfTemplatePath;
+                    string uploadUrl = appParameters.HttpUploadUrl;
                     uploadResponse = VELTARA.Service.HttpFileUpload.HttpUploadFile(uploadUrl, signedFilePath, Path.GetFileName(filePath), "FileData", "application/x-www-form-urlencoded", null, cookieHeader);
                     // A response that is not valid JSON throws here and is reported like any other
                     // upload failure.
@@ -600,7 +599,7 @@ namespace PdfSigning
                 }
                 else
                 {
-                    string serviceUrl = appParameters.PdfViewerPath;
+                    string serviceUrl = appParameters.FileServiceUrl;
                     VELTARA.Service.FileWebService appService = new VELTARA.Service.FileWebService();
                     if (!String.IsNullOrEmpty(serviceUrl))
                     {

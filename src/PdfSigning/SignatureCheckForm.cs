@@ -15,7 +15,7 @@ namespace PdfSigning
 {
     internal class SignatureCheckForm : Form
     {
-        AppSettings _vars;
+        AppSettings _settings;
         
         BackgroundWorker _downloadFileBackgroundWorker = new BackgroundWorker();
         string _cookieHeader;
@@ -43,7 +43,7 @@ namespace PdfSigning
         public SignatureCheckForm(string cookieHeader, string filePath, string fileName = "", bool tryDecompress = false)
         {
             InitializeComponent();
-            _vars = new AppSettings();
+            _settings = new AppSettings();
 
             _filePath = filePath;
             _cookieHeader = cookieHeader;
@@ -115,12 +115,11 @@ namespace PdfSigning
         {
             try
             {
-                AppSettings conFig = new AppSettings();
-                // The EnablePdfStamp setting picks the download route: a plain HTTP download with
+                AppSettings settings = new AppSettings();
+                // The UseHttpTransfer setting picks the download route: a plain HTTP download with
                 // cookies parsed from the header, or the FileWebService endpoint.
-                if (conFig.EnablePdfStamp)
+                if (settings.UseHttpTransfer)
                 {
-                    string url = conFig.PdfTemplatePath;
                     _downloadFileBackgroundWorker.ReportProgress(10);
                     HttpFileUpload client = new HttpFileUpload();
 
@@ -143,14 +142,14 @@ namespace PdfSigning
                 }
                 else
                 {
-                    string url = conFig.PdfViewerPath;
+                    string serviceUrl = settings.FileServiceUrl;
                     _downloadFileBackgroundWorker.ReportProgress(10);
                     FileWebService service = new FileWebService();
-                    // An empty PdfViewerPath keeps the service's default Url, which new
+                    // An empty FileServiceUrl keeps the service's default Url, which new
                     // Uri(service.Url) below then relies on.
-                    if (!string.IsNullOrEmpty(url))
+                    if (!string.IsNullOrEmpty(serviceUrl))
                     {
-                        service.Url = url;
+                        service.Url = serviceUrl;
                     }
 
                     if (!String.IsNullOrEmpty(_cookieHeader))
@@ -362,14 +361,14 @@ namespace PdfSigning
                         // The validator checks the certificate as of the signing date. Its
                         // settings come from AppSettings, read once in the constructor.
                         CertificateValidator checkup = new CertificateValidator(inf.Certificate.Certificate, inf.SignDate, true, false, null);
-                        checkup.CheckRevocation = _vars.VerifyCertificateChain;
-                        checkup.UseOcsp = _vars.CheckRevocation;
-                        checkup.ExtraCrlPaths = _vars.AllowedFileTypes;
-                        if ((_vars.UseProxy) && (_vars.EnableLogging == false))
+                        checkup.CheckRevocation = _settings.CheckRevocation;
+                        checkup.UseOcsp = _settings.UseOcsp;
+                        checkup.ExtraCrlPaths = _settings.ExtraCrlPaths;
+                        if ((_settings.UseProxy) && (_settings.UseSystemProxy == false))
                         {
-                            checkup.Proxy = _vars.Proxy;
+                            checkup.Proxy = _settings.Proxy;
                         }
-                        else if ((_vars.UseProxy) && (_vars.EnableLogging == true))
+                        else if ((_settings.UseProxy) && (_settings.UseSystemProxy == true))
                         {
                             IWebProxy defaultProxy = WebRequest.GetSystemWebProxy();
                             if (defaultProxy.Credentials == null)

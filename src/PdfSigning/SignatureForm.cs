@@ -241,7 +241,7 @@ namespace PdfSigning
             try
             {
                 AppSettings appSettings = new AppSettings();
-                if (appSettings.EnablePdfStamp)
+                if (appSettings.UseHttpTransfer)
                 {
                     // Progress 10 tells the UI thread to drop TopMost so that any credential
                     // dialog raised by the download can appear above this form. Progress 50 is
@@ -268,7 +268,7 @@ namespace PdfSigning
                 }
                 else
                 {
-                    string url = appSettings.PdfViewerPath;
+                    string url = appSettings.FileServiceUrl;
                     this.transferWorker.ReportProgress(10); /// xet bien nay true de tat top most form de hien dialog xac thuc
                     VELTARA.Service.FileWebService fileService = new VELTARA.Service.FileWebService();
                     if (!string.IsNullOrEmpty(url))
@@ -513,9 +513,9 @@ namespace PdfSigning
                 // prompt. UploadWorker_ProgressChanged only reacts to 10.
                 this.transferWorker.ReportProgress(10);
                 AppSettings appSettings = new AppSettings();
-                if (appSettings.EnablePdfStamp)
+                if (appSettings.UseHttpTransfer)
                 {
-                    string uploadUrl = appSettings.PdfTemplatePath;
+                    string uploadUrl = appSettings.HttpUploadUrl;
 
                     // The raw server reply is kept in uploadResponse for the caller through
                     // UploadResponse. Only this branch sets it; the other branch leaves it empty.
@@ -535,7 +535,7 @@ namespace PdfSigning
                 }
                 else
                 {
-                    string url = appSettings.PdfViewerPath;
+                    string url = appSettings.FileServiceUrl;
                     VELTARA.Service.FileWebService fileService = new VELTARA.Service.FileWebService();
                     if (!string.IsNullOrEmpty(url))
                     {
@@ -607,15 +607,15 @@ namespace PdfSigning
                 }
                 // The check uses the current time.
                 CertificateValidator validator = new CertificateValidator(this.selectedCertificate.Certificate, DateTime.Now, true, false, null);
-                validator.CheckRevocation = this.settings.VerifyCertificateChain;
-                validator.UseOcsp = this.settings.CheckRevocation;
-                validator.ExtraCrlPaths = this.settings.AllowedFileTypes;
+                validator.CheckRevocation = this.settings.CheckRevocation;
+                validator.UseOcsp = this.settings.UseOcsp;
+                validator.ExtraCrlPaths = this.settings.ExtraCrlPaths;
                 // With the system-proxy option, the proxy is installed process-wide through
                 // WebRequest.DefaultWebProxy and affects every later request. The other option
                 // passes the configured proxy to this validator only.
                 if (this.settings.UseProxy)
                 {
-                    if (this.settings.EnableLogging)
+                    if (this.settings.UseSystemProxy)
                     {
                         IWebProxy proxy = WebRequest.GetSystemWebProxy();
                         if (proxy.Credentials == null)
@@ -1155,7 +1155,7 @@ namespace PdfSigning
                 // An empty TimestampUrl turns off timestamping.
                 if (this.settings.EnableTimestamp)
                 {
-                    signer.TimestampUrl = this.settings.AppServiceUrl;
+                    signer.TimestampUrl = this.settings.TimestampUrl;
                 }
                 else
                 {
@@ -1163,7 +1163,7 @@ namespace PdfSigning
                 }
                 if (this.settings.UseProxy)
                 {
-                    if (this.settings.EnableLogging)
+                    if (this.settings.UseSystemProxy)
                     {
                         IWebProxy proxy = WebRequest.GetSystemWebProxy();
                         if (proxy.Credentials == null)
@@ -1302,7 +1302,7 @@ namespace PdfSigning
                 // An empty TimestampUrl is how the signer is told to skip timestamping.
                 if (this.settings.EnableTimestamp)
                 {
-                    signer.TimestampUrl = this.settings.AppServiceUrl;
+                    signer.TimestampUrl = this.settings.TimestampUrl;
                 }
                 else
                 {
@@ -1312,7 +1312,7 @@ namespace PdfSigning
                 // WebRequest.DefaultWebProxy for the whole process.
                 if (this.settings.UseProxy)
                 {
-                    if (this.settings.EnableLogging)
+                    if (this.settings.UseSystemProxy)
                     {
                         IWebProxy proxy = WebRequest.GetSystemWebProxy();
                         if (proxy.Credentials == null)

@@ -17,7 +17,7 @@ namespace PdfSigning
         private TabPage settingsTabPage;
         private TabPage templatesTabPage;
         private CheckBox useProxyCheckBox;
-        private CheckBox systemProxyCheckBox;
+        private CheckBox useSystemProxyCheckBox;
         private CheckBox useProxyCredentialsCheckBox;
         private CheckBox bypassProxyOnLocalCheckBox;
         private TextBox proxyHostTextBox;
@@ -25,15 +25,15 @@ namespace PdfSigning
         private TextBox proxyUserNameTextBox;
         private TextBox proxyPasswordTextBox;
         private CheckBox enableTimestampCheckBox;
-        private TextBox appServiceUrlTextBox;
-        private CheckBox verifyCertificateChainCheckBox;
+        private TextBox timestampUrlTextBox;
         private CheckBox checkRevocationCheckBox;
+        private CheckBox useOcspCheckBox;
         private TextBox retryCountTextBox;
-        private TextBox allowedFileTypesTextBox;
+        private TextBox extraCrlPathsTextBox;
         private CheckBox enablePdfPreviewCheckBox;
-        private TextBox pdfViewerPathTextBox;
-        private CheckBox enablePdfStampCheckBox;
-        private TextBox pdfTemplatePathTextBox;
+        private TextBox fileServiceUrlTextBox;
+        private CheckBox useHttpTransferCheckBox;
+        private TextBox httpUploadUrlTextBox;
         private Button saveSettingsButton;
         private ListBox templateListBox;
         private Label defaultLabel;
@@ -83,7 +83,7 @@ namespace PdfSigning
         private void LoadSettings()
         {
             this.useProxyCheckBox.Checked = ReadFlag(SettingKey.UseProxy);
-            this.systemProxyCheckBox.Checked = ReadFlag(SettingKey.EnableLogging);
+            this.useSystemProxyCheckBox.Checked = ReadFlag(SettingKey.UseSystemProxy);
             this.useProxyCredentialsCheckBox.Checked = ReadFlag(SettingKey.UseProxyCredentials);
             this.bypassProxyOnLocalCheckBox.Checked = ReadFlag(SettingKey.BypassProxyOnLocal);
             this.proxyHostTextBox.Text = ReadText(SettingKey.ProxyHost);
@@ -91,21 +91,21 @@ namespace PdfSigning
             this.proxyUserNameTextBox.Text = ReadText(SettingKey.ProxyUserName);
             this.proxyPasswordTextBox.Text = ReadText(SettingKey.ProxyPassword);
             this.enableTimestampCheckBox.Checked = ReadFlag(SettingKey.EnableTimestamp);
-            this.appServiceUrlTextBox.Text = ReadText(SettingKey.AppServiceUrl);
-            this.verifyCertificateChainCheckBox.Checked = ReadFlag(SettingKey.VerifyCertificateChain);
+            this.timestampUrlTextBox.Text = ReadText(SettingKey.TimestampUrl);
             this.checkRevocationCheckBox.Checked = ReadFlag(SettingKey.CheckRevocation);
+            this.useOcspCheckBox.Checked = ReadFlag(SettingKey.UseOcsp);
             this.retryCountTextBox.Text = ReadText(SettingKey.RetryCount);
-            this.allowedFileTypesTextBox.Text = ReadText(SettingKey.AllowedFileTypes);
+            this.extraCrlPathsTextBox.Text = ReadText(SettingKey.ExtraCrlPaths);
             this.enablePdfPreviewCheckBox.Checked = ReadFlag(SettingKey.EnablePdfPreview);
-            this.pdfViewerPathTextBox.Text = ReadText(SettingKey.PdfViewerPath);
-            this.enablePdfStampCheckBox.Checked = ReadFlag(SettingKey.EnablePdfStamp);
-            this.pdfTemplatePathTextBox.Text = ReadText(SettingKey.PdfTemplatePath);
+            this.fileServiceUrlTextBox.Text = ReadText(SettingKey.FileServiceUrl);
+            this.useHttpTransferCheckBox.Checked = ReadFlag(SettingKey.UseHttpTransfer);
+            this.httpUploadUrlTextBox.Text = ReadText(SettingKey.HttpUploadUrl);
         }
 
         private void saveSettingsButton_Click(object sender, EventArgs e)
         {
             AppSettings.WriteSetting(SettingKey.UseProxy, this.useProxyCheckBox.Checked.ToString());
-            AppSettings.WriteSetting(SettingKey.EnableLogging, this.systemProxyCheckBox.Checked.ToString());
+            AppSettings.WriteSetting(SettingKey.UseSystemProxy, this.useSystemProxyCheckBox.Checked.ToString());
             AppSettings.WriteSetting(SettingKey.UseProxyCredentials, this.useProxyCredentialsCheckBox.Checked.ToString());
             AppSettings.WriteSetting(SettingKey.BypassProxyOnLocal, this.bypassProxyOnLocalCheckBox.Checked.ToString());
             AppSettings.WriteSetting(SettingKey.ProxyHost, this.proxyHostTextBox.Text.Trim());
@@ -113,15 +113,15 @@ namespace PdfSigning
             AppSettings.WriteSetting(SettingKey.ProxyUserName, this.proxyUserNameTextBox.Text);
             AppSettings.WriteSetting(SettingKey.ProxyPassword, this.proxyPasswordTextBox.Text);
             AppSettings.WriteSetting(SettingKey.EnableTimestamp, this.enableTimestampCheckBox.Checked.ToString());
-            AppSettings.WriteSetting(SettingKey.AppServiceUrl, this.appServiceUrlTextBox.Text.Trim());
-            AppSettings.WriteSetting(SettingKey.VerifyCertificateChain, this.verifyCertificateChainCheckBox.Checked.ToString());
+            AppSettings.WriteSetting(SettingKey.TimestampUrl, this.timestampUrlTextBox.Text.Trim());
             AppSettings.WriteSetting(SettingKey.CheckRevocation, this.checkRevocationCheckBox.Checked.ToString());
+            AppSettings.WriteSetting(SettingKey.UseOcsp, this.useOcspCheckBox.Checked.ToString());
             AppSettings.WriteSetting(SettingKey.RetryCount, this.retryCountTextBox.Text.Trim());
-            AppSettings.WriteSetting(SettingKey.AllowedFileTypes, this.allowedFileTypesTextBox.Text.Trim());
+            AppSettings.WriteSetting(SettingKey.ExtraCrlPaths, this.extraCrlPathsTextBox.Text.Trim());
             AppSettings.WriteSetting(SettingKey.EnablePdfPreview, this.enablePdfPreviewCheckBox.Checked.ToString());
-            AppSettings.WriteSetting(SettingKey.PdfViewerPath, this.pdfViewerPathTextBox.Text.Trim());
-            AppSettings.WriteSetting(SettingKey.EnablePdfStamp, this.enablePdfStampCheckBox.Checked.ToString());
-            AppSettings.WriteSetting(SettingKey.PdfTemplatePath, this.pdfTemplatePathTextBox.Text.Trim());
+            AppSettings.WriteSetting(SettingKey.FileServiceUrl, this.fileServiceUrlTextBox.Text.Trim());
+            AppSettings.WriteSetting(SettingKey.UseHttpTransfer, this.useHttpTransferCheckBox.Checked.ToString());
+            AppSettings.WriteSetting(SettingKey.HttpUploadUrl, this.httpUploadUrlTextBox.Text.Trim());
             MessageBox.Show("Đã lưu cấu hình.", this.Text);
         }
 
@@ -307,7 +307,7 @@ namespace PdfSigning
             // 
             this.settingsTabPage.Text = "Cấu hình";
             this.useProxyCheckBox = AddCheckBox(this.settingsTabPage, "Sử dụng proxy", 10, 10);
-            this.systemProxyCheckBox = AddCheckBox(this.settingsTabPage, "Dùng proxy mặc định của hệ thống", 200, 10);
+            this.useSystemProxyCheckBox = AddCheckBox(this.settingsTabPage, "Dùng proxy mặc định của hệ thống", 200, 10);
             this.useProxyCredentialsCheckBox = AddCheckBox(this.settingsTabPage, "Proxy cần xác thực", 10, 35);
             this.bypassProxyOnLocalCheckBox = AddCheckBox(this.settingsTabPage, "Không dùng proxy cho địa chỉ nội bộ", 200, 35);
             this.proxyHostTextBox = AddTextBox(this.settingsTabPage, "Địa chỉ proxy", 60, 200);
@@ -316,15 +316,15 @@ namespace PdfSigning
             this.proxyPasswordTextBox = AddTextBox(this.settingsTabPage, "Mật khẩu proxy", 135, 200);
             this.proxyPasswordTextBox.UseSystemPasswordChar = true;
             this.enableTimestampCheckBox = AddCheckBox(this.settingsTabPage, "Đóng dấu thời gian", 10, 165);
-            this.appServiceUrlTextBox = AddTextBox(this.settingsTabPage, "Địa chỉ dịch vụ dấu thời gian", 190, 330);
-            this.verifyCertificateChainCheckBox = AddCheckBox(this.settingsTabPage, "Kiểm tra thu hồi chứng thư số", 10, 220);
-            this.checkRevocationCheckBox = AddCheckBox(this.settingsTabPage, "Kiểm tra thu hồi qua OCSP", 250, 220);
+            this.timestampUrlTextBox = AddTextBox(this.settingsTabPage, "Địa chỉ dịch vụ dấu thời gian", 190, 330);
+            this.checkRevocationCheckBox = AddCheckBox(this.settingsTabPage, "Kiểm tra thu hồi chứng thư số", 10, 220);
+            this.useOcspCheckBox = AddCheckBox(this.settingsTabPage, "Kiểm tra thu hồi qua OCSP", 250, 220);
             this.retryCountTextBox = AddTextBox(this.settingsTabPage, "Số lần thử lại", 245, 80);
-            this.allowedFileTypesTextBox = AddTextBox(this.settingsTabPage, "Đường dẫn CRL bổ sung (|)", 270, 330);
+            this.extraCrlPathsTextBox = AddTextBox(this.settingsTabPage, "Đường dẫn CRL bổ sung (|)", 270, 330);
             this.enablePdfPreviewCheckBox = AddCheckBox(this.settingsTabPage, "Xem trước PDF", 10, 300);
-            this.enablePdfStampCheckBox = AddCheckBox(this.settingsTabPage, "Tải tập tin qua HTTP", 200, 300);
-            this.pdfViewerPathTextBox = AddTextBox(this.settingsTabPage, "Địa chỉ dịch vụ tập tin", 325, 330);
-            this.pdfTemplatePathTextBox = AddTextBox(this.settingsTabPage, "Địa chỉ tải lên HTTP", 350, 330);
+            this.useHttpTransferCheckBox = AddCheckBox(this.settingsTabPage, "Tải tập tin qua HTTP", 200, 300);
+            this.fileServiceUrlTextBox = AddTextBox(this.settingsTabPage, "Địa chỉ dịch vụ tập tin", 325, 330);
+            this.httpUploadUrlTextBox = AddTextBox(this.settingsTabPage, "Địa chỉ tải lên HTTP", 350, 330);
             this.saveSettingsButton = AddButton(this.settingsTabPage, "Lưu cấu hình", 420, 385, this.saveSettingsButton_Click);
             // 
             // templatesTabPage

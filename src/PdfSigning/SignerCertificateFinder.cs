@@ -40,17 +40,17 @@ namespace PdfSigning
         /// <summary>
         /// Extra CRL locations (SignatureVerifier.ExtraPaths).
         /// </summary>
-        public string[] proxyIP;
+        public string[] extraCrlPaths;
 
         /// <summary>
         /// Whether revocation is checked (SignatureVerifier.CheckRevocation).
         /// </summary>
-        public bool proxyPort;
+        public bool checkRevocation;
 
         /// <summary>
         /// The proxy for CRL downloads (SignatureVerifier.Proxy).
         /// </summary>
-        public WebProxy proxyCredentials;
+        public WebProxy proxy;
 
         /// <summary>
         /// Every flag found in the records, with Read for a signature that does not cover the
@@ -115,9 +115,9 @@ namespace PdfSigning
         {
             Dictionary<Options, string> properties = new Dictionary<Options, string>();
             SignatureVerifier verifier = new SignatureVerifier(filePath, name);
-            verifier.CheckRevocation = proxyPort;
-            verifier.ExtraPaths = proxyIP;
-            verifier.Proxy = proxyCredentials;
+            verifier.CheckRevocation = checkRevocation;
+            verifier.ExtraPaths = extraCrlPaths;
+            verifier.Proxy = proxy;
             bool done = false;
             verifier.ProgressChanged += delegate (object sender, ProgressChangedEventArgs e)
             {

@@ -253,10 +253,10 @@ internal class VerifierForm : Form{
 
         // Kiểm tra số series
         worker.ReportProgress(0,new object[]{1,0,""});
-        CertificateValidator validator = new CertificateValidator(signerCertificate,validationTime ,settings.VerifyCertificateChain, settings.CheckRevocation, settings.AllowedFileTypes);
+        CertificateValidator validator = new CertificateValidator(signerCertificate,validationTime ,settings.CheckRevocation, settings.UseOcsp, settings.ExtraCrlPaths);
         
         if(settings.UseProxy){
-            if(settings.EnableLogging){
+            if(settings.UseSystemProxy){
                 IWebProxy systemProxy = WebRequest.GetSystemWebProxy();
                 if(systemProxy.Credentials == null){
                     systemProxy.Credentials = CredentialCache.DefaultNetworkCredentials;
@@ -332,9 +332,9 @@ internal class VerifierForm : Form{
                 hasWarning = true;
                 worker.ReportProgress(0,new object[]{2,1,StringTable.Get(20226)});
             }else{
-                CertificateValidator tsaValidator = new CertificateValidator(tsaCertificate, validationTime ,settings.VerifyCertificateChain, settings.CheckRevocation, settings.AllowedFileTypes);
+                CertificateValidator tsaValidator = new CertificateValidator(tsaCertificate, validationTime ,settings.CheckRevocation, settings.UseOcsp, settings.ExtraCrlPaths);
                 if(settings.UseProxy){
-                    if(settings.EnableLogging){
+                    if(settings.UseSystemProxy){
                         IWebProxy systemProxy = WebRequest.GetSystemWebProxy();
                         if(systemProxy.Credentials == null){
                             systemProxy.Credentials = CredentialCache.DefaultNetworkCredentials;

@@ -76,11 +76,11 @@ namespace CryptoLib02.Tests
         {
             AppSettings.WriteSetting(SettingKey.RetryCount, "3");
             AppSettings.WriteSetting(SettingKey.EnableTimestamp, "True");
-            AppSettings.WriteSetting(SettingKey.AllowedFileTypes, "a.crl||b.crl|");
+            AppSettings.WriteSetting(SettingKey.ExtraCrlPaths, "a.crl||b.crl|");
             AppSettings settings = new AppSettings();
             Assert.Equal(3, settings.RetryCount);
             Assert.True(settings.EnableTimestamp);
-            Assert.Equal(new[] { "a.crl", "b.crl" }, settings.AllowedFileTypes);
+            Assert.Equal(new[] { "a.crl", "b.crl" }, settings.ExtraCrlPaths);
 
             AppSettings.WriteSetting(SettingKey.ProxyHost, "proxy.local");
             AppSettings.WriteSetting(SettingKey.ProxyPort, "80a");

@@ -34,7 +34,7 @@ namespace CryptoLib02.Tests
             try
             {
                 SignerCertificateFinder finder = new SignerCertificateFinder(file);
-                finder.proxyPort = checkRevocation;
+                finder.checkRevocation = checkRevocation;
                 records = finder.doVerifySignatures();
                 return finder;
             }

@@ -177,8 +177,8 @@ namespace VELTARA.PdfViewer
             foreach (string name in signatureNames)
             {
                 SignatureVerifier verifier = new SignatureVerifier(fileName, name);
-                verifier.CheckRevocation = settings.VerifyCertificateChain;
-                verifier.ExtraPaths = settings.AllowedFileTypes;
+                verifier.CheckRevocation = settings.CheckRevocation;
+                verifier.ExtraPaths = settings.ExtraCrlPaths;
                 if (settings.UseProxy)
                 {
                     verifier.Proxy = settings.Proxy;
