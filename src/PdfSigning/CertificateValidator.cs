@@ -18,43 +18,17 @@ namespace PdfSigning
 
 		public const int CrlDownloadFailed = 6;
 
-		public const int TrustCheckDisabled = 7;
+		public const int RevocationNotChecked = 7;
 
 		public const int CertificateRevoked = 8;
 
 		public const int IntermediateRevoked = 9;
 
-		public const int CrlRetryDelay = 10;
+		public const int CrlNotValid = 10;
 
-		public const int CrlNotVerified = 11;
+		public const int OcspStatusUnknown = 11;
 
-		/// <summary>
-		/// The validator's codes under the names the signature check switches on.
-		/// </summary>
-		public static class CertificateState
-		{
-			public const int Valid = StatusValid;
-
-			public const int Expired = StatusExpired;
-
-			public const int NotValidByDate = StatusNotYetValid;
-
-			public const int ConnectionFailed = ChainBuildFailed;
-
-			public const int NotValidByUsage = RootNotTrusted;
-
-			public const int Untrusted = NoCrlUrl;
-
-			public const int RevocationUnknown = CrlDownloadFailed;
-
-			public const int Revoked = CertificateRevoked;
-
-			public const int Invalid = IntermediateRevoked;
-
-			public const int OcspFailed = CrlRetryDelay;
-
-			public const int Suspended = CrlNotVerified;
-		}
+		private const int CrlRetryDelay = 10;
 
 		private System.Security.Cryptography.X509Certificates.X509Certificate2 certificate;
 
@@ -349,7 +323,7 @@ namespace PdfSigning
 				}
 				if (flag)
 				{
-					return CrlRetryDelay;
+					return CrlNotValid;
 				}
 				System.Collections.Generic.List<string> list = new System.Collections.Generic.List<string>();
 				list.Add(text);
@@ -420,7 +394,7 @@ namespace PdfSigning
 				}
 				if (status == RevocationStatus.Unknown)
 				{
-					return CrlNotVerified;
+					return OcspStatusUnknown;
 				}
 			}
 			else
@@ -458,12 +432,12 @@ namespace PdfSigning
 		public int Validate()
 		{
 			int num = this.CheckValidityPeriod();
-			if (num != 0)
+			if (num != StatusValid)
 			{
 				return num;
 			}
 			num = this.BuildChain();
-			if (num != 0)
+			if (num != StatusValid)
 			{
 				return num;
 			}
@@ -471,7 +445,7 @@ namespace PdfSigning
 			{
 				return this.CheckChainRevocation(this.chain);
 			}
-			return TrustCheckDisabled;
+			return RevocationNotChecked;
 		}
 
 		public static bool IsIssuedByTrustedRoot(System.Security.Cryptography.X509Certificates.X509Certificate2 certificate)

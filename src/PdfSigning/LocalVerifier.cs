@@ -210,63 +210,63 @@ namespace PdfSigning
                 reason = null;
                 tmpVerifyResult = Options.Valid;
 
-                CertificateValidator ocspVerifier = new CertificateValidator(
+                CertificateValidator validator = new CertificateValidator(
                         new X509Certificate2(details.Hash), 
                         signDate, true, false, null);
-                ocspVerifier.ExtraCrlPaths = _extraPaths;
-                ocspVerifier.CheckRevocation = _checkRevocation;
+                validator.ExtraCrlPaths = _extraPaths;
+                validator.CheckRevocation = _checkRevocation;
                 // Revocation, if enabled, is checked against CRLs only, including any files in
                 // ExtraPaths, and never through OCSP.
-                ocspVerifier.UseOcsp = false;
-                ocspVerifier.Proxy = _proxy;
+                validator.UseOcsp = false;
+                validator.Proxy = _proxy;
 
                 try
                 {
                     // Codes not listed leave the result as Valid. Each listed code maps to a
                     // failure category and a localized message.
-                    switch (ocspVerifier.Validate())
+                    switch (validator.Validate())
                     {
-                        case 8:
+                        case CertificateValidator.CertificateRevoked:
                             tmpVerifyResult = Options.ChainFailed;
                             reason = Localizer.GetString(13434);
                             break;
-                        case 1:
+                        case CertificateValidator.StatusExpired:
                             tmpVerifyResult = Options.ChainFailed;
                             reason = Localizer.GetString(13487);
                             break;
-                        case 2:
+                        case CertificateValidator.StatusNotYetValid:
                             tmpVerifyResult = Options.ChainFailed;
                             reason = Localizer.GetString(13550);
                             break;
-                        case 9:
+                        case CertificateValidator.IntermediateRevoked:
                             tmpVerifyResult = Options.ChainFailed;
                             reason = Localizer.GetString(13686);
                             break;
-                        case 4:
+                        case CertificateValidator.RootNotTrusted:
                             tmpVerifyResult = Options.ChainFailed;
                             reason = Localizer.GetString(14092);
                             break;
-                        case 3:
+                        case CertificateValidator.ChainBuildFailed:
                             tmpVerifyResult = Options.ChainFailed;
                             reason = Localizer.GetString(13745);
                             break;
-                        case 6:
+                        case CertificateValidator.CrlDownloadFailed:
                             tmpVerifyResult = Options.Errored;
                             reason = Localizer.GetString(39521);
                             break;
-                        case 10:
+                        case CertificateValidator.CrlNotValid:
                             tmpVerifyResult = Options.Errored;
                             reason = Localizer.GetString(39592);
                             break;
-                        case 5:
+                        case CertificateValidator.NoCrlUrl:
                             tmpVerifyResult = Options.Errored;
                             reason = Localizer.GetString(39661);
                             break;
-                        case 11:
+                        case CertificateValidator.OcspStatusUnknown:
                             tmpVerifyResult = Options.Errored;
                             reason = Localizer.GetString(14021);
                             break;
-                        case 7:
+                        case CertificateValidator.RevocationNotChecked:
                             tmpVerifyResult = Options.Indeterminate;
                             reason = Localizer.GetString(39788);
                             break;
@@ -343,59 +343,59 @@ namespace PdfSigning
                             }
 
                             // Get timestamp certificate for verifying
-                            ocspVerifier = new CertificateValidator(
+                            validator = new CertificateValidator(
                                 new X509Certificate2(details.Signature),
                                 signDate, true, false, null);
-                            ocspVerifier.ExtraCrlPaths = _extraPaths;
-                            ocspVerifier.Proxy = _proxy;
-                            ocspVerifier.CheckRevocation = _checkRevocation;
-                            ocspVerifier.UseOcsp = false;
+                            validator.ExtraCrlPaths = _extraPaths;
+                            validator.Proxy = _proxy;
+                            validator.CheckRevocation = _checkRevocation;
+                            validator.UseOcsp = false;
 
                             try
                             {
-                                switch (ocspVerifier.Validate())
+                                switch (validator.Validate())
                                 {
-                                    case 8:
+                                    case CertificateValidator.CertificateRevoked:
                                         tmpVerifyResult = Options.TimestampFailed;
                                         reason = Localizer.GetString(13434);
                                         break;
-                                    case 1:
+                                    case CertificateValidator.StatusExpired:
                                         tmpVerifyResult = Options.TimestampFailed;
                                         reason = Localizer.GetString(13487);
                                         break;
-                                    case 2:
+                                    case CertificateValidator.StatusNotYetValid:
                                         tmpVerifyResult = Options.TimestampFailed;
                                         reason = Localizer.GetString(13550);
                                         break;
-                                    case 9:
+                                    case CertificateValidator.IntermediateRevoked:
                                         tmpVerifyResult = Options.TimestampFailed;
                                         reason = Localizer.GetString(13686);
                                         break;
-                                    case 4:
+                                    case CertificateValidator.RootNotTrusted:
                                         tmpVerifyResult = Options.TimestampFailed;
                                         reason = Localizer.GetString(14092);
                                         break;
-                                    case 3:
+                                    case CertificateValidator.ChainBuildFailed:
                                         tmpVerifyResult = Options.TimestampFailed;
                                         reason = Localizer.GetString(13745);
                                         break;
-                                    case 6:
+                                    case CertificateValidator.CrlDownloadFailed:
                                         tmpVerifyResult = Options.TimestampErrored;
                                         reason = Localizer.GetString(13609);
                                         break;
-                                    case 10:
+                                    case CertificateValidator.CrlNotValid:
                                         tmpVerifyResult = Options.TimestampErrored;
                                         reason = Localizer.GetString(13812);
                                         break;
-                                    case 5:
+                                    case CertificateValidator.NoCrlUrl:
                                         tmpVerifyResult = Options.TimestampErrored;
                                         reason = Localizer.GetString(13887);
                                         break;
-                                    case 11:
+                                    case CertificateValidator.OcspStatusUnknown:
                                         tmpVerifyResult = Options.TimestampErrored;
                                         reason = Localizer.GetString(14021);
                                         break;
-                                    case 7:
+                                    case CertificateValidator.RevocationNotChecked:
                                         tmpVerifyResult = Options.TimestampIndeterminate;
                                         reason = Localizer.GetString(39906);
                                         break;

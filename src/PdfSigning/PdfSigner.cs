@@ -122,7 +122,7 @@ namespace PdfSigning
             }
 
             AppSettings settings = new AppSettings();
-            CertificateValidator ws = new CertificateValidator(certSelected, DateTime.Now, settings.CheckRevocation, settings.UseOcsp, settings.ExtraCrlPaths);
+            CertificateValidator validator = new CertificateValidator(certSelected, DateTime.Now, settings.CheckRevocation, settings.UseOcsp, settings.ExtraCrlPaths);
             // Both proxy flags are read here and again before timestamping; the system proxy
             // branch changes the process-wide default for every later WebRequest, not just this
             // call.
@@ -137,15 +137,15 @@ namespace PdfSigning
                 }
                 else
                 {
-                    ws.Proxy = settings.Proxy;
+                    validator.Proxy = settings.Proxy;
                 }
             }
-            int sendingwsresult = ws.Validate();
-            switch (sendingwsresult)
+            int validationResult = validator.Validate();
+            switch (validationResult)
             {
-                // Result 7 from the validator is treated like 0 and signing proceeds.
-                case 0:
-                case 7:
+                // RevocationNotChecked is treated like StatusValid and signing proceeds.
+                case CertificateValidator.StatusValid:
+                case CertificateValidator.RevocationNotChecked:
                     {
                         try
                         {
@@ -213,34 +213,34 @@ namespace PdfSigning
                             certSelected = null;
                         }
                     }
-                case 8:
+                case CertificateValidator.CertificateRevoked:
                     _hashResult_CADES = StringTable.GetString(13434);
                     break;
-                case 9:
+                case CertificateValidator.IntermediateRevoked:
                     _hashResult_CADES = StringTable.GetString(18169);
                     break;
-                case 1:
+                case CertificateValidator.StatusExpired:
                     _hashResult_CADES = StringTable.GetString(18230);
                     break;
-                case 2:
+                case CertificateValidator.StatusNotYetValid:
                     _hashResult_CADES = StringTable.GetString(18281);
                     break;
-                case 6:
+                case CertificateValidator.CrlDownloadFailed:
                     _hashResult_CADES = StringTable.GetString(18342);
                     break;
-                case 3:
+                case CertificateValidator.ChainBuildFailed:
                     _hashResult_CADES = StringTable.GetString(13745);
                     break;
-                case 10:
+                case CertificateValidator.CrlNotValid:
                     _hashResult_CADES = StringTable.GetString(18405);
                     break;
-                case 5:
+                case CertificateValidator.NoCrlUrl:
                     _hashResult_CADES = StringTable.GetString(18581);
                     break;
                 default:
                     break;
             }
-            return sendingwsresult;
+            return validationResult;
 
         }
 

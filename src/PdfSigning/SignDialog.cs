@@ -204,31 +204,31 @@ namespace PdfSigning {
 						validator.Proxy = settings.Proxy;
 					}
 				}
-				// Result 7 passes with a message that is shown after the status text. Each other
-				// listed code becomes an exception whose message is shown. Any unlisted code
-				// counts as a plain pass.
+				// RevocationNotChecked passes with a message that is shown after the status text.
+				// Each other listed code becomes an exception whose message is shown. Any unlisted
+				// code counts as a plain pass.
 				switch (validator.Validate()) {
-					case 8:
+					case CertificateValidator.CertificateRevoked:
 						throw new Exception(StringTable.Get(13434));
-					case 1:
+					case CertificateValidator.StatusExpired:
 						throw new Exception(StringTable.Get(13487));
-					case 2:
+					case CertificateValidator.StatusNotYetValid:
 						throw new Exception(StringTable.Get(13550));
-					case 6:
+					case CertificateValidator.CrlDownloadFailed:
 						throw new Exception(StringTable.Get(13609));
-					case 9:
+					case CertificateValidator.IntermediateRevoked:
 						throw new Exception(StringTable.Get(13686));
-					case 3:
+					case CertificateValidator.ChainBuildFailed:
 						throw new Exception(StringTable.Get(13745));
-					case 10:
+					case CertificateValidator.CrlNotValid:
 						throw new Exception(StringTable.Get(13812));
-					case 5:
+					case CertificateValidator.NoCrlUrl:
 						throw new Exception(StringTable.Get(13887));
-					case 11:
+					case CertificateValidator.OcspStatusUnknown:
 						throw new Exception(StringTable.Get(14021));
-					case 4:
+					case CertificateValidator.RootNotTrusted:
 						throw new Exception(StringTable.Get(14092));
-					case 7:
+					case CertificateValidator.RevocationNotChecked:
 						worker.ReportProgress(100, StringTable.Get(14145));
 						return;
 					default:

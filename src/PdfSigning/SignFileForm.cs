@@ -119,34 +119,34 @@ namespace PdfSigning
                     else
                         signedData.Proxy = appSettings.Proxy;
                 }
-                // Every code listed here except 7 is a failure and is raised as an exception,
-                // which the catch below reports. Code 7 and any code not listed are treated as a
-                // successful check.
+                // Every code listed here except RevocationNotChecked is a failure and is raised as an
+                // exception, which the catch below reports. RevocationNotChecked and any code not
+                // listed are treated as a successful check.
                 switch (signedData.Validate())
                 {
-                    case 8:
+                    case CertificateValidator.CertificateRevoked:
                         throw new Exception("Unknown error for sign process");
-                    case 1:
+                    case CertificateValidator.StatusExpired:
                         throw new Exception("OCSP is unable to connect the server, please check internet connection or certificate authority.");
-                    case 2:
+                    case CertificateValidator.StatusNotYetValid:
                         throw new Exception("Invalid Response format from OCSP. please check certificate authority and internet connection.");
-                    case 6:
+                    case CertificateValidator.CrlDownloadFailed:
                         throw new Exception("certificate authority service not reachable, please check internet connection.");
-                    case 9:
+                    case CertificateValidator.IntermediateRevoked:
                         throw new Exception("Your subscriber certificate has expired, the certificate authority cannot confirm validity of your certificate.");
-                    case 3:
+                    case CertificateValidator.ChainBuildFailed:
                         throw new Exception("Unknown from CA-OCSP, Unable to verify the status of your certificate.");
-                    case 10:
+                    case CertificateValidator.CrlNotValid:
                         throw new Exception("Your subscriber certificate matches a Certificate Revocation Entry, the certificate authority has identified it as no longer valid.");
-                    case 5:
+                    case CertificateValidator.NoCrlUrl:
                         throw new Exception("Invalid message. This operation cannot continue. Please check your certificate for validity.");
-                    case 11:
+                    case CertificateValidator.OcspStatusUnknown:
                         throw new Exception("Certificate Issuer and Responder's mismatched. This operation cannot continue.");
-                    case 4:
+                    case CertificateValidator.RootNotTrusted:
                         throw new Exception("End of file reached, Please check the data and certificate that you are trying to sign.");
-                    case 7:
-                        // Code 7 counts as success: ProgressChanged treats any string state as
-                        // ready, and this message replaces the default ready text.
+                    case CertificateValidator.RevocationNotChecked:
+                        // This counts as success: ProgressChanged treats any string state as ready,
+                        // and this message replaces the default ready text.
                         validationWorker.ReportProgress(100, "Chọn tập tin phải ký số và chọn thêm tập tin phải ký bên nếu có");
                         break;
                     default:

@@ -380,53 +380,53 @@ namespace PdfSigning
 
                         switch (checkup.Validate())
                         {
-                            case CertificateValidator.CertificateState.Revoked:
+                            case CertificateValidator.CertificateRevoked:
                                 child = new TreeNode(Resources.CN18, 10, 10);
                                 node.Nodes.Add(child);
                                 hasError = bError = true;
                                 break;
-                            case CertificateValidator.CertificateState.Expired:
+                            case CertificateValidator.StatusExpired:
                                 child = new TreeNode(Resources.CN19, 10, 10);
                                 node.Nodes.Add(child);
                                 hasError = bError = true;
                                 break;
-                            case CertificateValidator.CertificateState.Invalid:
+                            case CertificateValidator.IntermediateRevoked:
                                 child = new TreeNode(Resources.CN20, 10, 10);
                                 node.Nodes.Add(child);
                                 hasError = bError = true;
                                 break;
-                            case CertificateValidator.CertificateState.RevocationUnknown:
-                                // RevocationUnknown and OcspFailed throw, so the catch below
+                            case CertificateValidator.CrlDownloadFailed:
+                                // CrlDownloadFailed and CrlNotValid throw, so the catch below
                                 // records them as warnings rather than errors.
                                 throw new Exception(StringTable.GetString(13609));
-                            case CertificateValidator.CertificateState.NotValidByDate:
+                            case CertificateValidator.StatusNotYetValid:
                                 child = new TreeNode(Resources.CN21, 10, 10);
                                 node.Nodes.Add(child);
                                 hasError = bError = true;
                                 break;
-                            case CertificateValidator.CertificateState.NotValidByUsage:
+                            case CertificateValidator.RootNotTrusted:
                                 child = new TreeNode(Resources.CN22, 10, 10);
                                 node.Nodes.Add(child);
                                 hasError = bError = true;
                                 break;
-                            case CertificateValidator.CertificateState.OcspFailed:
+                            case CertificateValidator.CrlNotValid:
                                 throw new Exception(StringTable.GetString(13812));
-                            case CertificateValidator.CertificateState.Untrusted:
+                            case CertificateValidator.NoCrlUrl:
                                 child = new TreeNode(StringTable.GetString(13887), 10, 10);
                                 node.Nodes.Add(child);
                                 hasError = bError = true;
                                 break;
-                            case CertificateValidator.CertificateState.Suspended:
+                            case CertificateValidator.OcspStatusUnknown:
                                 child = new TreeNode(StringTable.GetString(14021), 10, 10);
                                 node.Nodes.Add(child);
                                 hasError = bError = true;
                                 break;
-                            case CertificateValidator.CertificateState.ConnectionFailed:
+                            case CertificateValidator.ChainBuildFailed:
                                 child = new TreeNode(Resources.CN23, 10, 10);
                                 node.Nodes.Add(child);
                                 hasError = bError = true;
                                 break;
-                            case CertificateValidator.CertificateState.Valid:
+                            case CertificateValidator.StatusValid:
                                 child = new TreeNode(Resources.CN24, 10, 10);
                                 node.Nodes.Add(child);
                                 break;

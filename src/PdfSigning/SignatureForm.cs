@@ -629,54 +629,53 @@ namespace PdfSigning
                         validator.Proxy = this.settings.Proxy;
                     }
                 }
-                // Each listed validator code maps to its own message and fails the check. Code 7
-                // passes with an extra note as tooltip text. Any code not listed, including 0,
-                // counts as a plain pass.
-                int validationResult = -1;
-                validationResult = validator.Validate();
+                // Each listed validator code maps to its own message and fails the check.
+                // RevocationNotChecked passes with an extra note as tooltip text. Any code not
+                // listed, including StatusValid, counts as a plain pass.
+                int validationResult = validator.Validate();
                 switch (validationResult)
                 {
-                    case 8:
+                    case CertificateValidator.CertificateRevoked:
                         {
                             throw new Exception(StringTable.Get(13434));
                         }
-                    case 1:
+                    case CertificateValidator.StatusExpired:
                         {
                             throw new Exception(StringTable.Get(13487));
                         }
-                    case 2:
+                    case CertificateValidator.StatusNotYetValid:
                         {
                             throw new Exception(StringTable.Get(13550));
                         }
-                    case 6:
+                    case CertificateValidator.CrlDownloadFailed:
                         {
                             throw new Exception(StringTable.Get(13609));
                         }
-                    case 9:
+                    case CertificateValidator.IntermediateRevoked:
                         {
                             throw new Exception(StringTable.Get(13686));
                         }
-                    case 3:
+                    case CertificateValidator.ChainBuildFailed:
                         {
                             throw new Exception(StringTable.Get(13745));
                         }
-                    case 10:
+                    case CertificateValidator.CrlNotValid:
                         {
                             throw new Exception(StringTable.Get(13812));
                         }
-                    case 5:
+                    case CertificateValidator.NoCrlUrl:
                         {
                             throw new Exception(StringTable.Get(13887));
                         }
-                    case 11:
+                    case CertificateValidator.OcspStatusUnknown:
                         {
                             throw new Exception(StringTable.Get(14021));
                         }
-                    case 4:
+                    case CertificateValidator.RootNotTrusted:
                         {
                             throw new Exception(StringTable.Get(14092));
                         }
-                    case 7:
+                    case CertificateValidator.RevocationNotChecked:
                         {
                             // The note becomes the tooltip, and the certificate still counts as
                             // valid.

@@ -270,46 +270,46 @@ internal class VerifierForm : Form{
 
         int result = validator.Validate();
 
-        if(result != 0) {
+        if(result != CertificateValidator.StatusValid) {
             string message = "";
             switch (result){
-                case 8:
+                case CertificateValidator.CertificateRevoked:
                     hasError = true;
                     message = StringTable.Get(19012);
                     break;
-                case 9:
+                case CertificateValidator.IntermediateRevoked:
                     hasError = true;
                     message = StringTable.Get(19101);
                     break;
-                case 1:
+                case CertificateValidator.StatusExpired:
                     hasError = true;
                     message = StringTable.Get(19204);
                     break;
-                case 2:
+                case CertificateValidator.StatusNotYetValid:
                     hasError = true;
                     message = StringTable.Get(19291);
                     break;
-                case 6:
+                case CertificateValidator.CrlDownloadFailed:
                     hasWarning = true;
                     message = StringTable.Get(19386); 
                     break;
-                case 3:
+                case CertificateValidator.ChainBuildFailed:
                     hasError = true;
                     message = StringTable.Get(19493);
                     break;
-                case 10:
+                case CertificateValidator.CrlNotValid:
                     hasWarning = true;
                     message = StringTable.Get(19623);
                     break;
-                case 5:
+                case CertificateValidator.NoCrlUrl:
                     hasError = true;
                     message = StringTable.Get(19805);
                     break;
-                case 7:
+                case CertificateValidator.RevocationNotChecked:
                     hasWarning = true;
                     message = StringTable.Get(19965);
                     break;
-                case 4:
+                case CertificateValidator.RootNotTrusted:
                     hasError = true;
                     message = Localizer.GetString(14092);
                     break;
@@ -347,47 +347,47 @@ internal class VerifierForm : Form{
                 }
 
                 int tsaResult = tsaValidator.Validate();
-                if(tsaResult != 0){
+                if(tsaResult != CertificateValidator.StatusValid){
                     hasWarning = true;
                     string message = "";
                     switch (tsaResult){
-                        case 8:
+                        case CertificateValidator.CertificateRevoked:
                             hasError = true;
                             message = StringTable.Get(20297);
                             break;
-                        case 9:
+                        case CertificateValidator.IntermediateRevoked:
                             hasError = true;
                             message = StringTable.Get(20388);
                             break;
-                        case 1:
+                        case CertificateValidator.StatusExpired:
                             hasError = true;
                             message = StringTable.Get(20493);
                             break;
-                        case 2:
+                        case CertificateValidator.StatusNotYetValid:
                             hasError = true;
                             message = StringTable.Get(20582);
                             break;
-                        case 6:
+                        case CertificateValidator.CrlDownloadFailed:
                             hasWarning = true;
                             message = StringTable.Get(20679);
                             break;
-                        case 3:
+                        case CertificateValidator.ChainBuildFailed:
                             hasError = true;
                             message = StringTable.Get(20788);
                             break;
-                        case 10:
+                        case CertificateValidator.CrlNotValid:
                             hasWarning = true;
                             message = StringTable.Get(20920);
                             break;
-                        case 5:
+                        case CertificateValidator.NoCrlUrl:
                             hasError = true;
                             message = StringTable.Get(21104);
                             break;
-                        case 7:
+                        case CertificateValidator.RevocationNotChecked:
                             hasWarning = true;
                             message = StringTable.Get(21266);
                             break;
-                        case 4:
+                        case CertificateValidator.RootNotTrusted:
                             hasError = true;
                             message = Localizer.GetString(14092);
                             break;

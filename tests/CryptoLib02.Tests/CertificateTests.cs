@@ -43,7 +43,7 @@ namespace CryptoLib02.Tests
         {
             Assert.Equal(CertificateValidator.StatusValid, Validate("valid", true, false));
             Assert.Equal(CertificateValidator.StatusValid, Validate("valid", true, true));
-            Assert.Equal(CertificateValidator.TrustCheckDisabled, Validate("valid", false, false));
+            Assert.Equal(CertificateValidator.RevocationNotChecked, Validate("valid", false, false));
             Assert.Equal(CertificateValidator.StatusExpired, Validate("expired", true, false));
             Assert.Equal(CertificateValidator.RootNotTrusted, Validate("foreign", false, false));
             Assert.Equal(CertificateValidator.CertificateRevoked, Validate("revoked", true, false));
