@@ -107,4 +107,13 @@ namespace VELTARA.Service {
             }
         }
     }
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("wsdl", "4.6.81.0")]
+    internal delegate void UploadCompletedEventHandler(object sender, UploadCompletedEventArgs e);
+
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("wsdl", "4.6.81.0")]
+    internal delegate void DownloadForVerificationCompletedEventHandler(object sender, DownloadForVerificationCompletedEventArgs e);
+
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("wsdl", "4.6.81.0")]
+    internal delegate void DownloadCompletedEventHandler(object sender, DownloadCompletedEventArgs e);
 }
