@@ -29,17 +29,17 @@ namespace CryptoLib02
         private static void Register(Type registerType)
         {
             // Registration runs only for a real type; a null type leaves the registry untouched.
-            if (!(registerType == null))
+            if (registerType != null)
             {
-                RegistryKey registryKeys = Registry.ClassesRoot.OpenSubKey("CLSID");
+                RegistryKey clsidKey = Registry.ClassesRoot.OpenSubKey("CLSID");
                 try
                 {
                     // The CLSID subkey is looked up by the GUID in braced "B" form, matching how
                     // COM stores class keys.
-                    RegistryKey registryKeys1 = registryKeys.OpenSubKey(registerType.GUID.ToString("B"), true);
+                    RegistryKey classKey = clsidKey.OpenSubKey(registerType.GUID.ToString("B"), true);
                     try
                     {
-                        RegistryKey subKey = registryKeys1.OpenSubKey("Implemented Categories", true);
+                        RegistryKey subKey = classKey.OpenSubKey("Implemented Categories", true);
                         try
                         {
                             // Writes a value under the class's "Implemented Categories" key; if
@@ -57,31 +57,31 @@ namespace CryptoLib02
                     }
                     finally
                     {
-                        if (registryKeys1 != null)
+                        if (classKey != null)
                         {
-                            registryKeys1.Dispose();
+                            classKey.Dispose();
                         }
                     }
                 }
                 finally
                 {
-                    if (registryKeys != null)
+                    if (clsidKey != null)
                     {
-                        registryKeys.Dispose();
+                        clsidKey.Dispose();
                     }
                 }
             }
         }
 
-        public void ShowSetting(long handle = (long)0)
+        public void ShowSetting(long handle = 0L)
         {
-            SignatureForm2 fSetting = new SignatureForm2();
-            fSetting.Show();
+            SignatureForm2 settingsForm = new SignatureForm2();
+            settingsForm.Show();
         }
 
         private string GetOutPath(string inPath)
         {
-            int num = 1;
+            int number = 1;
             string directoryName = Path.GetDirectoryName(inPath);
             string extension = Path.GetExtension(inPath);
             string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(inPath);
@@ -94,15 +94,15 @@ namespace CryptoLib02
             }
             // Numbering starts at 1, so the first candidate is already suffixed:
             // "C:\docs\report.pdf" gives "C:\docs\report (1).pdf" if ".pdf.p7m" is allowed.
-            string str = string.Format("{0}\\{1} ({2}){3}", new object[] { directoryName, fileNameWithoutExtension, num.ToString(), extension });
+            string outPath = string.Format("{0}\\{1} ({2}){3}", new object[] { directoryName, fileNameWithoutExtension, number.ToString(), extension });
             // Probes upward until a free name is found; the file is not created here, so another
             // writer can still take the name before it is used.
-            while (File.Exists(str))
+            while (File.Exists(outPath))
             {
-                num++;
-                str = string.Format("{0}\\{1} ({2}){3}", new object[] { directoryName, fileNameWithoutExtension, num.ToString(), extension });
+                number++;
+                outPath = string.Format("{0}\\{1} ({2}){3}", new object[] { directoryName, fileNameWithoutExtension, number.ToString(), extension });
             }
-            return str;
+            return outPath;
         }
 
         /// <summary>
@@ -113,38 +113,36 @@ namespace CryptoLib02
         {
             _uploadResultJson = "";
             _errorDescription = "";
-
-            _errorDescription = "";
             // A sigType of 0 selects the detached signing dialog; any other value selects the PDF
             // dialog, whose result is placement data rather than an upload response.
             if (sigType == 0)
             {
                 // Any nonzero remoteSign is treated as true.
-                using (SignatureForm _fNewSignDetached = new SignatureForm(sessionID, fileName, extParam, (remoteSign == 0 ? false : true)))
+                using (SignatureForm signatureForm = new SignatureForm(sessionID, fileName, extParam, remoteSign != 0))
                 {
                     // This branch has no catch, so an exception from the dialog reaches the COM
                     // caller instead of becoming code 18.
-                    if (_fNewSignDetached.ShowDialog() != DialogResult.OK)
+                    if (signatureForm.ShowDialog() != DialogResult.OK)
                     {
                         this._errorDescription = "User cancel";
                         return 14;
                     }
-                    _uploadResultJson = _fNewSignDetached.UploadResponse;
+                    _uploadResultJson = signatureForm.UploadResponse;
                     _errorDescription = "";
                     return 0;
                 }
             }
 
-            PdfDownloadForm _fNewSign = new PdfDownloadForm(sessionID, fileName, extParam, (remoteSign == 0 ? false : true));
+            PdfDownloadForm downloadForm = new PdfDownloadForm(sessionID, fileName, extParam, remoteSign != 0);
             try
             {
-                if (_fNewSign.ShowDialog() != DialogResult.OK)
+                if (downloadForm.ShowDialog() != DialogResult.OK)
                 {
                     _errorDescription = "User cancel";
                     return 14;
                 }
 
-                _uploadResultJson = _fNewSign.PlacementData;
+                _uploadResultJson = downloadForm.PlacementData;
                 _errorDescription = "";
                 return 0;
             }
@@ -155,7 +153,7 @@ namespace CryptoLib02
             }
             finally
             {
-                _fNewSign.Dispose();
+                downloadForm.Dispose();
             }
         }
 
@@ -168,7 +166,7 @@ namespace CryptoLib02
             _errorDescription = "";
             _outFileName = "";
             _inFileName = fileName;
-            new PdfViewerForm(sessionID, fileName, prms, (remote == 0 ? false : true)).Show();
+            new PdfViewerForm(sessionID, fileName, prms, remote != 0).Show();
         }
 
         /// <summary>
@@ -178,11 +176,11 @@ namespace CryptoLib02
         public int SignMsg([MarshalAs(UnmanagedType.BStr)] string base64Content)
         {
             _errorDescription = "";
-            PdfSigner _fSignTextMessage = new PdfSigner();
-            int num = _fSignTextMessage.Sign(base64Content);
-            _errorDescription = _fSignTextMessage.ErrorMessage;
-            _signature = _fSignTextMessage.Signature;
-            return num;
+            PdfSigner signer = new PdfSigner();
+            int result = signer.Sign(base64Content);
+            _errorDescription = signer.ErrorMessage;
+            _signature = signer.Signature;
+            return result;
         }
 
         /// <summary>
@@ -208,13 +206,11 @@ namespace CryptoLib02
         {
             _uploadResultJson = "";
             _errorDescription = "";
-
-            _errorDescription = "";
-            using (SignFileForm _fNewSignOffice = new SignFileForm(sessionID, fileName, extParam, (remoteSign == 0 ? false : true)))
+            using (SignFileForm signFileForm = new SignFileForm(sessionID, fileName, extParam, remoteSign != 0))
             {
-                if (_fNewSignOffice.ShowDialog() == DialogResult.OK)
+                if (signFileForm.ShowDialog() == DialogResult.OK)
                 {
-                    _uploadResultJson = _fNewSignOffice.UploadResponse;
+                    _uploadResultJson = signFileForm.UploadResponse;
                     _errorDescription = "";
                     return 0;
                 }
@@ -228,7 +224,7 @@ namespace CryptoLib02
             _errorDescription = "";
             _outFileName = "";
             _inFileName = fileName;
-            new SignatureCheckForm(sessionID, fileName, prms, (remote == 0 ? false : true)).Show();
+            new SignatureCheckForm(sessionID, fileName, prms, remote != 0).Show();
         }
 
         [return: MarshalAs(UnmanagedType.BStr)]
@@ -269,21 +265,21 @@ namespace CryptoLib02
         {
             private IntPtr _handle;
 
-            private static CryptoApi.ForegroundWindow obj;
+            private static ForegroundWindow currentWindow;
 
             /// <summary>
             /// Lazily created single instance with no handle, so it always reports the current
             /// foreground window.
             /// </summary>
-            public static CryptoApi.ForegroundWindow CurrentWindow
+            public static ForegroundWindow CurrentWindow
             {
                 get
                 {
-                    if (CryptoApi.ForegroundWindow.obj == null)
+                    if (currentWindow == null)
                     {
-                        CryptoApi.ForegroundWindow.obj = new CryptoApi.ForegroundWindow();
+                        currentWindow = new ForegroundWindow();
                     }
-                    return CryptoApi.ForegroundWindow.obj;
+                    return currentWindow;
                 }
             }
 
@@ -295,7 +291,7 @@ namespace CryptoLib02
                     {
                         return this._handle;
                     }
-                    return CryptoApi.ForegroundWindow.GetForegroundWindow();
+                    return GetForegroundWindow();
                 }
             }
 

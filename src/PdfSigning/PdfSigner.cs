@@ -23,16 +23,16 @@ namespace PdfSigning
     /// </summary>
     class PdfSigner
     {
-        private string _hashResult_CADES = "";
-        private string _CADESResult = "";
+        private string _errorMessage = "";
+        private string _signature = "";
         public PdfSigner() { }
         public string ErrorMessage
         {
-            get { return _hashResult_CADES; }
+            get { return _errorMessage; }
         }
         public string Signature
         {
-            get { return _CADESResult; }
+            get { return _signature; }
         }
         /// <summary>
         /// Returns 0 on success with Signature set; otherwise a nonzero code with ErrorMessage set.
@@ -41,8 +41,8 @@ namespace PdfSigning
         /// </summary>
         public int Sign(string hashcontenttobesigned)
         {
-            _hashResult_CADES = "";
-            _CADESResult = "";
+            _errorMessage = "";
+            _signature = "";
             byte[] arraycontent = null;
             try
             {
@@ -50,7 +50,7 @@ namespace PdfSigning
             }
             catch (Exception ex)
             {
-                _hashResult_CADES = "Du lieu ky sai dinh dang";
+                _errorMessage = "Du lieu ky sai dinh dang";
                 return 15;
             }
             byte[] inputbytes = null;
@@ -62,16 +62,16 @@ namespace PdfSigning
             }
             catch (Exception ex)
             {
-                _hashResult_CADES = "Hash noi dung tai lieu ky bang SHA256 that bai";
+                _errorMessage = "Hash noi dung tai lieu ky bang SHA256 that bai";
                 return 16;
             }
 
             X509Certificate2 certSelected = null;
-            X509Store userCaStore = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-            userCaStore.Open(OpenFlags.ReadOnly);
+            X509Store myStore = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+            myStore.Open(OpenFlags.ReadOnly);
 
 
-            X509Certificate2Enumerator enumerator = userCaStore.Certificates.GetEnumerator();
+            X509Certificate2Enumerator enumerator = myStore.Certificates.GetEnumerator();
             while (enumerator.MoveNext())
             {
                 X509Certificate2 x509 = enumerator.Current;
@@ -112,12 +112,12 @@ namespace PdfSigning
                     }
                 }
             }
-            userCaStore.Close();
+            myStore.Close();
 
 
             if (certSelected == null)
             {
-                _hashResult_CADES = "Khong tim thay chu ky so nao";
+                _errorMessage = "Khong tim thay chu ky so nao";
                 return 12;
             }
 
@@ -154,7 +154,7 @@ namespace PdfSigning
                             // certificates are embedded in the signature.
                             Org.BouncyCastle.X509.X509Certificate[] chain = new Org.BouncyCastle.X509.X509Certificate[]{pars.ReadCertificate(certSelected.RawData)};
 
-                            PdfPKCS7 sginver = new PdfPKCS7(null, chain, "SHA-256", false);
+                            PdfPKCS7 pkcs7 = new PdfPKCS7(null, chain, "SHA-256", false);
                             // The same signTime must go into the authenticated attributes and
                             // GetEncodedPKCS7; if they differ, the signed attributes no longer
                             // match the signature value.
@@ -162,10 +162,10 @@ namespace PdfSigning
 
                             // The signed attribute bytes are signed, not the hash directly; that
                             // is why SetExternalDigest receives the signature over these bytes.
-                            byte[] authenattr = sginver.getAuthenticatedAttributeBytes(inputbytes, signTime, null, null, CryptoStandard.CMS);
+                            byte[] authenattr = pkcs7.getAuthenticatedAttributeBytes(inputbytes, signTime, null, null, CryptoStandard.CMS);
                             iTextSharp.text.pdf.security.X509Certificate2Signature signature = new iTextSharp.text.pdf.security.X509Certificate2Signature(certSelected, "SHA-256");
                             byte[] signvalue = signature.Sign(authenattr);
-                            sginver.SetExternalDigest(signvalue, null, signature.GetEncryptionAlgorithm());
+                            pkcs7.SetExternalDigest(signvalue, null, signature.GetEncryptionAlgorithm());
 
 
 
@@ -199,13 +199,13 @@ namespace PdfSigning
 
                             // The timestamp request is made during encoding, so network or TSA
                             // failures surface here and return 13 with the exception message.
-                            byte[] encodedSig = sginver.GetEncodedPKCS7(inputbytes, signTime, tsclient, null, null, CryptoStandard.CMS);
-                            _CADESResult = Convert.ToBase64String(encodedSig);
+                            byte[] encodedSig = pkcs7.GetEncodedPKCS7(inputbytes, signTime, tsclient, null, null, CryptoStandard.CMS);
+                            _signature = Convert.ToBase64String(encodedSig);
                             return 0;
                         }
                         catch (Exception ex)
                         {
-                            _hashResult_CADES = ex.Message;
+                            _errorMessage = ex.Message;
                             return 13;
                         }
                         finally
@@ -214,28 +214,28 @@ namespace PdfSigning
                         }
                     }
                 case CertificateValidator.CertificateRevoked:
-                    _hashResult_CADES = StringTable.GetString(13434);
+                    _errorMessage = StringTable.GetString(13434);
                     break;
                 case CertificateValidator.IntermediateRevoked:
-                    _hashResult_CADES = StringTable.GetString(18169);
+                    _errorMessage = StringTable.GetString(18169);
                     break;
                 case CertificateValidator.StatusExpired:
-                    _hashResult_CADES = StringTable.GetString(18230);
+                    _errorMessage = StringTable.GetString(18230);
                     break;
                 case CertificateValidator.StatusNotYetValid:
-                    _hashResult_CADES = StringTable.GetString(18281);
+                    _errorMessage = StringTable.GetString(18281);
                     break;
                 case CertificateValidator.CrlDownloadFailed:
-                    _hashResult_CADES = StringTable.GetString(18342);
+                    _errorMessage = StringTable.GetString(18342);
                     break;
                 case CertificateValidator.ChainBuildFailed:
-                    _hashResult_CADES = StringTable.GetString(13745);
+                    _errorMessage = StringTable.GetString(13745);
                     break;
                 case CertificateValidator.CrlNotValid:
-                    _hashResult_CADES = StringTable.GetString(18405);
+                    _errorMessage = StringTable.GetString(18405);
                     break;
                 case CertificateValidator.NoCrlUrl:
-                    _hashResult_CADES = StringTable.GetString(18581);
+                    _errorMessage = StringTable.GetString(18581);
                     break;
                 default:
                     break;

@@ -123,31 +123,31 @@ namespace PdfSigning
 
         // Chuỗi mô tả thông tin chứng thư số, lý do ky, ngay ky ... 
         // chỉ được dùng cho loại ký Description và Image+Description      
-        private bool m_bAddSigningReason = true;
+        private bool m_bShowSignerName = true;
         public bool ShowSignerName
         {
-            get { return m_bAddSigningReason; }
-            set { m_bAddSigningReason = value; }
+            get { return m_bShowSignerName; }
+            set { m_bShowSignerName = value; }
         }
-        private bool m_bAddSignerLocation = true;
+        private bool m_bShowSubjectDetails = true;
         public bool ShowSubjectDetails
         {
-            get { return m_bAddSignerLocation; }
-            set { m_bAddSignerLocation = value; }
+            get { return m_bShowSubjectDetails; }
+            set { m_bShowSubjectDetails = value; }
         }
 
-        private bool m_bAddSignerName = true;
+        private bool m_bShowIdentifier = true;
         public bool ShowIdentifier
         {
-            get { return m_bAddSignerName; }
-            set { m_bAddSignerName = value; }
+            get { return m_bShowIdentifier; }
+            set { m_bShowIdentifier = value; }
         }
 
-        private bool m_bAddSigningDate = true;
+        private bool m_bShowSigningDate = true;
         public bool ShowSigningDate
         {
-            get { return m_bAddSigningDate; }
-            set { m_bAddSigningDate = value; }
+            get { return m_bShowSigningDate; }
+            set { m_bShowSigningDate = value; }
         }
         #endregion
 
@@ -185,10 +185,10 @@ namespace PdfSigning
             // When OrganizationalUnit is empty only Organization is shown. If both are empty, the
             // line has a label but no value.
             string organization = string.IsNullOrEmpty(certInfo.OrganizationalUnit) ? certInfo.Organization : certInfo.OrganizationalUnit + " - " + certInfo.Organization;
-            if (m_bAddSigningReason) // Thêm Đã ký nếu ký số dạng hình và có hiển thị thông tin mô tả
+            if (m_bShowSignerName) // Thêm Đã ký nếu ký số dạng hình và có hiển thị thông tin mô tả
             {
                 desc.Append("Đã ký bởi " + subName);
-                if (m_bAddSignerLocation) // Thêm dòng email nếu được cấu hình
+                if (m_bShowSubjectDetails) // Thêm dòng email nếu được cấu hình
                 {
                     if (!string.IsNullOrEmpty(email))
                     {
@@ -197,13 +197,13 @@ namespace PdfSigning
                         desc.Append(email);
                     }
                 }
-                if (m_bAddSignerName) // Thêm dòng mô tả đơn vị nếu cấu hình hiển thị 
+                if (m_bShowIdentifier) // Thêm dòng mô tả đơn vị nếu cấu hình hiển thị 
                 {
                     desc.Append(Environment.NewLine);
                     desc.Append("Nhà cung cấp: ");
                     desc.Append(organization);
                 }
-                if (m_bAddSigningDate)  // Thêm dòng ngày ký nếu cấu hình hiển thị           
+                if (m_bShowSigningDate)  // Thêm dòng ngày ký nếu cấu hình hiển thị           
                 {
                     desc.Append(Environment.NewLine);
                     desc.Append("Ký ngày: ");
@@ -215,7 +215,7 @@ namespace PdfSigning
             else // Ngược lại, không thêm Đã ký ở dòng đầu tiên
             {
                 desc.Append(subName);
-                if (m_bAddSignerLocation) // Thêm dòng email nếu được cấu hình
+                if (m_bShowSubjectDetails) // Thêm dòng email nếu được cấu hình
                 {
                     if (!string.IsNullOrEmpty(email))
                     {
@@ -223,12 +223,12 @@ namespace PdfSigning
                         desc.Append(email);
                     }
                 }
-                if (m_bAddSignerName) // Thêm dòng mô tả đơn vị nếu cấu hình hiển thị
+                if (m_bShowIdentifier) // Thêm dòng mô tả đơn vị nếu cấu hình hiển thị
                 {
                     desc.Append(Environment.NewLine);
                     desc.Append(organization);
                 }
-                if (m_bAddSigningDate)
+                if (m_bShowSigningDate)
                 {
                     desc.Append(Environment.NewLine);
                     desc.Append(DateTime.Now.ToString("dd/MM/yyyy HH:mm"));
@@ -244,98 +244,98 @@ namespace PdfSigning
         /// <param name="imgRect"></param>
         private void DrawVisibleSigningImg(PdfSignatureAppearance signingAppearance, Rectangle imgRect)
         {
-            Rectangle n2 = null;
-            Rectangle n3 = null;
+            Rectangle imageRect = null;
+            Rectangle descriptionRect = null;
             // Chiều cao khung của biểu mẫu ký là dạng nữa trên nữa dưới                    
             if (signingAppearance.SignatureRenderingMode == PdfSignatureAppearance.RenderingMode.NAME_AND_DESCRIPTION || (signingAppearance.SignatureRenderingMode == PdfSignatureAppearance.RenderingMode.GRAPHIC_AND_DESCRIPTION && signingAppearance.SignatureGraphic != null))
             {
                 // Hình ảnh hồ sơ
-                n2 = new Rectangle(LEFT, 0, imgRect.Width / 2 - RIGHT, imgRect.Height - 0);
+                imageRect = new Rectangle(LEFT, 0, imgRect.Width / 2 - RIGHT, imgRect.Height - 0);
                 // Mô tả hồ sơ
-                n3 = new Rectangle(imgRect.Width / 2 + RIGHT, 0, imgRect.Width - 0, imgRect.Height - 0);
+                descriptionRect = new Rectangle(imgRect.Width / 2 + RIGHT, 0, imgRect.Width - 0, imgRect.Height - 0);
                 // When the box is taller than wide, the halves are stacked instead, with the image
                 // in the top half and the text in the bottom half.
                 if (imgRect.Height > imgRect.Width)
                 {
-                    n2 = new Rectangle(0, imgRect.Height / 2, imgRect.Width - 0, imgRect.Height);
-                    n3 = new Rectangle(0, LEFT, imgRect.Width - 0, imgRect.Height / 2 - RIGHT);
+                    imageRect = new Rectangle(0, imgRect.Height / 2, imgRect.Width - 0, imgRect.Height);
+                    descriptionRect = new Rectangle(0, LEFT, imgRect.Width - 0, imgRect.Height / 2 - RIGHT);
                 }
             }
             else if (signingAppearance.SignatureRenderingMode == PdfSignatureAppearance.RenderingMode.GRAPHIC)
             {
-                // GRAPHIC mode has no text area, so n3 stays null and the description step below
+                // GRAPHIC mode has no text area, so descriptionRect stays null and the description step below
                 // is skipped.
-                n2 = new Rectangle(LEFT, 0, imgRect.Width - 0, imgRect.Height - 0);
+                imageRect = new Rectangle(LEFT, 0, imgRect.Width - 0, imgRect.Height - 0);
             }
             else
-                n3 = new Rectangle(0f, 0f, imgRect.Width - 0f, imgRect.Height * 1f - 0f);
+                descriptionRect = new Rectangle(0f, 0f, imgRect.Width - 0f, imgRect.Height * 1f - 0f);
 
             // get layer 2
-            PdfTemplate n4 = signingAppearance.GetLayer(2);
+            PdfTemplate layer2 = signingAppearance.GetLayer(2);
             // Nếu mẫu ký xuất hiện chữ ký số
-            float n5;
+            float fontSize;
             if (signingAppearance.SignatureRenderingMode == PdfSignatureAppearance.RenderingMode.GRAPHIC_AND_DESCRIPTION)
             {
                 //Create a new ColumnText to display the image
-                ColumnText n6 = new ColumnText(n4);
-                n6.RunDirection = PdfWriter.RUN_DIRECTION_NO_BIDI;
+                ColumnText columnText = new ColumnText(layer2);
+                columnText.RunDirection = PdfWriter.RUN_DIRECTION_NO_BIDI;
                 // Đặt vùng để iTextSharp vẽ hình
-                n6.SetSimpleColumn(n2.Left, n2.Bottom, n2.Right, n2.Top, LEFT, Element.ALIGN_RIGHT);
+                columnText.SetSimpleColumn(imageRect.Left, imageRect.Bottom, imageRect.Right, imageRect.Top, LEFT, Element.ALIGN_RIGHT);
 
                 // Set desired of signature picture
-                Image n7 = signingAppearance.SignatureGraphic;
+                Image image = signingAppearance.SignatureGraphic;
                 // ScaleToFit keeps the aspect ratio. A 300x100 image in a 69x53 half becomes
                 // 69x23.
-                n7.ScaleToFit(n2.Width, n2.Height); // Kich thuoc hinh anh ger 
-                Paragraph n8 = new Paragraph();
-                float n9 = 0f;
+                image.ScaleToFit(imageRect.Width, imageRect.Height); // Kich thuoc hinh anh ger 
+                Paragraph paragraph = new Paragraph();
+                float offsetX = 0f;
                 // The chunk's y offset is relative to the text baseline, so the image is shifted
                 // down by its own height, plus 15, minus half the free vertical space. For a
                 // 23-high image in a 53-high area: -23 + 15 - 15 = -23.
-                float n10 = -n7.ScaledHeight + 15f;
-                n9 += (n2.Width - n7.ScaledWidth - 2f) / 2f;
-                n10 -= (n2.Height - n7.ScaledHeight) / 2f;
-                // The horizontal centering term is in n9. For a 60-wide image in a 69-wide area
+                float offsetY = -image.ScaledHeight + 15f;
+                offsetX += (imageRect.Width - image.ScaledWidth - 2f) / 2f;
+                offsetY -= (imageRect.Height - image.ScaledHeight) / 2f;
+                // The horizontal centering term is in offsetX. For a 60-wide image in a 69-wide area
                 // this gives 3.5.
-                n8.Add(new Chunk(n7, n9, n10, false));
-                n6.AddElement(n8);
-                int n11 = n6.Go();
+                paragraph.Add(new Chunk(image, offsetX, offsetY, false));
+                columnText.AddElement(paragraph);
+                columnText.Go();
             }
             else if (signingAppearance.SignatureRenderingMode == PdfSignatureAppearance.RenderingMode.GRAPHIC)
             {
                 // Create new a new Column Text for display image
-                ColumnText n6 = new ColumnText(n4);
-                n6.RunDirection = PdfWriter.RUN_DIRECTION_NO_BIDI;
+                ColumnText columnText = new ColumnText(layer2);
+                columnText.RunDirection = PdfWriter.RUN_DIRECTION_NO_BIDI;
                 //Define User Space for new ColumnText
-                n6.SetSimpleColumn(n2.Left, n2.Bottom, n2.Right, n2.Top, LEFT, Element.ALIGN_RIGHT);
+                columnText.SetSimpleColumn(imageRect.Left, imageRect.Bottom, imageRect.Right, imageRect.Top, LEFT, Element.ALIGN_RIGHT);
                 //Set desired of signature picture
-                Image n7 = signingAppearance.SignatureGraphic;
-                n7.ScaleToFit(n2.Width, n2.Height); // Kich thuoc hinh anh ger 
+                Image image = signingAppearance.SignatureGraphic;
+                image.ScaleToFit(imageRect.Width, imageRect.Height); // Kich thuoc hinh anh ger 
                 // The paragraph leading equals the area height, and the image is offset by half
                 // the free space on each axis, which roughly centers it in the column.
-                Paragraph n8 = new Paragraph(n2.Height);
+                Paragraph paragraph = new Paragraph(imageRect.Height);
                 // check size signature picture in column, more more center.
-                float n9 = (n2.Width - n7.ScaledWidth - 2f) / 2f;
-                float n10 = (n2.Height - n7.ScaledHeight) / 2f;
-                n8.Add(new Chunk(n7, n9, n10, false));
-                n6.AddElement(n8);
-                int n11 = n6.Go();
+                float offsetX = (imageRect.Width - image.ScaledWidth - 2f) / 2f;
+                float offsetY = (imageRect.Height - image.ScaledHeight) / 2f;
+                paragraph.Add(new Chunk(image, offsetX, offsetY, false));
+                columnText.AddElement(paragraph);
+                columnText.Go();
             }
 
             // Get size font
-            n5 = signingAppearance.Layer2Font.CalculatedSize;
+            fontSize = signingAppearance.Layer2Font.CalculatedSize;
             // Nếu mẫu ký xuất hiện mô tả chữ ký
             if (signingAppearance.SignatureRenderingMode != PdfSignatureAppearance.RenderingMode.GRAPHIC)
             {
                 //Create a new ColumnText to display the description of signing
-                iTextSharp.text.Rectangle rect = new iTextSharp.text.Rectangle(n3.Width, n3.Height);
+                iTextSharp.text.Rectangle rect = new iTextSharp.text.Rectangle(descriptionRect.Width, descriptionRect.Height);
                 // calculator size font to fit total text
-                n5 = ColumnText.FitText(signingAppearance.Layer2Font, signingAppearance.Layer2Text, rect, 70, PdfWriter.RUN_DIRECTION_NO_BIDI);
-                ColumnText n6 = new ColumnText(n4);
-                n6.RunDirection = PdfWriter.RUN_DIRECTION_NO_BIDI;
+                fontSize = ColumnText.FitText(signingAppearance.Layer2Font, signingAppearance.Layer2Text, rect, 70, PdfWriter.RUN_DIRECTION_NO_BIDI);
+                ColumnText columnText = new ColumnText(layer2);
+                columnText.RunDirection = PdfWriter.RUN_DIRECTION_NO_BIDI;
                 // Define User Space for new ColumnText
-                n6.SetSimpleColumn(new Phrase(signingAppearance.Layer2Text, signingAppearance.Layer2Font), n3.Left, n3.Bottom, n3.Right, n3.Top, n5, Element.ALIGN_JUSTIFIED);
-                n6.Go();
+                columnText.SetSimpleColumn(new Phrase(signingAppearance.Layer2Text, signingAppearance.Layer2Font), descriptionRect.Left, descriptionRect.Bottom, descriptionRect.Right, descriptionRect.Top, fontSize, Element.ALIGN_JUSTIFIED);
+                columnText.Go();
             }
 
         }
@@ -348,12 +348,12 @@ namespace PdfSigning
         /// <param name="rotationClockwise">Góc quay</param>
         private void DrawVisibleSigningImg(PdfSignatureAppearance signingAppearance, Rectangle imgRect, int rotationClockwise)
         {
-            Rectangle n2 = null;
-            Rectangle n3 = null;
+            Rectangle imageRect = null;
+            Rectangle descriptionRect = null;
             // Biến đổi hệ quy chiếu để vẽ.
             float imgHeight = imgRect.Height;
             float imgWidth = imgRect.Width;
-            iTextSharp.awt.geom.AffineTransform n1 = new iTextSharp.awt.geom.AffineTransform();
+            iTextSharp.awt.geom.AffineTransform transform = new iTextSharp.awt.geom.AffineTransform();
             // Quay ngược chiều kim đồng hồ
             if (rotationClockwise == 1)
             {
@@ -362,12 +362,12 @@ namespace PdfSigning
                 imgWidth = imgRect.Height;
                 // This matrix maps (x, y) to (W - y, x), a 90-degree turn followed by a shift of
                 // the box width so the content stays inside the box.
-                n1 = new iTextSharp.awt.geom.AffineTransform(0, 1, -1, 0, imgRect.Width, 0);
+                transform = new iTextSharp.awt.geom.AffineTransform(0, 1, -1, 0, imgRect.Width, 0);
             }
             else if (rotationClockwise == 2) // Quay 180 độ
             {
                 // This matrix maps (x, y) to (W - x, H - y), a 180-degree turn within the box.
-                n1 = new iTextSharp.awt.geom.AffineTransform(-1, 0, 0, -1, imgRect.Width, imgRect.Height);
+                transform = new iTextSharp.awt.geom.AffineTransform(-1, 0, 0, -1, imgRect.Width, imgRect.Height);
             }
             else if (rotationClockwise == 3) //Quay xuôi chiều kim
             {
@@ -376,94 +376,94 @@ namespace PdfSigning
                 imgWidth = imgRect.Height;
                 // This matrix maps (x, y) to (y, H - x), a quarter turn the other way, shifted up
                 // by the box height.
-                n1 = new iTextSharp.awt.geom.AffineTransform(0, -1, 1, 0, 0, imgRect.Height);
+                transform = new iTextSharp.awt.geom.AffineTransform(0, -1, 1, 0, 0, imgRect.Height);
             }
 
             // Chiều cao khung của biểu mẫu ký là dạng nữa trên nữa dưới                    
             if (signingAppearance.SignatureRenderingMode == PdfSignatureAppearance.RenderingMode.NAME_AND_DESCRIPTION || (signingAppearance.SignatureRenderingMode == PdfSignatureAppearance.RenderingMode.GRAPHIC_AND_DESCRIPTION && signingAppearance.SignatureGraphic != null))
             {
                 // Hình ảnh hồ sơ
-                n2 = new Rectangle(LEFT, 0, imgWidth / 2 - RIGHT, imgHeight - 0);
+                imageRect = new Rectangle(LEFT, 0, imgWidth / 2 - RIGHT, imgHeight - 0);
                 // Mô tả hồ sơ
-                n3 = new Rectangle(imgWidth / 2 + RIGHT, 0, imgWidth - 0, imgHeight - 0);
+                descriptionRect = new Rectangle(imgWidth / 2 + RIGHT, 0, imgWidth - 0, imgHeight - 0);
                 if (imgHeight > imgWidth)
                 {
-                    n2 = new Rectangle(0, imgHeight / 2, imgWidth - 0, imgHeight);
-                    n3 = new Rectangle(0, LEFT, imgWidth - 0, imgHeight / 2 - RIGHT);
+                    imageRect = new Rectangle(0, imgHeight / 2, imgWidth - 0, imgHeight);
+                    descriptionRect = new Rectangle(0, LEFT, imgWidth - 0, imgHeight / 2 - RIGHT);
                 }
             }
             else if (signingAppearance.SignatureRenderingMode == PdfSignatureAppearance.RenderingMode.GRAPHIC)
             {
-                n2 = new Rectangle(LEFT, 0, imgWidth - 0, imgHeight - 0);
+                imageRect = new Rectangle(LEFT, 0, imgWidth - 0, imgHeight - 0);
             }
             else
-                n3 = new Rectangle(0f, 0f, imgWidth - 0f, imgHeight * 1f - 0f);
+                descriptionRect = new Rectangle(0f, 0f, imgWidth - 0f, imgHeight * 1f - 0f);
 
             // get layer 2
-            PdfTemplate n4 = signingAppearance.GetLayer(2);
+            PdfTemplate layer2 = signingAppearance.GetLayer(2);
             if (rotationClockwise != 0)
             {
                 // The transform must be applied to the template before any ColumnText draws into
                 // it. Content written before this point would not be rotated.
-                n4.Transform(n1);
+                layer2.Transform(transform);
             }
 
             // Nếu mẫu ký xuất hiện chữ ký số
-            float n5;
+            float fontSize;
             if (signingAppearance.SignatureRenderingMode == PdfSignatureAppearance.RenderingMode.GRAPHIC_AND_DESCRIPTION)
             {
                 //Create a new ColumnText to display the image
-                ColumnText n6 = new ColumnText(n4);
-                n6.RunDirection = PdfWriter.RUN_DIRECTION_NO_BIDI;
+                ColumnText columnText = new ColumnText(layer2);
+                columnText.RunDirection = PdfWriter.RUN_DIRECTION_NO_BIDI;
                 // Đặt vùng để iTextSharp vẽ hình
-                n6.SetSimpleColumn(n2.Left, n2.Bottom, n2.Right, n2.Top, LEFT, Element.ALIGN_MIDDLE);
+                columnText.SetSimpleColumn(imageRect.Left, imageRect.Bottom, imageRect.Right, imageRect.Top, LEFT, Element.ALIGN_MIDDLE);
                 // Set desired of signature picture
-                Image n7 = signingAppearance.SignatureGraphic;
-                n7.ScaleToFit(n2.Width, n2.Height); // Kich thuoc hinh anh ger 
-                Paragraph n8 = new Paragraph();
-                float n9 = 0f;
-                float n10 = -n7.ScaledHeight + 15f;
-                n9 += (n2.Width - n7.ScaledWidth) / 2f;
-                n10 -= (n2.Height - n7.ScaledHeight) / 2f;
+                Image image = signingAppearance.SignatureGraphic;
+                image.ScaleToFit(imageRect.Width, imageRect.Height); // Kich thuoc hinh anh ger 
+                Paragraph paragraph = new Paragraph();
+                float offsetX = 0f;
+                float offsetY = -image.ScaledHeight + 15f;
+                offsetX += (imageRect.Width - image.ScaledWidth) / 2f;
+                offsetY -= (imageRect.Height - image.ScaledHeight) / 2f;
                 // Here the centering term omits the 2-point margin used in the unrotated method.
                 // For a 60-wide image in a 69-wide area the offset is 4.5.
-                n8.Add(new Chunk(n7, n9, n10, false));
-                n6.AddElement(n8);
-                n6.Go();
+                paragraph.Add(new Chunk(image, offsetX, offsetY, false));
+                columnText.AddElement(paragraph);
+                columnText.Go();
             }
             else if (signingAppearance.SignatureRenderingMode == PdfSignatureAppearance.RenderingMode.GRAPHIC)
             {
                 // Create new a new Column Text for display image
-                ColumnText n6 = new ColumnText(n4);
-                n6.RunDirection = PdfWriter.RUN_DIRECTION_NO_BIDI;
+                ColumnText columnText = new ColumnText(layer2);
+                columnText.RunDirection = PdfWriter.RUN_DIRECTION_NO_BIDI;
                 //Define User Space for new ColumnText
-                n6.SetSimpleColumn(n2.Left, n2.Bottom, n2.Right, n2.Top, LEFT, Element.ALIGN_MIDDLE);
+                columnText.SetSimpleColumn(imageRect.Left, imageRect.Bottom, imageRect.Right, imageRect.Top, LEFT, Element.ALIGN_MIDDLE);
                 //Set desired of signature picture
-                Image n7 = signingAppearance.SignatureGraphic;
-                n7.ScaleToFit(n2.Width, n2.Height); // Kich thuoc hinh anh ger 
-                Paragraph n8 = new Paragraph(n2.Height);
+                Image image = signingAppearance.SignatureGraphic;
+                image.ScaleToFit(imageRect.Width, imageRect.Height); // Kich thuoc hinh anh ger 
+                Paragraph paragraph = new Paragraph(imageRect.Height);
                 // check size signature picture in column, more more center.
-                float n9 = (n2.Width - n7.ScaledWidth) / 2f;
-                float n10 = (n2.Height - n7.ScaledHeight) / 2f;
-                bool n11 = n8.Add(new Chunk(n7, n9, n10, false));
-                n6.AddElement(n8);
-                int n12 = n6.Go();
+                float offsetX = (imageRect.Width - image.ScaledWidth) / 2f;
+                float offsetY = (imageRect.Height - image.ScaledHeight) / 2f;
+                paragraph.Add(new Chunk(image, offsetX, offsetY, false));
+                columnText.AddElement(paragraph);
+                columnText.Go();
             }
 
             // Get size font
-            n5 = signingAppearance.Layer2Font.CalculatedSize;
+            fontSize = signingAppearance.Layer2Font.CalculatedSize;
             // Nếu mẫu ký xuất hiện mô tả chữ ký
             if (signingAppearance.SignatureRenderingMode != PdfSignatureAppearance.RenderingMode.GRAPHIC)
             {
                 //Create a new ColumnText to display the description of signing
-                iTextSharp.text.Rectangle rect = new iTextSharp.text.Rectangle(n3.Width, n3.Height);
+                iTextSharp.text.Rectangle rect = new iTextSharp.text.Rectangle(descriptionRect.Width, descriptionRect.Height);
                 // calculator size font to fit total text
-                n5 = ColumnText.FitText(signingAppearance.Layer2Font, signingAppearance.Layer2Text, rect, 70, PdfWriter.RUN_DIRECTION_NO_BIDI);
-                ColumnText n6 = new ColumnText(n4);
-                n6.RunDirection = PdfWriter.RUN_DIRECTION_NO_BIDI;
+                fontSize = ColumnText.FitText(signingAppearance.Layer2Font, signingAppearance.Layer2Text, rect, 70, PdfWriter.RUN_DIRECTION_NO_BIDI);
+                ColumnText columnText = new ColumnText(layer2);
+                columnText.RunDirection = PdfWriter.RUN_DIRECTION_NO_BIDI;
                 // Define User Space for new ColumnText
-                n6.SetSimpleColumn(new Phrase(signingAppearance.Layer2Text, signingAppearance.Layer2Font), n3.Left, n3.Bottom, n3.Right, n3.Top, n5, Element.ALIGN_LEFT);
-                n6.Go();
+                columnText.SetSimpleColumn(new Phrase(signingAppearance.Layer2Text, signingAppearance.Layer2Font), descriptionRect.Left, descriptionRect.Bottom, descriptionRect.Right, descriptionRect.Top, fontSize, Element.ALIGN_LEFT);
+                columnText.Go();
             }
         }
 
@@ -616,7 +616,6 @@ namespace PdfSigning
                         signingAppearance.CertificationLevel = PdfSignatureAppearance.CERTIFIED_FORM_FILLING_AND_ANNOTATIONS;
                     }
                                         
-                    CertificateInfo certUtil = new CertificateInfo(m_oX509Certificate.RawData);
                     string strSigningDesc = GetPersonalCertSigningDesc();
                     // Helvetica
                     float sizeLayer2FontToFixText = 5f;
@@ -630,7 +629,7 @@ namespace PdfSigning
                     Font signingLV2Font = new Font(signingFont, sizeLayer2FontToFixText, Font.NORMAL);
                     // Get the user rectangle for layer 2
 
-                    Rectangle rect2 = new Rectangle(x_signature, y_signature, x_signature + width_signature - 2, y_signature + height_signature - 2);
+                    Rectangle layer2Rect = new Rectangle(x_signature, y_signature, x_signature + width_signature - 2, y_signature + height_signature - 2);
                     // Chữ ký có hình thì gắn hình vào chữ ký
                     if (m_enRenderingMode != PdfSignatureAppearance.RenderingMode.DESCRIPTION)
                     {
@@ -641,14 +640,14 @@ namespace PdfSigning
 
                     // This fitted size only goes into a local variable. DrawVisibleSigningImg
                     // computes its own fit for the description area.
-                    sizeLayer2FontToFixText = ColumnText.FitText(signingLV2Font, strSigningDesc, rect2, 70, PdfWriter.RUN_DIRECTION_NO_BIDI);
+                    sizeLayer2FontToFixText = ColumnText.FitText(signingLV2Font, strSigningDesc, layer2Rect, 70, PdfWriter.RUN_DIRECTION_NO_BIDI);
                     signingAppearance.Layer2Text = strSigningDesc;
                     signingAppearance.Layer2Font = signingLV2Font;
 
                     // Drawing happens after Layer2Text, Layer2Font, SignatureGraphic and the
                     // rendering mode are set, because the drawing method reads all of them from
                     // the appearance.
-                    DrawVisibleSigningImg(signingAppearance, rect2);
+                    DrawVisibleSigningImg(signingAppearance, layer2Rect);
 
 					// A timestamp is requested only when a TSA address is set. The proxy applies
 					// only to that request.
@@ -730,8 +729,6 @@ namespace PdfSigning
                 {
                     throw new Exception("Tập tin PDF cần ký không tồn tại");
                 }
-
-                FileInfo pdfFileInfo = new FileInfo(m_FileInPath);
 
                 // Lock trong trường hợp ký nhiều văn bản cùng lúc
                 lock (lockObj)
@@ -857,7 +854,6 @@ namespace PdfSigning
                         // Chỉ cho phép ký thêm
                         signingAppearance.CertificationLevel = PdfSignatureAppearance.CERTIFIED_FORM_FILLING_AND_ANNOTATIONS;
                     }
-                    CertificateInfo certUtil = new CertificateInfo(m_oX509Certificate.RawData);
                     string strSigningDesc = GetPersonalCertSigningDesc();
                     // Helvetica
                     float sizeLayer2FontToFixText = 5f;
@@ -868,17 +864,17 @@ namespace PdfSigning
                     Font signingLV2Font = new Font(signingFont, sizeLayer2FontToFixText, Font.NORMAL);
                     // Get the user rectangle for layer 2
 
-                    Rectangle rect2 = new Rectangle(x_signature, y_signature, x_signature + width_signature - 2, y_signature + height_signature - 2);
+                    Rectangle layer2Rect = new Rectangle(x_signature, y_signature, x_signature + width_signature - 2, y_signature + height_signature - 2);
                     // Chữ ký có hình thì gắn hình vào chữ ký
                     if (m_enRenderingMode != PdfSignatureAppearance.RenderingMode.DESCRIPTION)
                     {
                         signingAppearance.SignatureGraphic = Image.GetInstance(m_image, m_image.RawFormat);
                     }
 
-                    sizeLayer2FontToFixText = ColumnText.FitText(signingLV2Font, strSigningDesc, rect2, 70, PdfWriter.RUN_DIRECTION_NO_BIDI);
+                    sizeLayer2FontToFixText = ColumnText.FitText(signingLV2Font, strSigningDesc, layer2Rect, 70, PdfWriter.RUN_DIRECTION_NO_BIDI);
                     signingAppearance.Layer2Text = strSigningDesc;
                     signingAppearance.Layer2Font = signingLV2Font;
-                    DrawVisibleSigningImg(signingAppearance, rect2);
+                    DrawVisibleSigningImg(signingAppearance, layer2Rect);
 
                     ITSAClient tsaClient = null;
                     if (!string.IsNullOrEmpty(m_strTsaAddress))
@@ -995,21 +991,21 @@ namespace PdfSigning
                 Font signingLV2Font = new Font(signingFont, sizeLayer2FontToFixText, Font.NORMAL);
 
                 // Vùng mô tả chữ ký tuỳ theo kiểu ký và tỉ lệ khung ký
-                Rectangle rect2 = new Rectangle(xpos, ypos, xpos + w - 2, ypos + h - 2);
+                Rectangle layer2Rect = new Rectangle(xpos, ypos, xpos + w - 2, ypos + h - 2);
                 if (m_enRenderingMode == PdfSignatureAppearance.RenderingMode.DESCRIPTION)
                 {
-                    rect2 = new Rectangle(xpos, ypos, xpos + w - 2, ypos + h - 10);
+                    layer2Rect = new Rectangle(xpos, ypos, xpos + w - 2, ypos + h - 10);
                 }
                 else if (w / h >= 2)
                 {
-                    rect2 = new Rectangle(xpos, ypos, xpos + w / 2 - 2, ypos + h - 8);
+                    layer2Rect = new Rectangle(xpos, ypos, xpos + w / 2 - 2, ypos + h - 8);
                 }
                 else
                 {
-                    rect2 = new Rectangle(xpos, ypos, xpos + w / 2 - 2, ypos + h - 2);
+                    layer2Rect = new Rectangle(xpos, ypos, xpos + w / 2 - 2, ypos + h - 2);
                 }
 
-                sizeLayer2FontToFixText = ColumnText.FitText(signingLV2Font, strSigningDesc, rect2, 70, PdfWriter.RUN_DIRECTION_DEFAULT);
+                sizeLayer2FontToFixText = ColumnText.FitText(signingLV2Font, strSigningDesc, layer2Rect, 70, PdfWriter.RUN_DIRECTION_DEFAULT);
                 // Không có hình thì dùng hình mặc định
                 if (m_image != null)
                 {
@@ -1145,7 +1141,6 @@ namespace PdfSigning
                         signingAppearance.CertificationLevel = PdfSignatureAppearance.CERTIFIED_FORM_FILLING;
                     }
 
-                    CertificateInfo certUtil = new CertificateInfo(m_oX509Certificate.RawData);
                     string strSigningDesc = GetPersonalCertSigningDesc();
                     float sizeLayer2FontToFixText = 5f;
                     byte[] myriadpro_regular = CryptoLib02.Properties.Resources.MyriadPro;
@@ -1155,19 +1150,19 @@ namespace PdfSigning
                     signingFont.Subset = true;
                     Font signingLV2Font = new Font(signingFont, sizeLayer2FontToFixText, Font.NORMAL);
 
-                    Rectangle rect2 = new Rectangle(xpos, ypos, xpos + w - 2, ypos + h - 2);
+                    Rectangle layer2Rect = new Rectangle(xpos, ypos, xpos + w - 2, ypos + h - 2);
                     // Chữ ký có hình thì gắn hình vào chữ ký
                     if (m_enRenderingMode != PdfSignatureAppearance.RenderingMode.DESCRIPTION)
                     {
                         signingAppearance.SignatureGraphic = Image.GetInstance(m_image, m_image.RawFormat);
                     }
 
-                    sizeLayer2FontToFixText = ColumnText.FitText(signingLV2Font, strSigningDesc, rect2, 70, PdfWriter.RUN_DIRECTION_NO_BIDI);
+                    sizeLayer2FontToFixText = ColumnText.FitText(signingLV2Font, strSigningDesc, layer2Rect, 70, PdfWriter.RUN_DIRECTION_NO_BIDI);
                     signingAppearance.Layer2Text = strSigningDesc;
                     signingAppearance.Layer2Font = signingLV2Font;
                     // The rotation index is passed on so the drawing method can rotate the layer 2
                     // content to match the page.
-                    DrawVisibleSigningImg(signingAppearance, rect2, rotationAngle);
+                    DrawVisibleSigningImg(signingAppearance, layer2Rect, rotationAngle);
 
                     ITSAClient tsaClient = null;
                     if (!string.IsNullOrEmpty(m_strTsaAddress))
@@ -1374,7 +1369,6 @@ namespace PdfSigning
                         signingAppearance.CertificationLevel = PdfSignatureAppearance.CERTIFIED_FORM_FILLING_AND_ANNOTATIONS;
                     }
 
-                    CertificateInfo certUtil = new CertificateInfo(m_oX509Certificate.RawData);
                     string strSigningDesc = GetPersonalCertSigningDesc();
                     // Helvetica
                     float sizeLayer2FontToFixText = 5f;
@@ -1385,17 +1379,17 @@ namespace PdfSigning
                     Font signingLV2Font = new Font(signingFont, sizeLayer2FontToFixText, Font.NORMAL);
                     // Get the user rectangle for layer 2
 
-                    Rectangle rect2 = new Rectangle(x_signature, y_signature, x_signature + width_signature - 2, y_signature + height_signature - 2);
+                    Rectangle layer2Rect = new Rectangle(x_signature, y_signature, x_signature + width_signature - 2, y_signature + height_signature - 2);
                     // Chữ ký có hình thì gắn hình vào chữ ký
                     if (m_enRenderingMode != PdfSignatureAppearance.RenderingMode.DESCRIPTION)
                     {
                         signingAppearance.SignatureGraphic = Image.GetInstance(m_image, m_image.RawFormat);
                     }
 
-                    sizeLayer2FontToFixText = ColumnText.FitText(signingLV2Font, strSigningDesc, rect2, 70, PdfWriter.RUN_DIRECTION_NO_BIDI);
+                    sizeLayer2FontToFixText = ColumnText.FitText(signingLV2Font, strSigningDesc, layer2Rect, 70, PdfWriter.RUN_DIRECTION_NO_BIDI);
                     signingAppearance.Layer2Text = strSigningDesc;
                     signingAppearance.Layer2Font = signingLV2Font;
-                    DrawVisibleSigningImg(signingAppearance, rect2, rotationAngle);
+                    DrawVisibleSigningImg(signingAppearance, layer2Rect, rotationAngle);
 
                     ITSAClient tsaClient = null;
                     if (!string.IsNullOrEmpty(m_strTsaAddress))
