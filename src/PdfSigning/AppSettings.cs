@@ -195,10 +195,10 @@ namespace PdfSigning
             {
                 // Missing or non-integer text gives 0. Negative numbers are returned as they are.
                 string text = (string)ReadSetting(SettingKey.RetryCount);
-                int num = 0;
-                if (int.TryParse(text, out num))
+                int count = 0;
+                if (int.TryParse(text, out count))
                 {
-                    return num;
+                    return count;
                 }
                 return 0;
             }
@@ -223,10 +223,10 @@ namespace PdfSigning
                 // Missing or non-integer text gives 0. The value is not checked against the valid
                 // port range.
                 string text = (string)ReadSetting(SettingKey.ProxyPort);
-                int num = 0;
-                if (int.TryParse(text, out num))
+                int port = 0;
+                if (int.TryParse(text, out port))
                 {
-                    return num;
+                    return port;
                 }
                 return 0;
             }
@@ -303,12 +303,12 @@ namespace PdfSigning
                 {
                     return null;
                 }
-                int num = 0;
-                if (!int.TryParse(str2, out num))
+                int port = 0;
+                if (!int.TryParse(str2, out port))
                 {
                     return null;
                 }
-                WebProxy proxy = new WebProxy(address, num);
+                WebProxy proxy = new WebProxy(address, port);
                 // Each setting read opens the registry again, so this object can mix values if the
                 // registry is changed between these reads.
                 proxy.BypassProxyOnLocal = this.BypassProxyOnLocal;
@@ -450,19 +450,19 @@ namespace PdfSigning
                     case SettingKey.UseProxy:
                     {
                         registry = new RegistryAccessor(StringTable.GetString(40880));
-                        var saved = registry.SetValue(StringTable.GetString(40929), value);
+                        registry.SetValue(StringTable.GetString(40929), value);
                         break;
                     }
                     case SettingKey.UseSystemProxy:
                     {
                         registry = new RegistryAccessor(StringTable.GetString(40880));
-                        var saved = registry.SetValue(StringTable.GetString(40958), value);
+                        registry.SetValue(StringTable.GetString(40958), value);
                         break;
                     }
                     case SettingKey.UseProxyCredentials:
                     {
                         registry = new RegistryAccessor(StringTable.GetString(40880));
-                        var saved = registry.SetValue(StringTable.GetString(40989), value);
+                        registry.SetValue(StringTable.GetString(40989), value);
                         break;
                     }
                     case SettingKey.BypassProxyOnLocal:
@@ -474,19 +474,19 @@ namespace PdfSigning
                     case SettingKey.ProxyHost:
                     {
                         registry = new RegistryAccessor(StringTable.GetString(40880));
-                        var saved = registry.SetValue(StringTable.GetString(41061), value);
+                        registry.SetValue(StringTable.GetString(41061), value);
                         break;
                     }
                     case SettingKey.ProxyPort:
                     {
                         registry = new RegistryAccessor(StringTable.GetString(40880));
-                        var saved = registry.SetValue(StringTable.GetString(41080), value);
+                        registry.SetValue(StringTable.GetString(41080), value);
                         break;
                     }
                     case SettingKey.ProxyUserName:
                     {
                         registry = new RegistryAccessor(StringTable.GetString(40880));
-                        var saved = registry.SetValue(StringTable.GetString(41093), value);
+                        registry.SetValue(StringTable.GetString(41093), value);
                         break;
                     }
                     case SettingKey.ProxyPassword:
@@ -498,61 +498,61 @@ namespace PdfSigning
                     case SettingKey.EnableTimestamp:
                     {
                         registry = new RegistryAccessor(StringTable.GetString(41135));
-                        var saved = registry.SetValue(StringTable.GetString(41172), value);
+                        registry.SetValue(StringTable.GetString(41172), value);
                         break;
                     }
                     case SettingKey.TimestampUrl:
                     {
                         registry = new RegistryAccessor(StringTable.GetString(41135));
-                        var saved = registry.SetValue(StringTable.GetString(41185), value);
+                        registry.SetValue(StringTable.GetString(41185), value);
                         break;
                     }
                     case SettingKey.CheckRevocation:
                     {
                         registry = new RegistryAccessor(StringTable.GetString(41206));
-                        var saved = registry.SetValue(StringTable.GetString(41257), value);
+                        registry.SetValue(StringTable.GetString(41257), value);
                         break;
                     }
                     case SettingKey.UseOcsp:
                     {
                         registry = new RegistryAccessor(StringTable.GetString(41206));
-                        var saved = registry.SetValue(StringTable.GetString(41308), value);
+                        registry.SetValue(StringTable.GetString(41308), value);
                         break;
                     }
                     case SettingKey.RetryCount:
                     {
                         registry = new RegistryAccessor(StringTable.GetString(41206));
-                        var saved = registry.SetValue(StringTable.GetString(41375), value);
+                        registry.SetValue(StringTable.GetString(41375), value);
                         break;
                     }
                     case SettingKey.ExtraCrlPaths:
                     {
                         registry = new RegistryAccessor(StringTable.GetString(41206));
-                        var saved = registry.SetValue(StringTable.GetString(41404), value);
+                        registry.SetValue(StringTable.GetString(41404), value);
                         break;
                     }
                     case SettingKey.EnablePdfPreview:
                     {
                         registry = new RegistryAccessor(StringTable.GetString(41433));
-                        var saved = registry.SetValue(StringTable.GetString(41482), value);
+                        registry.SetValue(StringTable.GetString(41482), value);
                         break;
                     }
                     case SettingKey.FileServiceUrl:
                     {
                         registry = new RegistryAccessor(StringTable.GetString(41433));
-                        var saved = registry.SetValue(StringTable.GetString(41517), value);
+                        registry.SetValue(StringTable.GetString(41517), value);
                         break;
                     }
                     case SettingKey.UseHttpTransfer:
                     {
                         registry = new RegistryAccessor(StringTable.GetString(41433));
-                        var saved = registry.SetValue(StringTable.GetString(41548), value);
+                        registry.SetValue(StringTable.GetString(41548), value);
                         break;
                     }
                     case SettingKey.HttpUploadUrl:
                     {
                         registry = new RegistryAccessor(StringTable.GetString(41433));
-                        var saved = registry.SetValue(StringTable.GetString(41585), value);
+                        registry.SetValue(StringTable.GetString(41585), value);
                         break;
                     }
                     default:
@@ -566,7 +566,6 @@ namespace PdfSigning
                     registry.Dispose();
                 }
             }
-            return;
         }
 
     }

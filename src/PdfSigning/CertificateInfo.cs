@@ -44,22 +44,22 @@ namespace PdfSigning
 		{
 			get
 			{
-				string text = this.certificate.Subject;
-				string[] array = text.Split(new char[]
+				string part = this.certificate.Subject;
+				string[] parts = part.Split(new char[]
 				{
 					','
 				}, StringSplitOptions.RemoveEmptyEntries);
-				string text2 = string.Empty;
-				for (int i = 0; i < array.Length; i++)
+				string organization = string.Empty;
+				for (int i = 0; i < parts.Length; i++)
 				{
-					text = array[i].Trim();
-					if (text.IndexOf("O=") == 0)
+					part = parts[i].Trim();
+					if (part.IndexOf("O=") == 0)
 					{
-						text2 = text.Substring(2);
+						organization = part.Substring(2);
 						break;
 					}
 				}
-				return text2;
+				return organization;
 			}
 		}
 
@@ -67,28 +67,28 @@ namespace PdfSigning
 		{
 			get
 			{
-				string text = this.certificate.Subject;
-				string[] array = text.Split(new char[]
+				string part = this.certificate.Subject;
+				string[] parts = part.Split(new char[]
 				{
 					','
 				}, StringSplitOptions.RemoveEmptyEntries);
-				string text2 = string.Empty;
-				for (int i = 0; i < array.Length; i++)
+				string unit = string.Empty;
+				for (int i = 0; i < parts.Length; i++)
 				{
-					text = array[i].Trim();
-					if (text.IndexOf("OU=") == 0)
+					part = parts[i].Trim();
+					if (part.IndexOf("OU=") == 0)
 					{
-						if (string.IsNullOrEmpty(text2))
+						if (string.IsNullOrEmpty(unit))
 						{
-							text2 = text.Substring(3);
+							unit = part.Substring(3);
 						}
 						else
 						{
-							text2 = text.Substring(3) + " - " + text2;
+							unit = part.Substring(3) + " - " + unit;
 						}
 					}
 				}
-				return text2;
+				return unit;
 			}
 		}
 

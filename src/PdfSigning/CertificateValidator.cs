@@ -120,19 +120,19 @@ namespace PdfSigning
 
 		private string GetCrlFolder()
 		{
-			string text = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "VELTARA");
-			if (!System.IO.Directory.Exists(text))
+			string folder = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "VELTARA");
+			if (!System.IO.Directory.Exists(folder))
 			{
 				try
 				{
-					System.IO.DirectoryInfo directoryInfo = System.IO.Directory.CreateDirectory(text);
+					System.IO.Directory.CreateDirectory(folder);
 				}
 				catch
 				{
-					text = System.IO.Path.GetTempPath();
+					folder = System.IO.Path.GetTempPath();
 				}
 			}
-			return text;
+			return folder;
 		}
 
 		private int CheckValidityPeriod()
@@ -189,17 +189,17 @@ namespace PdfSigning
 			}
 			this.chain = new Org.BouncyCastle.X509.X509Certificate[x509Chain.ChainElements.Count];
 			Org.BouncyCastle.X509.X509CertificateParser parser = new Org.BouncyCastle.X509.X509CertificateParser();
-			int num = 0;
+			int index = 0;
 			string rootThumbprint = null;
-			while (num < x509Chain.ChainElements.Count)
+			while (index < x509Chain.ChainElements.Count)
 			{
-				Org.BouncyCastle.X509.X509Certificate element = parser.ReadCertificate(x509Chain.ChainElements[num].Certificate.RawData);
-				this.chain[num] = element;
+				Org.BouncyCastle.X509.X509Certificate element = parser.ReadCertificate(x509Chain.ChainElements[index].Certificate.RawData);
+				this.chain[index] = element;
 				if (CertificateInfo.IsSelfSigned(element))
 				{
-					rootThumbprint = x509Chain.ChainElements[num].Certificate.Thumbprint;
+					rootThumbprint = x509Chain.ChainElements[index].Certificate.Thumbprint;
 				}
-				num++;
+				index++;
 			}
 			if (!rootCa.Thumbprint.Equals(rootThumbprint, System.StringComparison.CurrentCultureIgnoreCase))
 			{
@@ -216,8 +216,7 @@ namespace PdfSigning
 			try
 			{
 				crl.Verify(issuer.GetPublicKey());
-				bool flag = crl.NextUpdate.Value.ToLocalTime() < time;
-				if (flag)
+				if (crl.NextUpdate.Value.ToLocalTime() < time)
 				{
 					throw new System.Exception();
 				}
@@ -253,8 +252,8 @@ namespace PdfSigning
 		private bool DownloadFile(string url, string filePath)
 		{
 			bool result = false;
-			System.IO.Stream stream = null;
-			System.IO.Stream stream2 = null;
+			System.IO.Stream responseStream = null;
+			System.IO.Stream fileStream = null;
 			System.Net.WebResponse webResponse = null;
 			try
 			{
@@ -268,14 +267,14 @@ namespace PdfSigning
 					webResponse = request.GetResponse();
 					if (webResponse != null)
 					{
-						stream = webResponse.GetResponseStream();
-						stream2 = System.IO.File.Create(filePath);
+						responseStream = webResponse.GetResponseStream();
+						fileStream = System.IO.File.Create(filePath);
 						byte[] buffer = new byte[1024];
 						int read;
 						do
 						{
-							read = stream.Read(buffer, 0, buffer.Length);
-							stream2.Write(buffer, 0, read);
+							read = responseStream.Read(buffer, 0, buffer.Length);
+							fileStream.Write(buffer, 0, read);
 						}
 						while (read > 0);
 						result = true;
@@ -292,13 +291,13 @@ namespace PdfSigning
 				{
 					webResponse.Close();
 				}
-				if (stream != null)
+				if (responseStream != null)
 				{
-					stream.Close();
+					responseStream.Close();
 				}
-				if (stream2 != null)
+				if (fileStream != null)
 				{
-					stream2.Close();
+					fileStream.Close();
 				}
 			}
 			return result;
@@ -306,13 +305,13 @@ namespace PdfSigning
 
 		private int CheckCrl(Org.BouncyCastle.X509.X509Certificate certificate, Org.BouncyCastle.X509.X509Certificate issuer)
 		{
-			string text = iTextSharp.text.pdf.security.CertificateUtil.GetCRLURL(certificate);
-			if (string.IsNullOrEmpty(text))
+			string crlUrl = iTextSharp.text.pdf.security.CertificateUtil.GetCRLURL(certificate);
+			if (string.IsNullOrEmpty(crlUrl))
 			{
 				return NoCrlUrl;
 			}
-			string path = System.IO.Path.Combine(this.GetCrlFolder(), System.IO.Path.GetFileName(text));
-			bool flag = false;
+			string path = System.IO.Path.Combine(this.GetCrlFolder(), System.IO.Path.GetFileName(crlUrl));
+			bool reloaded = false;
 			Org.BouncyCastle.X509.X509Crl crl = null;
 			do
 			{
@@ -321,28 +320,28 @@ namespace PdfSigning
 				{
 					break;
 				}
-				if (flag)
+				if (reloaded)
 				{
 					return CrlNotValid;
 				}
-				System.Collections.Generic.List<string> list = new System.Collections.Generic.List<string>();
-				list.Add(text);
+				System.Collections.Generic.List<string> urls = new System.Collections.Generic.List<string>();
+				urls.Add(crlUrl);
 				if (this.extraCrlPaths != null && this.extraCrlPaths.Length != 0)
 				{
-					string[] array = this.extraCrlPaths;
-					for (int i = 0; i < array.Length; i++)
+					string[] extraPaths = this.extraCrlPaths;
+					for (int i = 0; i < extraPaths.Length; i++)
 					{
-						string text2 = array[i];
-						if (System.IO.Path.GetFileName(text2) == System.IO.Path.GetFileName(text))
+						string extraPath = extraPaths[i];
+						if (System.IO.Path.GetFileName(extraPath) == System.IO.Path.GetFileName(crlUrl))
 						{
-							list.Add(text2);
+							urls.Add(extraPath);
 						}
 					}
 				}
 				bool downloaded = false;
-				foreach (string text3 in list)
+				foreach (string url in urls)
 				{
-					if (this.DownloadFile(text3, path))
+					if (this.DownloadFile(url, path))
 					{
 						downloaded = true;
 						break;
@@ -353,7 +352,7 @@ namespace PdfSigning
 				{
 					return CrlDownloadFailed;
 				}
-				flag = true;
+				reloaded = true;
 			}
 			while (true);
 			if (crl.IsRevoked(certificate) && crl.GetRevokedCertificate(certificate.SerialNumber).RevocationDate.ToLocalTime() < this.validationTime)
@@ -415,14 +414,14 @@ namespace PdfSigning
 					{
 						continue;
 					}
-					int num = this.CheckCrl(current, issuer);
-					if (num == CertificateRevoked && i != 0)
+					int result = this.CheckCrl(current, issuer);
+					if (result == CertificateRevoked && i != 0)
 					{
 						return IntermediateRevoked;
 					}
-					if (num != StatusValid)
+					if (result != StatusValid)
 					{
-						return num;
+						return result;
 					}
 				}
 			}
@@ -431,15 +430,15 @@ namespace PdfSigning
 
 		public int Validate()
 		{
-			int num = this.CheckValidityPeriod();
-			if (num != StatusValid)
+			int result = this.CheckValidityPeriod();
+			if (result != StatusValid)
 			{
-				return num;
+				return result;
 			}
-			num = this.BuildChain();
-			if (num != StatusValid)
+			result = this.BuildChain();
+			if (result != StatusValid)
 			{
-				return num;
+				return result;
 			}
 			if (this.checkRevocation)
 			{

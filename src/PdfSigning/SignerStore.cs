@@ -130,22 +130,22 @@ namespace PdfSigning
                     xmlDocument.Load(inStream);
                     // The Signer and its Image are both looked up by position, so the index must
                     // be below the number of stored entries.
-                    XmlElement obj = (XmlElement)xmlDocument.GetElementsByTagName(StringTable.GetString(40563))[index];
-                    obj.SetAttribute(StringTable.GetString(40576), value.Name);
-                    obj.SetAttribute(StringTable.GetString(40585), value.DisplayMode.ToString());
-                    obj.SetAttribute(StringTable.GetString(40614), value.ShowSignerName.ToString());
-                    obj.SetAttribute(StringTable.GetString(40633), value.ShowSubjectDetails.ToString());
-                    obj.SetAttribute(StringTable.GetString(40652), value.ShowIdentifier.ToString());
-                    obj.SetAttribute(StringTable.GetString(40667), value.ShowSigningDate.ToString());
-                    obj.SetAttribute(StringTable.GetString(40684), value.ShowExtraText.ToString());
-                    obj.SetAttribute(StringTable.GetString(40699), value.Org);
-                    obj.SetAttribute(StringTable.GetString(40706), value.ExtraText);
-                    obj.SetAttribute(StringTable.GetString(40713), value.Position);
-                    obj.SetAttribute(StringTable.GetString(40730), value.Rotation.ToString());
-                    obj.SetAttribute(StringTable.GetString(40747), value.Height.ToString());
-                    obj.SetAttribute(StringTable.GetString(40766), value.Width.ToString());
-                    obj.SetAttribute(StringTable.GetString(40783), value.SignatureType.ToString());
-                    obj.SetAttribute(StringTable.GetString(40810), value.SignWithDefaultPosition.ToString());
+                    XmlElement signerElement = (XmlElement)xmlDocument.GetElementsByTagName(StringTable.GetString(40563))[index];
+                    signerElement.SetAttribute(StringTable.GetString(40576), value.Name);
+                    signerElement.SetAttribute(StringTable.GetString(40585), value.DisplayMode.ToString());
+                    signerElement.SetAttribute(StringTable.GetString(40614), value.ShowSignerName.ToString());
+                    signerElement.SetAttribute(StringTable.GetString(40633), value.ShowSubjectDetails.ToString());
+                    signerElement.SetAttribute(StringTable.GetString(40652), value.ShowIdentifier.ToString());
+                    signerElement.SetAttribute(StringTable.GetString(40667), value.ShowSigningDate.ToString());
+                    signerElement.SetAttribute(StringTable.GetString(40684), value.ShowExtraText.ToString());
+                    signerElement.SetAttribute(StringTable.GetString(40699), value.Org);
+                    signerElement.SetAttribute(StringTable.GetString(40706), value.ExtraText);
+                    signerElement.SetAttribute(StringTable.GetString(40713), value.Position);
+                    signerElement.SetAttribute(StringTable.GetString(40730), value.Rotation.ToString());
+                    signerElement.SetAttribute(StringTable.GetString(40747), value.Height.ToString());
+                    signerElement.SetAttribute(StringTable.GetString(40766), value.Width.ToString());
+                    signerElement.SetAttribute(StringTable.GetString(40783), value.SignatureType.ToString());
+                    signerElement.SetAttribute(StringTable.GetString(40810), value.SignWithDefaultPosition.ToString());
                     ((XmlElement)xmlDocument.GetElementsByTagName(StringTable.GetString(40857))[index]).InnerText = value.ImagePath;
                 }
 
@@ -173,15 +173,15 @@ namespace PdfSigning
 
             // If the first load fails, an empty file is written and loaded once more. The result
             // of that second load is returned, so false means even the new file could not be read.
-            bool flag = Load();
-            if (!flag)
+            bool loaded = Load();
+            if (!loaded)
             {
 
                 CreateFile();
             }
             else
             {
-                return flag;
+                return loaded;
             }
 
             return Load();
@@ -202,40 +202,40 @@ namespace PdfSigning
                     XmlDocument xmlDocument = new XmlDocument();
                     xmlDocument.XmlResolver = null;
                     xmlDocument.Load(fileStream);
-                    XmlNodeList elementsByTagName = xmlDocument.GetElementsByTagName(StringTable.GetString(40563));
-                    for (int i = 0; i < elementsByTagName.Count; i++)
+                    XmlNodeList signerElements = xmlDocument.GetElementsByTagName(StringTable.GetString(40563));
+                    for (int i = 0; i < signerElements.Count; i++)
                     {
 
                         // Each Signer is paired with the Image element at the same position in the
                         // whole document, not with its own child, so the file must hold exactly
                         // one Image per Signer, in the same order.
-                        XmlElement xmlEl = (XmlElement)xmlDocument.GetElementsByTagName(StringTable.GetString(40563))[i];
-                        XmlElement xmlEl2 = (XmlElement)xmlDocument.GetElementsByTagName(StringTable.GetString(40857))[i];
+                        XmlElement signerElement = (XmlElement)xmlDocument.GetElementsByTagName(StringTable.GetString(40563))[i];
+                        XmlElement imageElement = (XmlElement)xmlDocument.GetElementsByTagName(StringTable.GetString(40857))[i];
                         AppearanceOption item = new AppearanceOption(
-                            xmlEl.GetAttribute(StringTable.GetString(40576)),
-                            xmlEl2.InnerText
+                            signerElement.GetAttribute(StringTable.GetString(40576)),
+                            imageElement.InnerText
                         );
                         int displayMode = 0;
                         // DisplayMode falls back to 0 when missing or not an integer.
-                        int.TryParse(xmlEl.GetAttribute(StringTable.GetString(40585)), out displayMode);
+                        int.TryParse(signerElement.GetAttribute(StringTable.GetString(40585)), out displayMode);
                         item.DisplayMode = displayMode;
-                        item.ShowSigningDate = ParseBool(xmlEl.GetAttribute(StringTable.GetString(40667)));
-                        item.ShowSubjectDetails = ParseBool(xmlEl.GetAttribute(StringTable.GetString(40633)));
-                        item.ShowIdentifier = ParseBool(xmlEl.GetAttribute(StringTable.GetString(40652)));
-                        item.ShowSignerName = ParseBool(xmlEl.GetAttribute(StringTable.GetString(40614)));
-                        item.ShowExtraText = ParseBool(xmlEl.GetAttribute(StringTable.GetString(40684)));
-                        item.Org = xmlEl.GetAttribute(StringTable.GetString(40699));
-                        item.ExtraText = xmlEl.GetAttribute(StringTable.GetString(40706));
-                        item.Position = xmlEl.GetAttribute(StringTable.GetString(40713));
+                        item.ShowSigningDate = ParseBool(signerElement.GetAttribute(StringTable.GetString(40667)));
+                        item.ShowSubjectDetails = ParseBool(signerElement.GetAttribute(StringTable.GetString(40633)));
+                        item.ShowIdentifier = ParseBool(signerElement.GetAttribute(StringTable.GetString(40652)));
+                        item.ShowSignerName = ParseBool(signerElement.GetAttribute(StringTable.GetString(40614)));
+                        item.ShowExtraText = ParseBool(signerElement.GetAttribute(StringTable.GetString(40684)));
+                        item.Org = signerElement.GetAttribute(StringTable.GetString(40699));
+                        item.ExtraText = signerElement.GetAttribute(StringTable.GetString(40706));
+                        item.Position = signerElement.GetAttribute(StringTable.GetString(40713));
                         int result = 0;
                         // Rotation falls back to 0 when missing or not an integer, because
                         // TryParse sets result to 0 on failure.
-                        bool flag = int.TryParse(xmlEl.GetAttribute(StringTable.GetString(40730)), out result);
+                        int.TryParse(signerElement.GetAttribute(StringTable.GetString(40730)), out result);
                         item.Rotation = result;
                         // Width and height fall back to 140 and 55. The reset inside each if is
                         // needed because a failed TryParse overwrites the preset value with 0.
                         result = 140;
-                        if (!int.TryParse(xmlEl.GetAttribute(StringTable.GetString(40766)), out result))
+                        if (!int.TryParse(signerElement.GetAttribute(StringTable.GetString(40766)), out result))
                         {
 
                             result = 140;
@@ -243,7 +243,7 @@ namespace PdfSigning
 
                         item.Width = result;
                         result = 55;
-                        if (!int.TryParse(xmlEl.GetAttribute(StringTable.GetString(40747)), out result))
+                        if (!int.TryParse(signerElement.GetAttribute(StringTable.GetString(40747)), out result))
                         {
 
                             result = 55;
@@ -252,25 +252,25 @@ namespace PdfSigning
                         item.Height = result;
                         result = 0;
                         // SignatureType falls back to 0 when missing or not an integer.
-                        if (!int.TryParse(xmlEl.GetAttribute(StringTable.GetString(40783)), out result))
+                        if (!int.TryParse(signerElement.GetAttribute(StringTable.GetString(40783)), out result))
                         {
 
                             result = 0;
                         }
 
                         item.SignatureType = result;
-                        item.SignWithDefaultPosition = ParseBool(xmlEl.GetAttribute(StringTable.GetString(40810)));
+                        item.SignWithDefaultPosition = ParseBool(signerElement.GetAttribute(StringTable.GetString(40810)));
                         items.Add(item);
                     }
 
                     string attribute = ((XmlElement)xmlDocument.GetElementsByTagName(StringTable.GetString(40509))[0]).GetAttribute(StringTable.GetString(40536));
-                    int num = -1;
+                    int parsedIndex = -1;
                     // The default stays -1 when the root attribute is missing or not an integer. A
                     // parsed value is not checked against Count.
-                    if (int.TryParse(attribute, out num))
+                    if (int.TryParse(attribute, out parsedIndex))
                     {
 
-                        defaultIndex = num;
+                        defaultIndex = parsedIndex;
                     }
                 }
 
@@ -284,7 +284,7 @@ namespace PdfSigning
 
                     // A missing folder is created here and false is returned, so Initialize then
                     // writes an empty file into it and loads again.
-                    var directoryInfo = Directory.CreateDirectory(string.Format(StringTable.GetString(40868), Path.GetDirectoryName(filePath)));
+                    Directory.CreateDirectory(string.Format(StringTable.GetString(40868), Path.GetDirectoryName(filePath)));
                 }
                 catch
                 {
@@ -320,27 +320,27 @@ namespace PdfSigning
             {
 
                 xmlDocument.Load(fileStream);
-                XmlElement xmlElement = xmlDocument.CreateElement(StringTable.GetString(40563));
-                xmlElement.SetAttribute(StringTable.GetString(40576), option.Name);
-                xmlElement.SetAttribute(StringTable.GetString(40585), option.DisplayMode.ToString());
-                xmlElement.SetAttribute(StringTable.GetString(40614), option.ShowSignerName.ToString());
-                xmlElement.SetAttribute(StringTable.GetString(40633), option.ShowSubjectDetails.ToString());
-                xmlElement.SetAttribute(StringTable.GetString(40652), option.ShowIdentifier.ToString());
-                xmlElement.SetAttribute(StringTable.GetString(40667), option.ShowSigningDate.ToString());
-                xmlElement.SetAttribute(StringTable.GetString(40684), option.ShowExtraText.ToString());
-                xmlElement.SetAttribute(StringTable.GetString(40699), option.Org);
-                xmlElement.SetAttribute(StringTable.GetString(40706), option.ExtraText);
-                xmlElement.SetAttribute(StringTable.GetString(40713), option.Position);
-                xmlElement.SetAttribute(StringTable.GetString(40730), option.Rotation.ToString());
-                xmlElement.SetAttribute(StringTable.GetString(40747), option.Height.ToString());
-                xmlElement.SetAttribute(StringTable.GetString(40766), option.Width.ToString());
-                xmlElement.SetAttribute(StringTable.GetString(40783), option.SignatureType.ToString());
-                xmlElement.SetAttribute(StringTable.GetString(40810), option.SignWithDefaultPosition.ToString());
-                XmlElement xmlElement2 = xmlDocument.CreateElement(StringTable.GetString(40857));
+                XmlElement signerElement = xmlDocument.CreateElement(StringTable.GetString(40563));
+                signerElement.SetAttribute(StringTable.GetString(40576), option.Name);
+                signerElement.SetAttribute(StringTable.GetString(40585), option.DisplayMode.ToString());
+                signerElement.SetAttribute(StringTable.GetString(40614), option.ShowSignerName.ToString());
+                signerElement.SetAttribute(StringTable.GetString(40633), option.ShowSubjectDetails.ToString());
+                signerElement.SetAttribute(StringTable.GetString(40652), option.ShowIdentifier.ToString());
+                signerElement.SetAttribute(StringTable.GetString(40667), option.ShowSigningDate.ToString());
+                signerElement.SetAttribute(StringTable.GetString(40684), option.ShowExtraText.ToString());
+                signerElement.SetAttribute(StringTable.GetString(40699), option.Org);
+                signerElement.SetAttribute(StringTable.GetString(40706), option.ExtraText);
+                signerElement.SetAttribute(StringTable.GetString(40713), option.Position);
+                signerElement.SetAttribute(StringTable.GetString(40730), option.Rotation.ToString());
+                signerElement.SetAttribute(StringTable.GetString(40747), option.Height.ToString());
+                signerElement.SetAttribute(StringTable.GetString(40766), option.Width.ToString());
+                signerElement.SetAttribute(StringTable.GetString(40783), option.SignatureType.ToString());
+                signerElement.SetAttribute(StringTable.GetString(40810), option.SignWithDefaultPosition.ToString());
+                XmlElement imageElement = xmlDocument.CreateElement(StringTable.GetString(40857));
                 XmlText xmlText = xmlDocument.CreateTextNode(option.ImagePath);
-                XmlNode newChild = xmlElement2.AppendChild(xmlText);
-                xmlElement.AppendChild(xmlElement2);
-                xmlDocument.DocumentElement.AppendChild(xmlElement);
+                imageElement.AppendChild(xmlText);
+                signerElement.AppendChild(imageElement);
+                xmlDocument.DocumentElement.AppendChild(signerElement);
             }
 
             xmlDocument.Save(filePath);
@@ -368,27 +368,27 @@ namespace PdfSigning
                     defaultIndex = Count;
                 }
 
-                XmlElement xmlElement = xmlDocument.CreateElement(StringTable.GetString(40563));
-                xmlElement.SetAttribute(StringTable.GetString(40576), option.Name);
-                xmlElement.SetAttribute(StringTable.GetString(40585), option.DisplayMode.ToString());
-                xmlElement.SetAttribute(StringTable.GetString(40614), option.ShowSignerName.ToString());
-                xmlElement.SetAttribute(StringTable.GetString(40633), option.ShowSubjectDetails.ToString());
-                xmlElement.SetAttribute(StringTable.GetString(40652), option.ShowIdentifier.ToString());
-                xmlElement.SetAttribute(StringTable.GetString(40667), option.ShowSigningDate.ToString());
-                xmlElement.SetAttribute(StringTable.GetString(40684), option.ShowExtraText.ToString());
-                xmlElement.SetAttribute(StringTable.GetString(40699), option.Org);
-                xmlElement.SetAttribute(StringTable.GetString(40706), option.ExtraText);
-                xmlElement.SetAttribute(StringTable.GetString(40713), option.Position);
-                xmlElement.SetAttribute(StringTable.GetString(40730), option.Rotation.ToString());
-                xmlElement.SetAttribute(StringTable.GetString(40747), option.Height.ToString());
-                xmlElement.SetAttribute(StringTable.GetString(40766), option.Width.ToString());
-                xmlElement.SetAttribute(StringTable.GetString(40783), option.SignatureType.ToString());
-                xmlElement.SetAttribute(StringTable.GetString(40810), option.SignWithDefaultPosition.ToString());
-                XmlElement xmlElement2 = xmlDocument.CreateElement(StringTable.GetString(40857));
+                XmlElement signerElement = xmlDocument.CreateElement(StringTable.GetString(40563));
+                signerElement.SetAttribute(StringTable.GetString(40576), option.Name);
+                signerElement.SetAttribute(StringTable.GetString(40585), option.DisplayMode.ToString());
+                signerElement.SetAttribute(StringTable.GetString(40614), option.ShowSignerName.ToString());
+                signerElement.SetAttribute(StringTable.GetString(40633), option.ShowSubjectDetails.ToString());
+                signerElement.SetAttribute(StringTable.GetString(40652), option.ShowIdentifier.ToString());
+                signerElement.SetAttribute(StringTable.GetString(40667), option.ShowSigningDate.ToString());
+                signerElement.SetAttribute(StringTable.GetString(40684), option.ShowExtraText.ToString());
+                signerElement.SetAttribute(StringTable.GetString(40699), option.Org);
+                signerElement.SetAttribute(StringTable.GetString(40706), option.ExtraText);
+                signerElement.SetAttribute(StringTable.GetString(40713), option.Position);
+                signerElement.SetAttribute(StringTable.GetString(40730), option.Rotation.ToString());
+                signerElement.SetAttribute(StringTable.GetString(40747), option.Height.ToString());
+                signerElement.SetAttribute(StringTable.GetString(40766), option.Width.ToString());
+                signerElement.SetAttribute(StringTable.GetString(40783), option.SignatureType.ToString());
+                signerElement.SetAttribute(StringTable.GetString(40810), option.SignWithDefaultPosition.ToString());
+                XmlElement imageElement = xmlDocument.CreateElement(StringTable.GetString(40857));
                 XmlText xmlText = xmlDocument.CreateTextNode(option.ImagePath);
-                XmlNode newChild = xmlElement2.AppendChild(xmlText);
-                xmlElement.AppendChild(xmlElement2);
-                XmlNode newChild2 = xmlDocument.DocumentElement.AppendChild(xmlElement);
+                imageElement.AppendChild(xmlText);
+                signerElement.AppendChild(imageElement);
+                xmlDocument.DocumentElement.AppendChild(signerElement);
             }
 
             xmlDocument.Save(filePath);
@@ -407,21 +407,21 @@ namespace PdfSigning
             {
 
                 xmlDocument.Load(fileStream);
-                XmlElement xmlElement = (XmlElement)xmlDocument.GetElementsByTagName(StringTable.GetString(40509))[0];
-                string attribute = xmlElement.GetAttribute(StringTable.GetString(40536));
+                XmlElement rootElement = (XmlElement)xmlDocument.GetElementsByTagName(StringTable.GetString(40509))[0];
+                string attribute = rootElement.GetAttribute(StringTable.GetString(40536));
                 // Removing the default entry clears the default. Entries after the removed one
                 // move down by one, and a stored default above the index moves down with them.
                 if (index == defaultIndex)
                 {
 
-                    xmlElement.SetAttribute(StringTable.GetString(40536), StringTable.GetString(40875));
+                    rootElement.SetAttribute(StringTable.GetString(40536), StringTable.GetString(40875));
                     defaultIndex = -1;
                 }
                 else if (index < defaultIndex)
                 {
 
                     defaultIndex--;
-                    xmlElement.SetAttribute(StringTable.GetString(40536), defaultIndex.ToString());
+                    rootElement.SetAttribute(StringTable.GetString(40536), defaultIndex.ToString());
                 }
 
                 // Entries are found by position among all Signer elements, so the index here must
