@@ -74,14 +74,14 @@ namespace PdfSigning
                 if (fileSignedPDF.statusCode == 0)
                 {
                     picRevocationStatus.Image = CryptoLib02.Properties.Resources.ok16;
-                    lblCarryId.Text = "Chứng thư số hợp lệ";
+                    lblStatus.Text = "Chứng thư số hợp lệ";
                 }
                 else if (fileSignedPDF.statusCode == Options.Read)
                 {
                     // Image index 2 is the "search" entry in imageList1.
                     tvPdf.Nodes.Add(new TreeNode("Chữ ký không bao phủ toàn bộ tài liệu", 2, 2));
                     picRevocationStatus.Image = CryptoLib02.Properties.Resources.ic_info;
-                    lblCarryId.Text = "Chữ ký không bao phủ toàn bộ tài liệu";
+                    lblStatus.Text = "Chữ ký không bao phủ toàn bộ tài liệu";
                     // Returning here leaves the tree with only the coverage message and lists no
                     // signatures. The finally block still restores the cursor.
                     return;
@@ -92,12 +92,12 @@ namespace PdfSigning
                     Options.Append)) != 0)
                 {
                     picRevocationStatus.Image = CryptoLib02.Properties.Resources.alert2;
-                    lblCarryId.Text = "Chứng thư số không hợp lệ";
+                    lblStatus.Text = "Chứng thư số không hợp lệ";
                 }
                 else
                 {
                     picRevocationStatus.Image = CryptoLib02.Properties.Resources.alert2;
-                    lblCarryId.Text = "Sai định dạng. Cần kiểm tra lại chứng thư số, file chữ kí";
+                    lblStatus.Text = "Sai định dạng. Cần kiểm tra lại chứng thư số, file chữ kí";
                 }
 
                 foreach (FileRecord item in chainItems)
@@ -106,9 +106,9 @@ namespace PdfSigning
                     TreeNode chainNode = new TreeNode();
                     TreeNode infoNode = null;
                     TreeNode extendNode = null;
-                    string stringCertSerial = string.Empty;
+                    string certificateText = string.Empty;
                     string stringValidTime = string.Empty;
-                    CertificateInfo distinguishedName = null;
+                    CertificateInfo certificateInfo = null;
                     bool bRevokeInfors = false;
                     bool bClockVerificationInfor = false;
 
@@ -130,16 +130,16 @@ namespace PdfSigning
                     {
                         // A certificate that cannot be parsed leaves the text empty. The signature
                         // is still listed, with an empty pair of brackets.
-                        distinguishedName = new CertificateInfo(item.Hash);
-                        stringCertSerial = distinguishedName.ToString();
+                        certificateInfo = new CertificateInfo(item.SignerCertificate);
+                        certificateText = certificateInfo.ToString();
 
                     }
                     catch
                     {
-                        stringCertSerial = "";
+                        certificateText = "";
                     }
 
-                    string nodeText = string.Format("{0} ({1})", item.FileName, stringCertSerial);
+                    string nodeText = string.Format("{0} ({1})", item.FileName, certificateText);
                     chainNode.Text = nodeText;
 
 
@@ -263,7 +263,7 @@ namespace PdfSigning
                     // When IsEnabled is true, the signing time is reported as coming from the
                     // timestamp rather than shown as a date. The timestamp certificate node below
                     // is skipped in that case.
-                    if (!item.IsEnabled)
+                    if (!item.IsDocumentTimestamp)
                     {
                         //ngày kí
                         try
@@ -271,9 +271,9 @@ namespace PdfSigning
                             // DateTime.MinValue marks a missing time, which is shown as an empty
                             // string. For example, a value of 5 March 2021 14:07:09 is shown as
                             // "05/03/2021 14:07:09".
-                            if (item.CreatedAt != DateTime.MinValue)
+                            if (item.SignDate != DateTime.MinValue)
                             {
-                                signingDate = item.CreatedAt;
+                                signingDate = item.SignDate;
                                 stringValidTime = signingDate.ToString("dd/MM/yyyy HH:mm:ss");
                             }
                             else
@@ -296,11 +296,11 @@ namespace PdfSigning
                         infoNode.Nodes.Add(extendNode);
                     }
 
-                    extendNode = new TreeNode(String.Format("Chứng thư số [{0}]", stringCertSerial), 10, 10);
+                    extendNode = new TreeNode(String.Format("Chứng thư số [{0}]", certificateText), 10, 10);
                     // The Tag stays null whenever the certificate text is empty, so
                     // double-clicking a node whose certificate failed to load does nothing instead
                     // of opening a certificate dialog.
-                    extendNode.Tag = stringCertSerial.Equals("", StringComparison.InvariantCultureIgnoreCase) ? null : distinguishedName;
+                    extendNode.Tag = certificateText.Equals("", StringComparison.InvariantCultureIgnoreCase) ? null : certificateInfo;
                     infoNode.Nodes.Add(extendNode);
 
                     chainNode.Nodes.Add(infoNode);
@@ -311,9 +311,9 @@ namespace PdfSigning
                         infoNode = new TreeNode("Thông tin dấu thời gian", 10, 10);
                         try
                         {
-                            if (item.ModifiedAt != DateTime.MinValue)
+                            if (item.TimestampDate != DateTime.MinValue)
                             {
-                                signingDate = item.ModifiedAt;
+                                signingDate = item.TimestampDate;
                                 stringValidTime = signingDate.ToString("dd/MM/yyyy HH:mm:ss");
                             }
                             else
@@ -329,24 +329,24 @@ namespace PdfSigning
                         extendNode = new TreeNode(string.Format("Thời gian đóng dấu: {0}", stringValidTime), 10, 10);
                         infoNode.Nodes.Add(extendNode);
 
-                        if (!item.IsEnabled)
+                        if (!item.IsDocumentTimestamp)
                         {
                             try
                             {
-                                distinguishedName = new CertificateInfo(item.Signature);
-                                stringCertSerial = distinguishedName.ToString();
+                                certificateInfo = new CertificateInfo(item.TsaCertificate);
+                                certificateText = certificateInfo.ToString();
                             }
                             catch
                             {
-                                stringCertSerial = "";
+                                certificateText = "";
                             }
 
-                            extendNode = new TreeNode(string.Format("Chứng thư số dấu thời gian [{0}]", stringCertSerial), 10, 10);
+                            extendNode = new TreeNode(string.Format("Chứng thư số dấu thời gian [{0}]", certificateText), 10, 10);
                             // This check matters more here than for the signer: if the timestamp
-                            // certificate fails to load, distinguishedName still holds the
+                            // certificate fails to load, certificateInfo still holds the
                             // signer's certificate. The empty text sets the Tag to null, so that
                             // stale object is never shown under the timestamp node.
-                            extendNode.Tag = stringCertSerial.Equals("", StringComparison.InvariantCultureIgnoreCase) ? null : distinguishedName;
+                            extendNode.Tag = certificateText.Equals("", StringComparison.InvariantCultureIgnoreCase) ? null : certificateInfo;
                             infoNode.Nodes.Add(extendNode);
                         }
 
@@ -357,9 +357,9 @@ namespace PdfSigning
                         // With item.Length equal to 42, the node reads "ID thẩm định: 42". The raw
                         // number is also kept in the Tag, so double-clicking this node reaches the
                         // handler's cast, which yields null and is caught.
-                        string ticket_id = "ID thẩm định: {0}";
-                        int ticketID = item.Length;
-                        infoNode = new TreeNode(string.Format(ticket_id, ticketID.ToString()), 10, 10);
+                        string validationIdFormat = "ID thẩm định: {0}";
+                        int validationId = item.Length;
+                        infoNode = new TreeNode(string.Format(validationIdFormat, validationId.ToString()), 10, 10);
                         infoNode.Tag = item.Length;
                         chainNode.Nodes.Add(infoNode); 
                     
@@ -374,7 +374,7 @@ namespace PdfSigning
             {
                 // Any failure ends the whole listing with this single message, and signatures
                 // added before the failure remain in the tree.
-                DialogResult ask = MessageBox.Show("Chứng thư số có sai định dạng hoặc bị hỏng", "Kiểm tra thông tin", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show("Chứng thư số có sai định dạng hoặc bị hỏng", "Kiểm tra thông tin", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
             {
@@ -428,7 +428,7 @@ namespace PdfSigning
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(CertificateForm));
             this.panelFooter = new System.Windows.Forms.Panel();
             this.btnClose = new System.Windows.Forms.Button();
-            this.lblCarryId = new System.Windows.Forms.Label();
+            this.lblStatus = new System.Windows.Forms.Label();
             this.lblName = new System.Windows.Forms.Label();
             this.gpSignatures = new System.Windows.Forms.GroupBox();
             this.picRevocationStatus = new System.Windows.Forms.PictureBox();
@@ -463,14 +463,14 @@ namespace PdfSigning
             this.btnClose.Click += new System.EventHandler(this.btnClose_Click);
 
             // 
-            // lblCarryId
+            // lblStatus
             // 
-            this.lblCarryId.AutoSize = true;
-            this.lblCarryId.Location = new System.Drawing.Point(75, 24);
-            this.lblCarryId.Name = "lblCarryId";
-            this.lblCarryId.Size = new System.Drawing.Size(117, 13);
-            this.lblCarryId.TabIndex = 0;
-            this.lblCarryId.Text = "Tình trạng chứng thư số";
+            this.lblStatus.AutoSize = true;
+            this.lblStatus.Location = new System.Drawing.Point(75, 24);
+            this.lblStatus.Name = "lblStatus";
+            this.lblStatus.Size = new System.Drawing.Size(117, 13);
+            this.lblStatus.TabIndex = 0;
+            this.lblStatus.Text = "Tình trạng chứng thư số";
             // 
             // lblName
             // 
@@ -485,7 +485,7 @@ namespace PdfSigning
             // 
             this.gpSignatures.Controls.Add(this.picRevocationStatus);
             this.gpSignatures.Controls.Add(this.lblName);
-            this.gpSignatures.Controls.Add(this.lblCarryId);
+            this.gpSignatures.Controls.Add(this.lblStatus);
             this.gpSignatures.Location = new System.Drawing.Point(12, 6);
             this.gpSignatures.Name = "gpSignatures";
             this.gpSignatures.Size = new System.Drawing.Size(546, 83);
@@ -563,7 +563,7 @@ namespace PdfSigning
         private System.ComponentModel.IContainer components;
         private System.Windows.Forms.Panel panelFooter;
         private System.Windows.Forms.Button btnClose;
-        private System.Windows.Forms.Label lblCarryId;
+        private System.Windows.Forms.Label lblStatus;
         private System.Windows.Forms.Label lblName;
         private System.Windows.Forms.GroupBox gpSignatures;
         private System.Windows.Forms.PictureBox picRevocationStatus;

@@ -79,29 +79,29 @@ namespace PdfSigning
     }
 
     /// <summary>
-    /// As a struct it is copied on assignment, but Hash, Signature and Properties are references
-    /// shared by copies.
+    /// As a struct it is copied on assignment, but SignerCertificate, TsaCertificate and Properties
+    /// are references shared by copies.
     /// </summary>
     internal struct FileRecord
     {
         public string FileName;
 
-        public bool IsValid;
+        public bool CoversWholeDocument;
 
-        public DateTime CreatedAt;
+        public DateTime SignDate;
 
-        public DateTime ModifiedAt;
+        public DateTime TimestampDate;
 
-        public byte[] Hash;
+        public byte[] SignerCertificate;
 
-        public byte[] Signature;
+        public byte[] TsaCertificate;
 
         public Rectangle Region;
 
         public int Length;
         public Dictionary<Options, string> Properties;
 
-        public bool IsEnabled;
+        public bool IsDocumentTimestamp;
     }
 
     internal delegate void TransferEventHandler(object sender, ProgressEventArgs e);

@@ -20,15 +20,15 @@ namespace PdfSigning
     /// </summary>
     internal class StageChangedArgs : EventArgs
     {
-        private VerificationStage _VerifyAction;
+        private VerificationStage _stage;
 
-        public StageChangedArgs(VerificationStage VerificationAction)
+        public StageChangedArgs(VerificationStage stage)
         {
-            this._VerifyAction = VerificationAction;
+            this._stage = stage;
         }
         public VerificationStage Stage
         {
-            get { return this._VerifyAction; }
+            get { return this._stage; }
         }
     }
 
@@ -38,36 +38,36 @@ namespace PdfSigning
     /// </summary>
     internal class StageResultArgs : EventArgs
     {
-        private VerificationStage _VerifyAction;
-        private Options _VerifyResult;
-        private string _ErrorText;
+        private VerificationStage _stage;
+        private Options _result;
+        private string _message;
 
-        public StageResultArgs(VerificationStage VerificationAction, Options VerificationResult)
+        public StageResultArgs(VerificationStage stage, Options result)
         {
-            this._VerifyAction = VerificationAction;
-            this._VerifyResult = VerificationResult;
-            this._ErrorText = "";
+            this._stage = stage;
+            this._result = result;
+            this._message = "";
         }
 
-        public StageResultArgs(VerificationStage VerificationAction, Options VerificationResult, string eTXT)
+        public StageResultArgs(VerificationStage stage, Options result, string message)
         {
-            this._VerifyAction = VerificationAction;
-            this._VerifyResult = VerificationResult;
-            this._ErrorText = eTXT;
+            this._stage = stage;
+            this._result = result;
+            this._message = message;
         }
         public VerificationStage Stage
         {
-            get { return this._VerifyAction; }
+            get { return this._stage; }
         }
 
         public Options Result
         {
-            get { return this._VerifyResult; }
+            get { return this._result; }
         }
 
         public string Message
         {
-            get { return this._ErrorText; }
+            get { return this._message; }
         }
     }
     #endregion
@@ -151,39 +151,39 @@ namespace PdfSigning
                 // The reader is always closed in the finally block, whether verification succeeds,
                 // fails or aborts.
                 reader = new PdfReader(this.fileName);
-                AcroFields af = reader.AcroFields;
+                AcroFields fields = reader.AcroFields;
                 details.FileName = signatureName;
 
                 PdfPKCS7 pkcs7 = null;
-                TimeStampToken pkcs7Ts = null;
+                TimeStampToken timestampToken = null;
                 string reason = null;
 
                 // Indexing [0] throws if the field has no widget position. The outer catch then
                 // reports the run as Aborted under the Begin stage.
-                AcroFields.FieldPosition fp = af.GetFieldPositions(signatureName)[0];
-                details.Region = new Rectangle((int)fp.position.Left, (int)fp.position.Top, (int)fp.position.Width, (int)fp.position.Height);
-                details.Length = fp.page;
+                AcroFields.FieldPosition fieldPosition = fields.GetFieldPositions(signatureName)[0];
+                details.Region = new Rectangle((int)fieldPosition.position.Left, (int)fieldPosition.position.Top, (int)fieldPosition.position.Width, (int)fieldPosition.position.Height);
+                details.Length = fieldPosition.page;
                 // This is read before the signature is verified so the Begin stage can report
                 // partial coverage when the data is intact.
-                details.IsValid = af.SignatureCoversWholeDocument(signatureName);
+                details.CoversWholeDocument = fields.SignatureCoversWholeDocument(signatureName);
 
                 //Step 1: Thông tin chứng thư số đã sử dụng để ký
                 worker.ReportProgress(0, new StageChangedArgs(VerificationStage.Begin));
-                pkcs7 = af.VerifySignature(signatureName);
+                pkcs7 = fields.VerifySignature(signatureName);
                 // IsTsp marks a document timestamp, whose signing certificate is the TSA's own.
-                details.IsEnabled = pkcs7.IsTsp;
-                details.CreatedAt = pkcs7.SignDate;
-                signDate = details.CreatedAt;
-                details.Hash = pkcs7.SigningCertificate.GetEncoded();
-                pkcs7Ts = pkcs7.TimeStampToken;
+                details.IsDocumentTimestamp = pkcs7.IsTsp;
+                details.SignDate = pkcs7.SignDate;
+                signDate = details.SignDate;
+                details.SignerCertificate = pkcs7.SigningCertificate.GetEncoded();
+                timestampToken = pkcs7.TimeStampToken;
 
-                if (pkcs7Ts != null)
+                if (timestampToken != null)
                 {
                     // With a timestamp token present, the token's time (as local time) replaces
                     // the signer-claimed date. Both certificate checks below then use this as the
                     // validation time.
-                    details.ModifiedAt = pkcs7.TimeStampDate.ToLocalTime();
-                    signDate = details.ModifiedAt;
+                    details.TimestampDate = pkcs7.TimeStampDate.ToLocalTime();
+                    signDate = details.TimestampDate;
                 }
 
                 // A failed cryptographic check takes precedence over partial coverage. A tampered
@@ -193,7 +193,7 @@ namespace PdfSigning
                     tmpVerifyResult = Options.Tampered;
                     reason = Localizer.GetString(32669);
                 }
-                else if (!details.IsValid)
+                else if (!details.CoversWholeDocument)
                 {
                     tmpVerifyResult = Options.PartialCoverage;
                 }
@@ -211,7 +211,7 @@ namespace PdfSigning
                 tmpVerifyResult = Options.Valid;
 
                 CertificateValidator validator = new CertificateValidator(
-                        new X509Certificate2(details.Hash), 
+                        new X509Certificate2(details.SignerCertificate), 
                         signDate, true, false, null);
                 validator.ExtraCrlPaths = _extraPaths;
                 validator.CheckRevocation = _checkRevocation;
@@ -291,12 +291,12 @@ namespace PdfSigning
                     reason = null;
                     tmpVerifyResult = Options.Valid;
 
-                    if (pkcs7Ts != null)
+                    if (timestampToken != null)
                     {
                         // The signers and certificates come from the timestamp token's own CMS
                         // structure, not from the document signature.
-                        ICollection signers = pkcs7Ts.ToCmsSignedData().GetSignerInfos().GetSigners();
-                        IX509Store x509Certs = pkcs7Ts.GetCertificates("Collection");
+                        ICollection signers = timestampToken.ToCmsSignedData().GetSignerInfos().GetSigners();
+                        IX509Store x509Certs = timestampToken.GetCertificates("Collection");
                         IEnumerator enumerator = signers.GetEnumerator();
                         try
                         {
@@ -310,7 +310,7 @@ namespace PdfSigning
                                 // This is set before the verify check, so after the loop it holds
                                 // the certificate of the last signer examined. The TSA certificate
                                 // check below builds on it.
-                                details.Signature = certificate.GetEncoded();
+                                details.TsaCertificate = certificate.GetEncoded();
                                 if (signer.Verify(certificate))
                                 {
                                     break;
@@ -344,7 +344,7 @@ namespace PdfSigning
 
                             // Get timestamp certificate for verifying
                             validator = new CertificateValidator(
-                                new X509Certificate2(details.Signature),
+                                new X509Certificate2(details.TsaCertificate),
                                 signDate, true, false, null);
                             validator.ExtraCrlPaths = _extraPaths;
                             validator.Proxy = _proxy;

@@ -32,7 +32,7 @@ namespace PdfSigning {
             this.extraParameter = extraParameter;
             this.isRemoteFile = isRemoteFile;
             placementData = "";
-            pdfViewer_v21.SignatureAdded += new AddSignatureEventHandler(pdfViewer_v21_SignatureAdded);
+            pdfViewer.SignatureAdded += new AddSignatureEventHandler(pdfViewer_SignatureAdded);
         }
 
         public string CookieHeader {
@@ -164,7 +164,7 @@ namespace PdfSigning {
                 }
                 catch (Exception ex) {
                     ErrorLogger.Log(ex);
-                    DialogResult dr = MessageBox.Show(StringTable.Get(12862) + ex.Message,
+                    MessageBox.Show(StringTable.Get(12862) + ex.Message,
                         (StringTable.Get(12923)));
                 }
                 // The temp file is deleted before closing; FormClosing deletes it again, and
@@ -174,7 +174,7 @@ namespace PdfSigning {
             }
             else if (e.Cancelled) {
                 lbInfo.Text = (StringTable.Get(12932));
-                DialogResult dr = MessageBox.Show((StringTable.Get(12932)),
+                MessageBox.Show((StringTable.Get(12932)),
                     (StringTable.Get(12923)));
                 DeleteTempFile();
                 this.DialogResult = System.Windows.Forms.DialogResult.Cancel;
@@ -183,22 +183,22 @@ namespace PdfSigning {
                 DeleteTempFile();
                 ErrorLogger.Log(e.Error);
                 lbInfo.Text = (StringTable.Get(13011) + e.Error.Message);
-                DialogResult dr = MessageBox.Show((StringTable.Get(13011) + e.Error.Message),
+                MessageBox.Show((StringTable.Get(13011) + e.Error.Message),
                     (StringTable.Get(12923)));
                 this.DialogResult = System.Windows.Forms.DialogResult.Abort;
             } else {
                 try {
                     // The viewer opens the last page, presumably where a signature goes; TopMost
                     // and Activate bring the window forward after the download.
-                    pdfViewer_v21.OpenFile(tempFilePath, false);
-                    pdfViewer_v21.GotoLastPage();
+                    pdfViewer.OpenFile(tempFilePath, false);
+                    pdfViewer.GotoLastPage();
                     TopMost = true;
                     Activate();
                 }
                 catch (Exception exc) {
                     TopMost = false;
                     DeleteTempFile();
-                    DialogResult dr = MessageBox.Show((StringTable.Get(13050) + exc.Message),
+                    MessageBox.Show((StringTable.Get(13050) + exc.Message),
                         (StringTable.Get(12923)));
                     this.Close();
                 }
@@ -232,7 +232,7 @@ namespace PdfSigning {
             }
         }
 
-        private void pdfViewer_v21_SignatureAdded(object sender, 
+        private void pdfViewer_SignatureAdded(object sender, 
             AddSignatureEventArgs e) {
             // TopMost is lowered so the modal signing dialog is not covered by this window, and
             // raised again afterwards.
@@ -252,14 +252,14 @@ namespace PdfSigning {
                 StartDownload();
             } else {
                 try {
-                    pdfViewer_v21.OpenFile(fileUrl, false);
-                    pdfViewer_v21.GotoLastPage();
+                    pdfViewer.OpenFile(fileUrl, false);
+                    pdfViewer.GotoLastPage();
                     TopMost = true;
                     Activate();
                 }
                 catch (Exception exc) {
                     TopMost = false;
-                    DialogResult dr = MessageBox.Show((StringTable.Get(13050) + exc.Message),
+                    MessageBox.Show((StringTable.Get(13050) + exc.Message),
                         (StringTable.Get(12923)));
                     this.Close();
                 }
@@ -293,7 +293,7 @@ namespace PdfSigning {
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(PdfDownloadForm));
             statusStrip1 = new System.Windows.Forms.StatusStrip();
             lbInfo = new System.Windows.Forms.ToolStripStatusLabel();
-            pdfViewer_v21 = new VELTARA.PdfViewer.PdfViewer();
+            pdfViewer = new VELTARA.PdfViewer.PdfViewer();
             statusStrip1.SuspendLayout();
             this.SuspendLayout();
             statusStrip1.Items.AddRange(new System.Windows.Forms.ToolStripItem[] {
@@ -306,22 +306,22 @@ namespace PdfSigning {
             lbInfo.Name = (StringTable.Get(15944));
             lbInfo.Size = new System.Drawing.Size(54, 17);
             lbInfo.Text = (StringTable.Get(15963));
-            pdfViewer_v21.BackColor = System.Drawing.SystemColors.Control;
-            pdfViewer_v21.Dock = System.Windows.Forms.DockStyle.Fill;
-            pdfViewer_v21.Location = new System.Drawing.Point(0, 0);
-            pdfViewer_v21.MaxZoomFactor = 6F;
-            pdfViewer_v21.MinimumSize = new System.Drawing.Size(675, 315);
-            pdfViewer_v21.MinZoomFactor = 0.15F;
-            pdfViewer_v21.Name = (StringTable.Get(16108));
-            pdfViewer_v21.PageMargin = new System.Windows.Forms.Padding(0, 2, 4, 2);
-            pdfViewer_v21.Rotation = VELTARA.PdfViewer.ImageRotation.Rotate0;
-            pdfViewer_v21.Size = new System.Drawing.Size(724, 626);
-            pdfViewer_v21.TabIndex = 2;
-            pdfViewer_v21.ZoomStep = 0.25F;
+            pdfViewer.BackColor = System.Drawing.SystemColors.Control;
+            pdfViewer.Dock = System.Windows.Forms.DockStyle.Fill;
+            pdfViewer.Location = new System.Drawing.Point(0, 0);
+            pdfViewer.MaxZoomFactor = 6F;
+            pdfViewer.MinimumSize = new System.Drawing.Size(675, 315);
+            pdfViewer.MinZoomFactor = 0.15F;
+            pdfViewer.Name = (StringTable.Get(16108));
+            pdfViewer.PageMargin = new System.Windows.Forms.Padding(0, 2, 4, 2);
+            pdfViewer.Rotation = VELTARA.PdfViewer.ImageRotation.Rotate0;
+            pdfViewer.Size = new System.Drawing.Size(724, 626);
+            pdfViewer.TabIndex = 2;
+            pdfViewer.ZoomStep = 0.25F;
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.ClientSize = new System.Drawing.Size(724, 648);
-            this.Controls.Add(pdfViewer_v21);
+            this.Controls.Add(pdfViewer);
             this.Controls.Add(statusStrip1);
             this.Icon = ((System.Drawing.Icon)(resources.GetObject(StringTable.Get(15980))));
             this.Name = (StringTable.Get(16129));
@@ -339,6 +339,6 @@ namespace PdfSigning {
         private System.ComponentModel.IContainer components;
         private System.Windows.Forms.StatusStrip statusStrip1;
         private System.Windows.Forms.ToolStripStatusLabel lbInfo;
-        private PdfViewer pdfViewer_v21;
+        private PdfViewer pdfViewer;
     }
 }

@@ -27,7 +27,7 @@ namespace PdfSigning
         private StatusStrip statusStrip1;
         private ToolStripStatusLabel LblStat;
         private VELTARA.PdfViewer.PdfViewer pdfViewer1;
-        BackgroundWorker _downloadfilebg = new BackgroundWorker();
+        BackgroundWorker _downloadWorker = new BackgroundWorker();
         #endregion
 
         #region constructors
@@ -48,8 +48,8 @@ namespace PdfSigning
             // Only the last path segment of the reference is shown in the caption.
             Text = "File view/sign: " + Path.GetFileName(referenceId);
             _appSettings = new AppSettings();
-            _downloadfilebg.WorkerReportsProgress = true;
-            _downloadfilebg.WorkerSupportsCancellation = true;
+            _downloadWorker.WorkerReportsProgress = true;
+            _downloadWorker.WorkerSupportsCancellation = true;
             pdfViewer1.SignatureVerified += new VELTARA.PdfViewer.SignatureVerifiedEventHandler(pdfViewer1_SignatureVerified);
         }
         #region file viewer event
@@ -98,14 +98,14 @@ namespace PdfSigning
         private void UploadwithReference()
         {
             Cursor = Cursors.WaitCursor;
-            if (_downloadfilebg.IsBusy)
+            if (_downloadWorker.IsBusy)
             {
-                _downloadfilebg.CancelAsync();
+                _downloadWorker.CancelAsync();
             }
             // Waits for an earlier run to acknowledge cancellation before a new temp path is taken
             // and the worker is restarted, since RunWorkerAsync throws while the worker is still
             // busy.
-            while (_downloadfilebg.CancellationPending)
+            while (_downloadWorker.CancellationPending)
             {
                 System.Threading.Thread.Sleep(100);
             }
@@ -114,10 +114,10 @@ namespace PdfSigning
             // Cho thong bao
             LblStat.Text = "Downloading file....";
             LblStat.Image = Resources.loading2;
-            _downloadfilebg.DoWork += new DoWorkEventHandler(downloadFileFromServer);
-            _downloadfilebg.ProgressChanged += new ProgressChangedEventHandler(downloadFileFromServer_ProgressChanged);
-            _downloadfilebg.RunWorkerCompleted += new RunWorkerCompletedEventHandler(downloadFileFromServer_RunWorkerCompleted);
-            _downloadfilebg.RunWorkerAsync();
+            _downloadWorker.DoWork += new DoWorkEventHandler(downloadFileFromServer);
+            _downloadWorker.ProgressChanged += new ProgressChangedEventHandler(downloadFileFromServer_ProgressChanged);
+            _downloadWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(downloadFileFromServer_RunWorkerCompleted);
+            _downloadWorker.RunWorkerAsync();
         }
 
         /// <summary>
@@ -132,8 +132,8 @@ namespace PdfSigning
                 AppSettings settings = new AppSettings();
                 if (settings.UseHttpTransfer)
                 {
-                    _downloadfilebg.ReportProgress(10);
-                    HttpFileUpload pdfService = new HttpFileUpload();
+                    _downloadWorker.ReportProgress(10);
+                    HttpFileUpload httpFileUpload = new HttpFileUpload();
                     CookieCollection cookies = new CookieCollection();
                     // Cookies are parsed only when a header string was given; otherwise an empty
                     // collection is sent.
@@ -141,8 +141,8 @@ namespace PdfSigning
                     {
                         HttpCookieExtension.GetHttpCookiesFromHeader(_cookies, out cookies);
                     }
-                    var data = pdfService.Download(_referenceId, cookies);
-                    _downloadfilebg.ReportProgress(50);
+                    var data = httpFileUpload.Download(_referenceId, cookies);
+                    _downloadWorker.ReportProgress(50);
                     if (data == null)
                     {
                         throw new Exception("File doesn't exist on server (result null)");
@@ -153,7 +153,7 @@ namespace PdfSigning
                 else
                 {
                     string serviceUrl = settings.FileServiceUrl;
-                    _downloadfilebg.ReportProgress(10);
+                    _downloadWorker.ReportProgress(10);
                     FileWebService fileService = new FileWebService();
                     if (!string.IsNullOrEmpty(serviceUrl))
                     {
@@ -170,7 +170,7 @@ namespace PdfSigning
                     // A null result means the server had no file; it is raised as an exception so
                     // it reaches the same error path as network failures.
                     var data = fileService.Download(_cookies, _referenceId, "");
-                    _downloadfilebg.ReportProgress(50);
+                    _downloadWorker.ReportProgress(50);
                     if (data == null)
                     {
                         throw new Exception("File doesn't exist on server (result null)");
@@ -179,11 +179,11 @@ namespace PdfSigning
                     e.Result = null;
                 }
 
-                _downloadfilebg.ReportProgress(100);
+                _downloadWorker.ReportProgress(100);
             }
             catch (Exception ex)
             {
-                _downloadfilebg.ReportProgress(100, ex);
+                _downloadWorker.ReportProgress(100, ex);
                 e.Result = ex;
             }
         }
@@ -209,9 +209,9 @@ namespace PdfSigning
             // Handlers are detached on every completion so that the next call to
             // UploadwithReference, which attaches them again, does not run each one twice.
             Cursor = Cursors.AppStarting;
-            _downloadfilebg.DoWork -= new DoWorkEventHandler(downloadFileFromServer);
-            _downloadfilebg.ProgressChanged -= new ProgressChangedEventHandler(downloadFileFromServer_ProgressChanged);
-            _downloadfilebg.RunWorkerCompleted -= new RunWorkerCompletedEventHandler(downloadFileFromServer_RunWorkerCompleted);
+            _downloadWorker.DoWork -= new DoWorkEventHandler(downloadFileFromServer);
+            _downloadWorker.ProgressChanged -= new ProgressChangedEventHandler(downloadFileFromServer_ProgressChanged);
+            _downloadWorker.RunWorkerCompleted -= new RunWorkerCompletedEventHandler(downloadFileFromServer_RunWorkerCompleted);
             // A non-null Result is always an exception from the worker; the form is closed and the
             // temp file removed before the viewer would open anything.
             if (e.Result != null)
@@ -220,13 +220,13 @@ namespace PdfSigning
                 {
                     var ex = e.Result as Exception;
                     ErrorLogger.Log(ex);
-                    DialogResult dialogResult = MessageBox.Show(String.Format("Lời nhắn: ") + ex.Message, String.Format("Thông báo"));
+                    MessageBox.Show(String.Format("Lời nhắn: ") + ex.Message, String.Format("Thông báo"));
                     
                 }
                 catch (Exception ex)
                 {
                     ErrorLogger.Log(ex);
-                    DialogResult dialogResult = MessageBox.Show(String.Format("Lời nhắn: ") + ex.Message, String.Format("Thông báo"));
+                    MessageBox.Show(String.Format("Lời nhắn: ") + ex.Message, String.Format("Thông báo"));
                 }
                 deleteTempDirectory();
                 Close();
@@ -236,7 +236,7 @@ namespace PdfSigning
             {
                 LblStat.Text = "Task was cancelled";
                 LblStat.Image = Resources.alert2;
-                DialogResult dialogResult = MessageBox.Show("Task was cancelled", String.Format("Thông báo"));
+                MessageBox.Show("Task was cancelled", String.Format("Thông báo"));
                 deleteTempDirectory();
                 DialogResult = System.Windows.Forms.DialogResult.Cancel;
                 Close();
@@ -247,7 +247,7 @@ namespace PdfSigning
                 ErrorLogger.Log(e.Error);
                 LblStat.Text = "Error in downloading file. " + e.Error.Message;
                 LblStat.Image = Resources.alert2;
-                DialogResult dialogResult = MessageBox.Show("Error in downloading file. " + e.Error.Message, String.Format("Thông báo"));
+                MessageBox.Show("Error in downloading file. " + e.Error.Message, String.Format("Thông báo"));
                 DialogResult = System.Windows.Forms.DialogResult.Abort;
                 Close();
             }

@@ -95,11 +95,11 @@ namespace PdfSigning
                     throw new Exception("Phải chọn chứng thư số để ký hồ sơ");
 
                 // The certificate is validated as of the current local time.
-                CertificateValidator signedData = new CertificateValidator(selectedCertificate.Certificate, DateTime.Now, true, false, null);
+                CertificateValidator validator = new CertificateValidator(selectedCertificate.Certificate, DateTime.Now, true, false, null);
 
-                signedData.CheckRevocation = appSettings.CheckRevocation;
-                signedData.UseOcsp = appSettings.UseOcsp;
-                signedData.ExtraCrlPaths = appSettings.ExtraCrlPaths;
+                validator.CheckRevocation = appSettings.CheckRevocation;
+                validator.UseOcsp = appSettings.UseOcsp;
+                validator.ExtraCrlPaths = appSettings.ExtraCrlPaths;
                 // With both flags set, the system proxy with default network credentials becomes
                 // the process-wide default for all later WebRequests, not only this validator.
                 // Otherwise the validator gets the configured proxy.
@@ -108,21 +108,21 @@ namespace PdfSigning
                     if (appSettings.UseSystemProxy)
                     {
 
-                        IWebProxy proxyindefault = WebRequest.GetSystemWebProxy();
-                        if (proxyindefault.Credentials == null)
+                        IWebProxy systemProxy = WebRequest.GetSystemWebProxy();
+                        if (systemProxy.Credentials == null)
                         {
-                            proxyindefault.Credentials = CredentialCache.DefaultNetworkCredentials;
+                            systemProxy.Credentials = CredentialCache.DefaultNetworkCredentials;
                         }
-                        WebRequest.DefaultWebProxy = proxyindefault;
+                        WebRequest.DefaultWebProxy = systemProxy;
 
                     }
                     else
-                        signedData.Proxy = appSettings.Proxy;
+                        validator.Proxy = appSettings.Proxy;
                 }
                 // Every code listed here except RevocationNotChecked is a failure and is raised as an
                 // exception, which the catch below reports. RevocationNotChecked and any code not
                 // listed are treated as a successful check.
-                switch (signedData.Validate())
+                switch (validator.Validate())
                 {
                     case CertificateValidator.CertificateRevoked:
                         throw new Exception("Unknown error for sign process");
@@ -318,19 +318,19 @@ namespace PdfSigning
         {
             try
             {
-                AppSettings appParameters = new AppSettings();
-                if (appParameters.UseHttpTransfer)
+                AppSettings settings = new AppSettings();
+                if (settings.UseHttpTransfer)
                 {
                     // Progress 10 and 50 are markers that ProgressChanged uses to drop and restore
                     // TopMost around the network call.
                     transferWorker.ReportProgress(10);
-                    VELTARA.Service.HttpFileUpload appService = new VELTARA.Service.HttpFileUpload();
+                    VELTARA.Service.HttpFileUpload httpFileUpload = new VELTARA.Service.HttpFileUpload();
                     CookieCollection cookies = new CookieCollection();
                     if (!String.IsNullOrEmpty(cookieHeader))
                     {
                         AppService.Extensions.HttpCookieExtension.GetHttpCookiesFromHeader(cookieHeader, out cookies);
                     }
-                    byte[] data = appService.Download(filePath, cookies);
+                    byte[] data = httpFileUpload.Download(filePath, cookies);
                     transferWorker.ReportProgress(50);
                     if (data == null)
                     {
@@ -343,13 +343,13 @@ namespace PdfSigning
                 }
                 else
                 {
-                    string serviceUrl = appParameters.FileServiceUrl;
+                    string serviceUrl = settings.FileServiceUrl;
                     transferWorker.ReportProgress(10);
-                    VELTARA.Service.FileWebService appService = new VELTARA.Service.FileWebService();
+                    VELTARA.Service.FileWebService fileService = new VELTARA.Service.FileWebService();
                     if (!String.IsNullOrEmpty(serviceUrl))
                     {
 
-                        appService.Url = serviceUrl;
+                        fileService.Url = serviceUrl;
                     }
 
                     if (!String.IsNullOrEmpty(cookieHeader))
@@ -357,15 +357,15 @@ namespace PdfSigning
                         System.Net.CookieCollection cookies = new System.Net.CookieCollection();
                         if (AppService.Extensions.HttpCookieExtension.GetHttpCookiesFromHeader(cookieHeader, out cookies))
                         {
-                            appService.CookieContainer = new System.Net.CookieContainer();
+                            fileService.CookieContainer = new System.Net.CookieContainer();
                             // The cookies are bound to the service URL, so they are sent only to
                             // that host.
-                            appService.CookieContainer.Add(new System.Uri(appService.Url), cookies);
+                            fileService.CookieContainer.Add(new System.Uri(fileService.Url), cookies);
                         }
                     }
 
 
-                    byte[] data = appService.Download(
+                    byte[] data = fileService.Download(
                         cookieHeader,
                         filePath,
                         this.fileId
@@ -426,12 +426,12 @@ namespace PdfSigning
                 {
                     Exception error = e.Result as Exception;
                     ErrorLogger.Log(error);
-                    DialogResult result = MessageBox.Show("Không tải được tài liệu gốc. Vui lòng thử lại. " + error.Message, "Thông báo");
+                    MessageBox.Show("Không tải được tài liệu gốc. Vui lòng thử lại. " + error.Message, "Thông báo");
                 }
                 catch (Exception ex)
                 {
                     ErrorLogger.Log(ex);
-                    DialogResult result = MessageBox.Show("Không tải được tài liệu gốc. Vui lòng thử lại. " + ex.Message, "Thông báo");
+                    MessageBox.Show("Không tải được tài liệu gốc. Vui lòng thử lại. " + ex.Message, "Thông báo");
                 }
                 DeleteDownloadedFile();
                 Close();
@@ -466,7 +466,7 @@ namespace PdfSigning
                 {
                     TopMost = false;
                     DeleteDownloadedFile();
-                    DialogResult result = MessageBox.Show("Không thể mở tập tin để ký số: " + ex.Message, "Thông báo");
+                    MessageBox.Show("Không thể mở tập tin để ký số: " + ex.Message, "Thông báo");
 
                     Close();
                 }
@@ -527,7 +527,7 @@ namespace PdfSigning
                 {
                     Exception error = e.Result as Exception;
                     ErrorLogger.Log(error);
-                    DialogResult result = MessageBox.Show("Không tải được tài liệu gốc. Vui lòng thử lại. " + error.Message, "Thông báo");
+                    MessageBox.Show("Không tải được tài liệu gốc. Vui lòng thử lại. " + error.Message, "Thông báo");
                 }
                 catch (Exception ex)
                 {
@@ -578,10 +578,10 @@ namespace PdfSigning
             try
             {
                 transferWorker.ReportProgress(10);
-                AppSettings appParameters = new AppSettings();
-                if (appParameters.UseHttpTransfer)
+                AppSettings settings = new AppSettings();
+                if (settings.UseHttpTransfer)
                 {
-                    string uploadUrl = appParameters.HttpUploadUrl;
+                    string uploadUrl = settings.HttpUploadUrl;
                     uploadResponse = VELTARA.Service.HttpFileUpload.HttpUploadFile(uploadUrl, signedFilePath, Path.GetFileName(filePath), "FileData", "application/x-www-form-urlencoded", null, cookieHeader);
                     // A response that is not valid JSON throws here and is reported like any other
                     // upload failure.
@@ -599,12 +599,12 @@ namespace PdfSigning
                 }
                 else
                 {
-                    string serviceUrl = appParameters.FileServiceUrl;
-                    VELTARA.Service.FileWebService appService = new VELTARA.Service.FileWebService();
+                    string serviceUrl = settings.FileServiceUrl;
+                    VELTARA.Service.FileWebService fileService = new VELTARA.Service.FileWebService();
                     if (!String.IsNullOrEmpty(serviceUrl))
                     {
                         
-                        appService.Url = serviceUrl;
+                        fileService.Url = serviceUrl;
                     }
 
                     if (!String.IsNullOrEmpty(cookieHeader))
@@ -612,15 +612,15 @@ namespace PdfSigning
                         System.Net.CookieCollection cookies = new System.Net.CookieCollection();
                         if (AppService.Extensions.HttpCookieExtension.GetHttpCookiesFromHeader(cookieHeader, out cookies))
                         {
-                            appService.CookieContainer = new System.Net.CookieContainer();
-                            appService.CookieContainer.Add(new System.Uri(appService.Url), cookies);
+                            fileService.CookieContainer = new System.Net.CookieContainer();
+                            fileService.CookieContainer.Add(new System.Uri(fileService.Url), cookies);
                         }
                     }
 
 
                     var signedContent = File.ReadAllBytes(signedFilePath);
-                    var ok = appService.Upload(cookieHeader, Path.GetFileName(filePath), this.fileId, signedContent);
-                    if (ok)
+                    var uploaded = fileService.Upload(cookieHeader, Path.GetFileName(filePath), this.fileId, signedContent);
+                    if (uploaded)
                     {
                         e.Result = (Object)null;
                         transferWorker.ReportProgress(100);
@@ -666,7 +666,7 @@ namespace PdfSigning
         /// </summary>
         private string GetUniqueFileName(string path)
         {
-            int v = 1;
+            int number = 1;
             string directory = Path.GetDirectoryName(path);
             string extension = Path.GetExtension(path);
             string fileName = Path.GetFileNameWithoutExtension(path);
@@ -678,17 +678,17 @@ namespace PdfSigning
             {
                 directory,
                 fileName,
-                v.ToString(),
+                number.ToString(),
                 extension
             });
             while (File.Exists(uniqueName))
             {
-                v++;
+                number++;
                 uniqueName = string.Format(@"{0}\{1}({2}){3}", new object[]
                 {
                     directory,
                     fileName,
-                    v.ToString(),
+                    number.ToString(),
                     extension
                 });
             }
@@ -804,8 +804,8 @@ namespace PdfSigning
                 }
                 // The copy overwrites the empty file that GetTempFileName just created.
                 File.Copy(path, signedFilePath, true);
-                DocumentSigner verifyDocument = new DocumentSigner(signedFilePath, selectedCertificate.Certificate);
-                verifyDocument.Sign();
+                DocumentSigner documentSigner = new DocumentSigner(signedFilePath, selectedCertificate.Certificate);
+                documentSigner.Sign();
                 statusLabel.Text = "Đã xử lý xong hồ sơ";
                 Thread.Sleep(100);
                 // The upload continues on the worker. The finally block still runs right away and

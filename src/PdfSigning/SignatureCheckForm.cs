@@ -229,12 +229,12 @@ namespace PdfSigning
                 {
                     Exception ex = e.Result as Exception;
                     ErrorLogger.Log(ex);
-                    DialogResult result = MessageBox.Show(Resources.CN08 + ex.Message, Resources.CN09);
+                    MessageBox.Show(Resources.CN08 + ex.Message, Resources.CN09);
                 }
                 catch (Exception ex)
                 {
                     ErrorLogger.Log(ex);
-                    DialogResult result = MessageBox.Show(Resources.CN08 + ex.Message, Resources.CN09);
+                    MessageBox.Show(Resources.CN08 + ex.Message, Resources.CN09);
                 }
                 this.ClearTempFile();
                 Close();
@@ -243,7 +243,7 @@ namespace PdfSigning
             else if (e.Cancelled)
             {
                 lblStatus.Text = Resources.CN10;
-                DialogResult result = MessageBox.Show(Resources.CN10, Resources.CN09);
+                MessageBox.Show(Resources.CN10, Resources.CN09);
                 this.ClearTempFile();
                 // Setting DialogResult on a modal form also closes it.
                 DialogResult = DialogResult.Cancel;
@@ -254,7 +254,7 @@ namespace PdfSigning
                 this.ClearTempFile();
                 ErrorLogger.Log(e.Error);
                 lblStatus.Text = Resources.CN01 + e.Error.Message;
-                DialogResult result = MessageBox.Show(Resources.CN01 + e.Error.Message, Resources.CN09);
+                MessageBox.Show(Resources.CN01 + e.Error.Message, Resources.CN09);
                 DialogResult = DialogResult.Abort;
                 return;
             }
@@ -274,7 +274,7 @@ namespace PdfSigning
                 // TopMost is dropped before the message box.
                 TopMost = false;
                 this.ClearTempFile();
-                DialogResult result = MessageBox.Show(Resources.CN02 + ex.Message, Resources.CN09);
+                MessageBox.Show(Resources.CN02 + ex.Message, Resources.CN09);
                 Close();
             }
         }
@@ -308,10 +308,10 @@ namespace PdfSigning
                 bool hasError = false;
                 bool hasWarning = false;
 
-                SignatureReader test = new SignatureReader(checkPath);
+                SignatureReader reader = new SignatureReader(checkPath);
                 // An unsigned document gets a single information node and skips the overall icon
                 // logic below.
-                if (test.CheckSign() == System.IO.Packaging.VerifyResult.NotSigned)
+                if (reader.CheckSign() == System.IO.Packaging.VerifyResult.NotSigned)
                 {
                     treeView1.Nodes.Add(new TreeNode(Resources.CN11, 2, 2));
                     pictureBox1.Image = SystemIcons.Information.ToBitmap();
@@ -319,7 +319,7 @@ namespace PdfSigning
                     return;
                 }
 
-                foreach (SignatureInfo inf in test.SignedInfoes)
+                foreach (SignatureInfo inf in reader.SignedInfoes)
                 {
                     TreeNode root = new TreeNode();
                     TreeNode node = null;
@@ -360,13 +360,13 @@ namespace PdfSigning
                     {
                         // The validator checks the certificate as of the signing date. Its
                         // settings come from AppSettings, read once in the constructor.
-                        CertificateValidator checkup = new CertificateValidator(inf.Certificate.Certificate, inf.SignDate, true, false, null);
-                        checkup.CheckRevocation = _settings.CheckRevocation;
-                        checkup.UseOcsp = _settings.UseOcsp;
-                        checkup.ExtraCrlPaths = _settings.ExtraCrlPaths;
+                        CertificateValidator validator = new CertificateValidator(inf.Certificate.Certificate, inf.SignDate, true, false, null);
+                        validator.CheckRevocation = _settings.CheckRevocation;
+                        validator.UseOcsp = _settings.UseOcsp;
+                        validator.ExtraCrlPaths = _settings.ExtraCrlPaths;
                         if ((_settings.UseProxy) && (_settings.UseSystemProxy == false))
                         {
-                            checkup.Proxy = _settings.Proxy;
+                            validator.Proxy = _settings.Proxy;
                         }
                         else if ((_settings.UseProxy) && (_settings.UseSystemProxy == true))
                         {
@@ -378,7 +378,7 @@ namespace PdfSigning
                             WebRequest.DefaultWebProxy = defaultProxy;
                         }
 
-                        switch (checkup.Validate())
+                        switch (validator.Validate())
                         {
                             case CertificateValidator.CertificateRevoked:
                                 child = new TreeNode(Resources.CN18, 10, 10);

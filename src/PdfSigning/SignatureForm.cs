@@ -349,12 +349,12 @@ namespace PdfSigning
                 {
                     Exception exception = e.Result as Exception;
                     ErrorLogger.Log(exception);
-                    DialogResult dialogResult = MessageBox.Show(StringTable.Get(12862) + exception.Message, StringTable.Get(12923));
+                    MessageBox.Show(StringTable.Get(12862) + exception.Message, StringTable.Get(12923));
                 }
                 catch (Exception exception)
                 {
                     ErrorLogger.Log(exception);
-                    DialogResult dialogResult = MessageBox.Show(StringTable.Get(12862) + exception.Message, StringTable.Get(12923));
+                    MessageBox.Show(StringTable.Get(12862) + exception.Message, StringTable.Get(12923));
                 }
                 // The temp download is removed before closing so a failed run leaves no copy
                 // behind.
@@ -366,7 +366,7 @@ namespace PdfSigning
             {
                 this.statusLabel.Text = StringTable.Get(12932);
                 /// thong bao doc file bi huy
-                DialogResult dialogResult = MessageBox.Show(StringTable.Get(12932), StringTable.Get(12923));
+                MessageBox.Show(StringTable.Get(12932), StringTable.Get(12923));
                 this.DeleteDownloadedFile();
                 // Setting DialogResult on a modal form closes it with Cancel for the caller.
                 this.DialogResult = DialogResult.Cancel;
@@ -379,7 +379,7 @@ namespace PdfSigning
                 ErrorLogger.Log(e.Error);
                 /// thong bao doc file bi huy
                 this.statusLabel.Text = StringTable.Get(13011) + e.Error.Message;
-                DialogResult dialogResult = MessageBox.Show(StringTable.Get(13011) + e.Error.Message, StringTable.Get(12923));
+                MessageBox.Show(StringTable.Get(13011) + e.Error.Message, StringTable.Get(12923));
                 /// thong bao doc file bi loi
                 this.DialogResult = DialogResult.Abort;
                 return;
@@ -457,12 +457,12 @@ namespace PdfSigning
                 {
                     Exception exception = e.Result as Exception;
                     ErrorLogger.Log(exception);
-                    DialogResult dialogResult = MessageBox.Show(StringTable.Get(12862) + exception.Message, StringTable.Get(12923));
+                    MessageBox.Show(StringTable.Get(12862) + exception.Message, StringTable.Get(12923));
                 }
                 catch (Exception exception)
                 {
                     ErrorLogger.Log(exception);
-                    DialogResult dialogResult = MessageBox.Show(StringTable.Get(12862) + exception.Message, StringTable.Get(12923));
+                    MessageBox.Show(StringTable.Get(12862) + exception.Message, StringTable.Get(12923));
                 }
                 this.CleanUp();
                 this.Close();
@@ -472,7 +472,7 @@ namespace PdfSigning
             {
                 this.statusLabel.Text = StringTable.Get(12932);
                 /// thong bao doc file bi huy
-                DialogResult dialogResult = MessageBox.Show(StringTable.Get(12932), StringTable.Get(12923));
+                MessageBox.Show(StringTable.Get(12932), StringTable.Get(12923));
                 this.CleanUp();
                 this.DialogResult = DialogResult.Cancel;
                 return;
@@ -483,7 +483,7 @@ namespace PdfSigning
                 /// log loi
                 ErrorLogger.Log(e.Error);
                 this.statusLabel.Text = StringTable.Get(13011) + e.Error.Message;
-                DialogResult dialogResult = MessageBox.Show(StringTable.Get(13011) + e.Error.Message, StringTable.Get(12923));
+                MessageBox.Show(StringTable.Get(13011) + e.Error.Message, StringTable.Get(12923));
                 /// thong bao upload file bi loi
                 this.DialogResult = DialogResult.Abort;
                 return;

@@ -531,7 +531,7 @@ internal class VerifierForm : Form{
                 signerLink.Text                                     = StringTable.Get(21791);
                 resultTimeLabel.Text                                     = StringTable.Get(21791);
 
-                DialogResult dialogResult = MessageBox.Show((string)e.Result,StringTable.Get(21798), MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show((string)e.Result,StringTable.Get(21798), MessageBoxButtons.OK, MessageBoxIcon.Error);
                 Close();
                 return;
             }

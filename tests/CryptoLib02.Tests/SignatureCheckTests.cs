@@ -82,7 +82,7 @@ namespace CryptoLib02.Tests
             Assert.Equal(Options.None, Check(once, false, out records).statusCode);
             FileRecord record = Assert.Single(records);
             Assert.Empty(record.Properties);
-            Assert.Equal(TestFiles.Signer("valid").RawData, record.Hash);
+            Assert.Equal(TestFiles.Signer("valid").RawData, record.SignerCertificate);
             Assert.Equal(new[] { "Chứng thư số hợp lệ", "Chứng thư số được tin cậy", "Chứng thư số còn hiệu lực" }, CheckLines(once));
 
             string twice = PdfSigningTests.Sign(once, Path.Combine(folder, "twice.pdf"));
