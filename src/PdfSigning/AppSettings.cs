@@ -70,10 +70,10 @@ namespace PdfSigning
                 // cast throw. A missing value casts to null, TryParse rejects it, and the result
                 // is false. bool.TryParse ignores case, so "true" and "True" both give true.
                 object value = ReadSetting(SettingKey.UseProxy);
-                bool flag = false;
-                if (bool.TryParse((string)value, out flag))
+                bool enabled = false;
+                if (bool.TryParse((string)value, out enabled))
                 {
-                    return flag;
+                    return enabled;
                 }
                 return false;
             }
@@ -83,12 +83,12 @@ namespace PdfSigning
         {
             get
             {
-                // Missing or unparsable values give false, as in the other flag getters.
+                // Missing or unparsable values give false, as in the other enabled getters.
                 object value = ReadSetting(SettingKey.UseSystemProxy);
-                bool flag = false;
-                if (bool.TryParse((string)value, out flag))
+                bool enabled = false;
+                if (bool.TryParse((string)value, out enabled))
                 {
-                    return flag;
+                    return enabled;
                 }
                 return false;
             }
@@ -101,10 +101,10 @@ namespace PdfSigning
                 // This is false unless a string parsing as true is stored. The Proxy getter relies
                 // on it before attaching credentials.
                 object value = ReadSetting(SettingKey.UseProxyCredentials);
-                bool flag = false;
-                if (bool.TryParse((string)value, out flag))
+                bool enabled = false;
+                if (bool.TryParse((string)value, out enabled))
                 {
-                    return flag;
+                    return enabled;
                 }
                 return false;
             }
@@ -117,10 +117,10 @@ namespace PdfSigning
                 // This is false when missing or not parsable, so by default local addresses also
                 // go through the proxy.
                 object value = ReadSetting(SettingKey.BypassProxyOnLocal);
-                bool flag = false;
-                if (bool.TryParse((string)value, out flag))
+                bool enabled = false;
+                if (bool.TryParse((string)value, out enabled))
                 {
-                    return flag;
+                    return enabled;
                 }
                 return false;
             }
@@ -132,10 +132,10 @@ namespace PdfSigning
             {
                 // A missing value turns timestamping off.
                 object value = ReadSetting(SettingKey.EnableTimestamp);
-                bool flag = false;
-                if (bool.TryParse((string)value, out flag))
+                bool enabled = false;
+                if (bool.TryParse((string)value, out enabled))
                 {
-                    return flag;
+                    return enabled;
                 }
                 return false;
             }
@@ -147,10 +147,10 @@ namespace PdfSigning
             {
                 // A missing value turns revocation checking off.
                 object value = ReadSetting(SettingKey.CheckRevocation);
-                bool flag = false;
-                if (bool.TryParse((string)value, out flag))
+                bool enabled = false;
+                if (bool.TryParse((string)value, out enabled))
                 {
-                    return flag;
+                    return enabled;
                 }
                 return false;
             }
@@ -162,10 +162,10 @@ namespace PdfSigning
             {
                 // A missing value checks revocation through CRLs, not OCSP.
                 object value = ReadSetting(SettingKey.UseOcsp);
-                bool flag = false;
-                if (bool.TryParse((string)value, out flag))
+                bool enabled = false;
+                if (bool.TryParse((string)value, out enabled))
                 {
-                    return flag;
+                    return enabled;
                 }
                 return false;
             }
@@ -193,10 +193,10 @@ namespace PdfSigning
         {
             get
             {
-                // Missing or non-integer text gives 0. Negative numbers are returned as they are.
-                string text = (string)ReadSetting(SettingKey.RetryCount);
+                // Missing or non-integer countText gives 0. Negative numbers are returned as they are.
+                string countText = (string)ReadSetting(SettingKey.RetryCount);
                 int count = 0;
-                if (int.TryParse(text, out count))
+                if (int.TryParse(countText, out count))
                 {
                     return count;
                 }
@@ -220,11 +220,11 @@ namespace PdfSigning
         {
             get
             {
-                // Missing or non-integer text gives 0. The value is not checked against the valid
+                // Missing or non-integer portText gives 0. The value is not checked against the valid
                 // port range.
-                string text = (string)ReadSetting(SettingKey.ProxyPort);
+                string portText = (string)ReadSetting(SettingKey.ProxyPort);
                 int port = 0;
-                if (int.TryParse(text, out port))
+                if (int.TryParse(portText, out port))
                 {
                     return port;
                 }
@@ -250,10 +250,10 @@ namespace PdfSigning
             {
                 // A missing value turns preview off.
                 object value = ReadSetting(SettingKey.EnablePdfPreview);
-                bool flag = false;
-                if (bool.TryParse((string)value, out flag))
+                bool enabled = false;
+                if (bool.TryParse((string)value, out enabled))
                 {
-                    return flag;
+                    return enabled;
                 }
                 return false;
             }
@@ -271,10 +271,10 @@ namespace PdfSigning
             {
                 // A missing value turns the stamp off.
                 object value = ReadSetting(SettingKey.UseHttpTransfer);
-                bool flag = false;
-                if (bool.TryParse((string)value, out flag))
+                bool enabled = false;
+                if (bool.TryParse((string)value, out enabled))
                 {
-                    return flag;
+                    return enabled;
                 }
                 return false;
             }
@@ -292,7 +292,7 @@ namespace PdfSigning
             {
                 // No proxy is built unless the host is non-empty and the port parses as an int.
                 // For example, host "proxy" with port "" or "80a" gives null. This getter never
-                // reads UseProxy, so callers must check that flag themselves.
+                // reads UseProxy, so callers must check that enabled themselves.
                 string address = (string)ReadSetting(SettingKey.ProxyHost);
                 if (string.IsNullOrEmpty(address))
                 {

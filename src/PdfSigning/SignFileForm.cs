@@ -339,7 +339,7 @@ namespace PdfSigning
                     File.WriteAllBytes(downloadedFilePath, data);
                     // A null Result means success. Any exception is stored in Result, and the
                     // completed handler checks Result first.
-                    e.Result = (Object)null;
+                    e.Result = null;
                 }
                 else
                 {
@@ -377,7 +377,7 @@ namespace PdfSigning
                         throw new Exception("Tài liệu gốc lỗi. Vui lòng liên hệ nhà cung cấp để biết chi tiết thông báo.");
                     }
                     File.WriteAllBytes(downloadedFilePath, data);
-                    e.Result = (Object)null;
+                    e.Result = null;
                 }
                 transferWorker.ReportProgress(100);
             }
@@ -588,7 +588,7 @@ namespace PdfSigning
                     var uploadResult = Newtonsoft.Json.JsonConvert.DeserializeObject<VELTARA.Service.UploadResult>(uploadResponse);
                     if (uploadResult.upload)
                     {
-                        e.Result = (Object)null;
+                        e.Result = null;
                         transferWorker.ReportProgress(100);
                     }
                     else
@@ -622,7 +622,7 @@ namespace PdfSigning
                     var uploaded = fileService.Upload(cookieHeader, Path.GetFileName(filePath), this.fileId, signedContent);
                     if (uploaded)
                     {
-                        e.Result = (Object)null;
+                        e.Result = null;
                         transferWorker.ReportProgress(100);
                     }
                     else

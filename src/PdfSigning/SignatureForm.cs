@@ -814,7 +814,7 @@ namespace PdfSigning
             {
                 // A null appearance falls back to a default option, so the preview always has a
                 // display mode.
-                option = new AppearanceOption(StringTable.Get(14273), (string)null);
+                option = new AppearanceOption(StringTable.Get(14273), null);
             }
             // DisplayMode 0 is text only, 1 is image only, 2 is image on the left and text on the
             // right with fixed bounds. Any other value keeps the previous layout.
@@ -988,7 +988,7 @@ namespace PdfSigning
             this.StartCertificateCheck();
             // The default is overwritten by the cast below, which gives null when nothing is
             // selected. UpdatePreview copes with null.
-            AppearanceOption option = new AppearanceOption(StringTable.Get(14273), (string)null);
+            AppearanceOption option = new AppearanceOption(StringTable.Get(14273), null);
             try
             {
                 // The cast yields null rather than throwing when the item is not an
