@@ -83,7 +83,7 @@ namespace PdfSigning
         {
             get
             {
-                // Missing or unparsable values give false, as in the other enabled getters.
+                // Missing or unparsable values give false, as in the other flag getters.
                 object value = ReadSetting(SettingKey.UseSystemProxy);
                 bool enabled = false;
                 if (bool.TryParse((string)value, out enabled))
@@ -193,7 +193,7 @@ namespace PdfSigning
         {
             get
             {
-                // Missing or non-integer countText gives 0. Negative numbers are returned as they are.
+                // Missing or non-integer text gives 0. Negative numbers are returned as they are.
                 string countText = (string)ReadSetting(SettingKey.RetryCount);
                 int count = 0;
                 if (int.TryParse(countText, out count))
@@ -220,7 +220,7 @@ namespace PdfSigning
         {
             get
             {
-                // Missing or non-integer portText gives 0. The value is not checked against the valid
+                // Missing or non-integer text gives 0. The value is not checked against the valid
                 // port range.
                 string portText = (string)ReadSetting(SettingKey.ProxyPort);
                 int port = 0;
@@ -292,7 +292,7 @@ namespace PdfSigning
             {
                 // No proxy is built unless the host is non-empty and the port parses as an int.
                 // For example, host "proxy" with port "" or "80a" gives null. This getter never
-                // reads UseProxy, so callers must check that enabled themselves.
+                // reads UseProxy, so callers must check that flag themselves.
                 string address = (string)ReadSetting(SettingKey.ProxyHost);
                 if (string.IsNullOrEmpty(address))
                 {

@@ -45,7 +45,8 @@ namespace PdfSigning
                 // this method.
                 Application.DoEvents();
                 SignerCertificateFinder fileSignedPDF = new SignerCertificateFinder(m_strFilePath);
-                // The extra CRL paths and the revocation flag are read from these settings as they stand.
+                // The extra CRL paths and the revocation flag are read from these settings as they
+                // stand.
                 fileSignedPDF.extraCrlPaths = m_configuration.ExtraCrlPaths;
                 fileSignedPDF.checkRevocation = m_configuration.CheckRevocation;
                 if (m_configuration.UseProxy)

@@ -263,8 +263,8 @@ namespace PdfSigning
             }
             else if (signingAppearance.SignatureRenderingMode == PdfSignatureAppearance.RenderingMode.GRAPHIC)
             {
-                // GRAPHIC mode has no text area, so descriptionRect stays null and the description step below
-                // is skipped.
+                // GRAPHIC mode has no text area, so descriptionRect stays null and the description
+                // step below is skipped.
                 imageRect = new Rectangle(LEFT, 0, imgRect.Width - 0, imgRect.Height - 0);
             }
             else
